@@ -159,7 +159,7 @@ public partial class MainWindow : Window
 
         root.Children.Add(new Panel
         {
-            [!Visual.IsVisibleProperty] = new Binding("ShowBackdropShade"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowMainLayout"),
             IsHitTestVisible = false,
             Children =
             {
@@ -259,7 +259,7 @@ public partial class MainWindow : Window
     {
         var grid = new Grid
         {
-            [!Visual.IsVisibleProperty] = new Binding("IsReady"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowMainLayout"),
             Margin = new Thickness(28),
             ColumnDefinitions = new ColumnDefinitions("*,360"),
             RowDefinitions = new RowDefinitions("Auto,*,Auto"),
@@ -294,7 +294,7 @@ public partial class MainWindow : Window
                 new ComboBox
                 {
                     [!ItemsControl.ItemsSourceProperty] = new Binding("Languages"),
-                    [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedLanguage"),
+                    [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedLanguageOption"),
                     MinWidth = 110,
                     ItemTemplate = new FuncDataTemplate<LanguageOption>(CreateLanguageOptionView),
                 },
@@ -308,7 +308,7 @@ public partial class MainWindow : Window
             Margin = new Thickness(12, 16, 0, 0),
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(14),
-            [!Border.BackgroundProperty] = new Binding("PatchNotesBackground"),
+            [!Border.BackgroundProperty] = new Binding("NotesPanelBackground"),
             BorderBrush = Solid("#22FFFFFF"),
             BorderThickness = new Thickness(1),
             Child = new DockPanel
@@ -318,7 +318,7 @@ public partial class MainWindow : Window
                     new TextBlock
                     {
                         [DockPanel.DockProperty] = Dock.Top,
-                        [!TextBlock.TextProperty] = new Binding("PatchNotesTitle"),
+                        [!TextBlock.TextProperty] = new Binding("PatchNotesHeader"),
                         FontSize = 18,
                         FontWeight = FontWeight.Bold,
                         Foreground = Solid("#FFFFFFFF"),
@@ -348,7 +348,7 @@ public partial class MainWindow : Window
                 BuildSlidePanel(),
                 new Border
                 {
-                    [!Visual.IsVisibleProperty] = new Binding("HasServerMessage"),
+                    [!Visual.IsVisibleProperty] = new Binding("ShowCustomBanner"),
                     HorizontalAlignment = HorizontalAlignment.Left,
                     CornerRadius = new CornerRadius(8),
                     Padding = new Thickness(14, 10, 14, 10),
@@ -357,7 +357,7 @@ public partial class MainWindow : Window
                     BorderThickness = new Thickness(1),
                     Child = new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("ServerMessage"),
+                        [!TextBlock.TextProperty] = new Binding("CustomMessage"),
                         Foreground = Solid("#FFFFFFFF"),
                         TextWrapping = TextWrapping.Wrap,
                     }
@@ -372,8 +372,8 @@ public partial class MainWindow : Window
         {
             [Grid.RowProperty] = 2,
             [Grid.ColumnProperty] = 1,
-            [!Visual.IsVisibleProperty] = new Binding("ShowPlayArea"),
-            [!TextBlock.TextProperty] = new Binding("VersionText"),
+            [!Visual.IsVisibleProperty] = new Binding("IsMain"),
+            [!TextBlock.TextProperty] = new Binding("GameVersionLabel"),
             Foreground = Solid("#99FFFFFF"),
             FontSize = 11,
             HorizontalAlignment = HorizontalAlignment.Right,
@@ -387,7 +387,7 @@ public partial class MainWindow : Window
     {
         var slidePanel = new StackPanel
         {
-            [!Visual.IsVisibleProperty] = new Binding("HasSlides"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowSlideTexts"),
             [!Visual.OpacityProperty] = new Binding("SlideOpacity"),
             Spacing = 8,
             MaxWidth = 470,
@@ -400,15 +400,15 @@ public partial class MainWindow : Window
 
         slidePanel.Children.Add(new Border
         {
-            [!Visual.IsVisibleProperty] = new Binding("HasSlideBadge"),
-            [!Border.BackgroundProperty] = new Binding("SlideBadgeBackground"),
+            [!Visual.IsVisibleProperty] = new Binding("SlideTagVisible"),
+            [!Border.BackgroundProperty] = new Binding("SlideTagBackground"),
             CornerRadius = new CornerRadius(4),
             Padding = new Thickness(8, 3, 8, 3),
             HorizontalAlignment = HorizontalAlignment.Left,
             Child = new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("SlideBadgeText"),
-                [!TextBlock.ForegroundProperty] = new Binding("SlideBadgeForeground"),
+                [!TextBlock.TextProperty] = new Binding("SlideTag"),
+                [!TextBlock.ForegroundProperty] = new Binding("SlideTagForeground"),
                 FontSize = 11,
                 FontWeight = FontWeight.ExtraBold,
             }
@@ -416,7 +416,7 @@ public partial class MainWindow : Window
 
         slidePanel.Children.Add(new TextBlock
         {
-            [!Visual.IsVisibleProperty] = new Binding("HasSlideTitle"),
+            [!Visual.IsVisibleProperty] = new Binding("SlideTitleVisible"),
             [!TextBlock.TextProperty] = new Binding("SlideTitle"),
             FontSize = 30,
             FontWeight = FontWeight.ExtraBold,
@@ -428,8 +428,8 @@ public partial class MainWindow : Window
 
         slidePanel.Children.Add(new TextBlock
         {
-            [!Visual.IsVisibleProperty] = new Binding("HasSlideDescription"),
-            [!TextBlock.TextProperty] = new Binding("SlideDescription"),
+            [!Visual.IsVisibleProperty] = new Binding("SlideTextVisible"),
+            [!TextBlock.TextProperty] = new Binding("SlideText"),
             FontSize = 14,
             Foreground = Solid("#FFE0E6EC"),
             TextWrapping = TextWrapping.Wrap,
@@ -438,7 +438,7 @@ public partial class MainWindow : Window
 
         slidePanel.Children.Add(new ItemsControl
         {
-            [!Visual.IsVisibleProperty] = new Binding("HasCountdown"),
+            [!Visual.IsVisibleProperty] = new Binding("CountdownVisible"),
             [!ItemsControl.ItemsSourceProperty] = new Binding("CountdownCells"),
             Margin = new Thickness(0, 4, 0, 0),
             ItemsPanel = new FuncTemplate<Panel?>(CreateCountdownItemsPanel),
@@ -447,7 +447,7 @@ public partial class MainWindow : Window
 
         slidePanel.Children.Add(new Border
         {
-            [!Visual.IsVisibleProperty] = new Binding("HasSlideNotice"),
+            [!Visual.IsVisibleProperty] = new Binding("CountdownEndVisible"),
             HorizontalAlignment = HorizontalAlignment.Left,
             Margin = new Thickness(0, 4, 0, 0),
             Background = Solid("#B8080A18"),
@@ -470,7 +470,7 @@ public partial class MainWindow : Window
                     },
                     new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("SlideNotice"),
+                        [!TextBlock.TextProperty] = new Binding("CountdownEndText"),
                         FontSize = 15,
                         FontWeight = FontWeight.ExtraBold,
                         Foreground = Solid("#FFFFF3C4"),
@@ -492,7 +492,7 @@ public partial class MainWindow : Window
                 new Button
                 {
                     Classes = { "link" },
-                    [!Visual.IsVisibleProperty] = new Binding("HasSlideLink"),
+                    [!Visual.IsVisibleProperty] = new Binding("SlideButtonVisible"),
                     [!Button.CommandProperty] = new Binding("OpenSlideLinkCommand"),
                     Padding = new Thickness(14, 9, 14, 9),
                     Content = new StackPanel
@@ -503,7 +503,7 @@ public partial class MainWindow : Window
                         {
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("SlideLinkText"),
+                                [!TextBlock.TextProperty] = new Binding("SlideButton"),
                                 FontSize = 13,
                                 FontWeight = FontWeight.Bold,
                                 VerticalAlignment = VerticalAlignment.Center,
@@ -525,13 +525,13 @@ public partial class MainWindow : Window
                     Orientation = Orientation.Horizontal,
                     Spacing = 6,
                     VerticalAlignment = VerticalAlignment.Center,
-                    [!Visual.IsVisibleProperty] = new Binding("HasMultipleSlides"),
+                    [!Visual.IsVisibleProperty] = new Binding("SlideNavVisible"),
                     Children =
                     {
                         new Button
                         {
                             Classes = { "arrow" },
-                            [!Button.CommandProperty] = new Binding("PreviousSlideCommand"),
+                            [!Button.CommandProperty] = new Binding("PrevSlideCommand"),
                             Content = new Path
                             {
                                 Data = Geometry.Parse("M6,1 L2,6 L6,11"),
@@ -578,7 +578,7 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 8, 12, 0),
             Spacing = 10,
             VerticalAlignment = VerticalAlignment.Bottom,
-            [!Visual.IsVisibleProperty] = new Binding("ShowPlayArea"),
+            [!Visual.IsVisibleProperty] = new Binding("IsMain"),
             Children =
             {
                 new StackPanel
@@ -591,9 +591,9 @@ public partial class MainWindow : Window
                         new Button
                         {
                             Classes = { "primary" },
-                            [!ContentControl.ContentProperty] = new Binding("PlayButtonText"),
-                            [!Button.CommandProperty] = new Binding("PlayCommand"),
-                            [!InputElement.IsEnabledProperty] = new Binding("CanPlay"),
+                            [!ContentControl.ContentProperty] = new Binding("PrimaryButtonText"),
+                            [!Button.CommandProperty] = new Binding("PlayUpdateCommand"),
+                            [!InputElement.IsEnabledProperty] = new Binding("PrimaryButtonEnabled"),
                         },
                         new TextBlock
                         {
@@ -609,8 +609,8 @@ public partial class MainWindow : Window
                 {
                     [!RangeBase.ValueProperty] = new Binding("Progress"),
                     Maximum = 1,
-                    [!ProgressBar.IsIndeterminateProperty] = new Binding("IsProgressIndeterminate"),
-                    [!Visual.IsVisibleProperty] = new Binding("IsProgressVisible"),
+                    [!ProgressBar.IsIndeterminateProperty] = new Binding("ProgressIndeterminate"),
+                    [!Visual.IsVisibleProperty] = new Binding("ProgressVisible"),
                     Height = 8,
                     Width = 380,
                     HorizontalAlignment = HorizontalAlignment.Left,
@@ -632,7 +632,7 @@ public partial class MainWindow : Window
             [Grid.RowProperty] = 2,
             [Grid.ColumnProperty] = 0,
             [Grid.ColumnSpanProperty] = 2,
-            [!Visual.IsVisibleProperty] = new Binding("IsUpdateAvailable"),
+            [!Visual.IsVisibleProperty] = new Binding("IsTooOld"),
             Margin = new Thickness(0, 8, 0, 0),
             CornerRadius = new CornerRadius(12),
             Padding = new Thickness(18, 16, 18, 16),
@@ -674,7 +674,7 @@ public partial class MainWindow : Window
                         {
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("UpdateTitle"),
+                                [!TextBlock.TextProperty] = new Binding("TooOldTitle"),
                                 FontSize = 18,
                                 FontWeight = FontWeight.ExtraBold,
                                 Foreground = Solid("#FFFFD166"),
@@ -682,7 +682,7 @@ public partial class MainWindow : Window
                             },
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("UpdateMessage"),
+                                [!TextBlock.TextProperty] = new Binding("TooOldBannerText"),
                                 FontSize = 13,
                                 Foreground = Solid("#FFE0E6EC"),
                                 TextWrapping = TextWrapping.Wrap,
@@ -693,12 +693,12 @@ public partial class MainWindow : Window
                     {
                         [Grid.ColumnProperty] = 2,
                         Classes = { "link" },
-                        [!Button.CommandProperty] = new Binding("UpdateCommand"),
+                        [!Button.CommandProperty] = new Binding("DownloadLauncherCommand"),
                         VerticalAlignment = VerticalAlignment.Center,
                         Padding = new Thickness(18, 12, 18, 12),
                         Content = new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("UpdateButtonText"),
+                            [!TextBlock.TextProperty] = new Binding("DownloadLauncherText"),
                             FontSize = 15,
                             FontWeight = FontWeight.Bold,
                         }

@@ -1,0 +1,12 @@
+namespace CyriLin.ViewModels;
+
+public enum LauncherState
+{
+    Loading,
+    Offline,
+    LauncherTooOld,
+    NeedsInstall,
+    NeedsUpdate,
+    ReadyToPlay,
+    Working,
+}
