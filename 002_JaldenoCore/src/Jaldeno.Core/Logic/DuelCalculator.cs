@@ -12,6 +12,20 @@ public class DuelResult
 
 public class DuelCalculator
 {
+    /// <summary>
+    /// The spell a pawn brings into a duel on the given tile: its first unlocked spell that
+    /// doubles its duel score or gives itself a duel bonus. None on a hole or when silenced.
+    /// </summary>
+    public Spell? PreselectSpellForDuel(Pawn pawn, TileType tile, GameState state)
+    {
+        if (tile == TileType.Hole || pawn.HasEffect(StatusEffectType.Silence))
+            return null;
+
+        return pawn.AvailableSpells.FirstOrDefault(s => s.DoublesDuelScore
+            || (s.EffectOnSelf && (s.AppliedEffect == StatusEffectType.DuelBonus
+                || s.AppliedEffect == StatusEffectType.WinAllDuels)));
+    }
+
     public DuelResult ResolveDuel(Pawn pawn1, Pawn pawn2)
     {
         var pawn1HasWinAll = pawn1.HasEffect(StatusEffectType.WinAllDuels);

@@ -27,7 +27,7 @@ namespace Jaldeno.Core.Logic
                     });
                     if (energyDrop > 0)
                     {
-                        AddOrStackEnergyPickup(state, pawn.Position, energyDrop, scatter: true);
+                        AddOrStackEnergyPickup(state, pawn.Position, energyDrop, isFromDeath: true);
                     }
 
                     // Cancel delayed spells if the pawn died
@@ -60,7 +60,7 @@ namespace Jaldeno.Core.Logic
                     });
                     if (dropAmt > 0)
                     {
-                        AddOrStackEnergyPickup(state, summon.Position, dropAmt, scatter: true);
+                        AddOrStackEnergyPickup(state, summon.Position, dropAmt, isFromDeath: true);
                     }
                     CancelDelayedSpellsForDeadPawn(state, summon, result);
                 }
@@ -110,7 +110,7 @@ namespace Jaldeno.Core.Logic
                     });
                     if (energyDrop > 0)
                     {
-                        AddOrStackEnergyPickup(state, other.Position, energyDrop, scatter: true);
+                        AddOrStackEnergyPickup(state, other.Position, energyDrop, isFromDeath: true);
                     }
 
                     CancelDelayedSpellsForDeadPawn(state, other, result);
@@ -412,6 +412,10 @@ namespace Jaldeno.Core.Logic
 
         // ==================== Passive Auras ====================
 
+        /// <summary>Passive spell that acts as an aura here: mobility change or energy steal.</summary>
+        private static bool IsPassiveAuraSpell(Spell spell) =>
+            spell.IsPassive && (spell.MobilityModifier != 0 || spell.EnergyStealPerEnemy > 0);
+
         private void ProcessPassiveAuras(GameState state, TurnResult result)
         {
             if (Log != null)
@@ -463,8 +467,8 @@ namespace Jaldeno.Core.Logic
                     }
 
                     // Gain mobility from own aura at Lv3+
-                    if (pawn.Level >= PawnLevel.Level3 &&
-                        pawn.Spells.Any(s => s.MobilityModifier < 0 && s.FlatDamage > 0) &&
+                    if (pawn.Level >= EvolutionLevel.Gold &&
+                        pawn.Spells.Any(s => s.MobilityModifier < 0 && !s.NoDamage) &&
                         totalMobilityReduction > 0)
                     {
                         pawn.MobilityBonus += totalMobilityReduction;
@@ -582,7 +586,7 @@ namespace Jaldeno.Core.Logic
             if (pawn.IsAlive) return;
             var toCancel = state.PendingDelayedSpells
                 .Where(d => d.CasterId == pawn.Id)
-                .Where(d => d.Owner is Pawn owner && d.SpellId == pawn.DelayedSpellId && !owner.IsAlive)
+                .Where(d => d.SpellId == pawn.DelayedSpellId)
                 .ToList();
             foreach (var delayed in toCancel)
             {

@@ -222,7 +222,7 @@ namespace Jaldeno.Core.Logic
             ProcessPassiveAuras(newState, result);
 
             // === PHASE 10: APPLY START-OF-TURN AURAS ===
-            ApplyStartOfTurnAuras(newState, result, partyInclusive: false);
+            ApplyStartOfTurnAuras(newState, result, frostAuraOnly: false);
 
             // === PHASE 10b: PROCESS SUMMON AURAS ===
             ProcessSummonAuras(newState, result);
@@ -231,7 +231,7 @@ namespace Jaldeno.Core.Logic
             ProcessPredatorMarks(newState, result);
 
             // === PHASE 11b: PARTY-INCLUSIVE START-OF-TURN AURAS ===
-            ApplyStartOfTurnAuras(newState, result, partyInclusive: true);
+            ApplyStartOfTurnAuras(newState, result, frostAuraOnly: true);
 
             // === PHASE 12: CLEANSE AURAS ===
             ApplyCleanseAuras(newState, result);
@@ -387,7 +387,7 @@ namespace Jaldeno.Core.Logic
                     if (!string.IsNullOrEmpty(duel.WinnerId) && !duel.BothDied)
                     {
                         if (duel.Participants != null)
-                            MergeGain(duel.WinnerId, duel.Participants.Count(p => p.Killed));
+                            MergeGain(duel.WinnerId, duel.Participants.Count(p => p.Died));
                         else
                             MergeGain(duel.WinnerId, 1);
                     }

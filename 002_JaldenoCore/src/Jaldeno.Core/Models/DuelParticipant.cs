@@ -8,4 +8,7 @@ public class DuelParticipant
     public int Score { get; set; }
     public bool Died { get; set; }
     public bool IsWinner { get; set; }
+    public bool IsGhost { get; set; }
+    public bool HasInvisibility { get; set; }
+    public PreselectedSpell? PreselectedSpell { get; set; }
 }

@@ -8,7 +8,7 @@ public enum GameMode
     /// <summary>
     /// 1v1 - Two players
     /// </summary>
-    Mode1v1,
+    Duel,
     
     /// <summary>
     /// 2v2 - Two teams of two players
@@ -19,4 +19,27 @@ public enum GameMode
     /// Team-Death-Match - chacun pour soi.
     /// </summary>
     TeamsDeathMatch,
+
+    /// <summary>
+    /// 1v1 contre l'IA (limites de MatchLimits)
+    /// </summary>
+    Versus,
+
+    /// <summary>
+    /// Chacun pour soi a 3 ou 4 joueurs
+    /// </summary>
+    FFA3,
+    FFA4,
+
+    /// <summary>
+    /// Modes de la carte 4 joueurs (default_4p)
+    /// </summary>
+    Singleplayer,
+    Assimilate,
+    Manual,
+
+    /// <summary>
+    /// Tower defense multijoueur (carte Map_TD)
+    /// </summary>
+    TDMultiplayer,
 }

@@ -56,7 +56,7 @@ public class GameState
     public string? TournamentMatchId { get; set; }
 
     // Mode de jeu (1v1, 2v2 en equipes ou Team-Death-Match)
-    public GameMode Mode { get; set; } = GameMode.Mode1v1;
+    public GameMode Mode { get; set; } = GameMode.Duel;
 
     // Mode défense (tower defense).
     public bool IsTowerDefense { get; set; } = false;
@@ -112,6 +112,13 @@ public class GameState
             if (p.PlayerId == playerId && p.IsKing) return p;
         }
         return null;
+    }
+
+    /// <summary>Tile under a cell (Normal inside a board without map, Hole outside).</summary>
+    public TileType GetTileAt(Position pos)
+    {
+        if (Map != null) return Map.GetTile(pos);
+        return IsInBounds(pos) ? TileType.Normal : TileType.Hole;
     }
 
     public bool IsValidPosition(Position pos)

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Jaldeno.Core.GameLogic;
 
 
 namespace Jaldeno.Core.Models;

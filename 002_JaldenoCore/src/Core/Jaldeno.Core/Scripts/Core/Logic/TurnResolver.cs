@@ -73,16 +73,10 @@ namespace Jaldeno.Core.Logic
                             ? new PreselectedSpell
                             {
                                 SpellId = sp.Id,
-                                Duration = sp.Duration,
-                                Cooldown = sp.Cooldown,
-                                DashDistance = sp.DashDistance
+                                Duration = sp.Duration
                             }
                             : null,
-                        Score = p.GetEffectiveAttack()
-                            + p.GetEffectiveDefense()
-                            + p.GetEffectiveSpeed()
-                            + (p.GetEffectiveHealth() * _duelCalculator.healthDuelMultiplier)
-                            + (sp?.BonusDuelScore ?? 0)
+                        Score = _duelCalculator.GetEffectiveDuelScore(p)
                             + (p.HasEffect(StatusEffectType.WinAllDuels) ? 99 : 0),
                         IsGhost = p.HasEffect(StatusEffectType.Ghost),
                         HasInvisibility = p.HasEffect(StatusEffectType.Invisibility)
@@ -120,7 +114,7 @@ namespace Jaldeno.Core.Logic
                     {
                         totalDeathEnergy += GetDeathDropAmount(pawn);
                     }
-                    KillPawn(state, pawn, skipCorpseRemains: true);
+                    KillPawn(state, pawn, fromDuel: true);
                     _duelKilledPawns.Add(participant.PawnId);
                 }
 
@@ -133,7 +127,7 @@ namespace Jaldeno.Core.Logic
                     {
                         totalDeathEnergy += GetDeathDropAmount(pawn);
                     }
-                    KillPawn(state, pawn, skipCorpseRemains: true);
+                    KillPawn(state, pawn, fromDuel: true);
                     _duelKilledPawns.Add(participant.PawnId);
                 }
 
@@ -141,7 +135,7 @@ namespace Jaldeno.Core.Logic
                 // Kings: energy drop suppressed, they remain in game
                 if (!pawnHasBeatAllDuels && totalDeathEnergy > 0)
                 {
-                    AddOrStackEnergyPickup(state, positionGroup.Key, totalDeathEnergy, isDuelDrop: true);
+                    AddOrStackEnergyPickup(state, positionGroup.Key, totalDeathEnergy, isFromDeath: true);
                 }
             }
             else
@@ -159,7 +153,7 @@ namespace Jaldeno.Core.Logic
                     {
                         totalDeathEnergy += GetDeathDropAmount(pawn);
                     }
-                    KillPawn(state, pawn, skipCorpseRemains: true);
+                    KillPawn(state, pawn, fromDuel: true);
                     _duelKilledPawns.Add(participants[i].PawnId);
                 }
 
@@ -335,8 +329,8 @@ namespace Jaldeno.Core.Logic
 
             if (duelResult.BothDied)
             {
-                KillPawn(state, adPawn, skipCorpseRemains: true);
-                KillPawn(state, enemy, skipCorpseRemains: true);
+                KillPawn(state, adPawn, fromDuel: true);
+                KillPawn(state, enemy, fromDuel: true);
                 _duelKilledPawns.Add(adPawn.Id);
                 _duelKilledPawns.Add(enemy.Id);
                 CancelDelayedSpellsForDeadPawn(state, adPawn, result);
@@ -344,12 +338,12 @@ namespace Jaldeno.Core.Logic
                 // Kings: no energy drop — they remain in game
                 if (!anyKingInvolved && energyDropAmount > 0)
                 {
-                    AddOrStackEnergyPickup(state, adPawn.Position, energyDropAmount, isDuelDrop: true);
+                    AddOrStackEnergyPickup(state, adPawn.Position, energyDropAmount, isFromDeath: true);
                 }
             }
             else if (duelResult.WinnerId == adPawn.Id)
             {
-                KillPawn(state, enemy, skipCorpseRemains: true);
+                KillPawn(state, enemy, fromDuel: true);
                 _duelKilledPawns.Add(enemy.Id);
                 CancelDelayedSpellsForDeadPawn(state, enemy, result);
                 var player = state.Players.First(p => p.Id == adPawn.PlayerId);
@@ -357,7 +351,7 @@ namespace Jaldeno.Core.Logic
             }
             else
             {
-                KillPawn(state, adPawn, skipCorpseRemains: true);
+                KillPawn(state, adPawn, fromDuel: true);
                 _duelKilledPawns.Add(adPawn.Id);
                 CancelDelayedSpellsForDeadPawn(state, adPawn, result);
                 var player = state.Players.First(p => p.Id == enemy.PlayerId);

@@ -1,0 +1,9 @@
+namespace Jaldeno.Core.Bots
+{
+    public enum BotDifficulty
+    {
+        Easy,
+        Normal,
+        Hard
+    }
+}

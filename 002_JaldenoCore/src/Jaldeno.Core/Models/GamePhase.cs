@@ -1,0 +1,11 @@
+namespace Jaldeno.Core.Models;
+
+/// <summary>
+/// Phase of a match
+/// </summary>
+public enum GamePhase
+{
+    Preparation,
+    Combat,
+    Finished,
+}

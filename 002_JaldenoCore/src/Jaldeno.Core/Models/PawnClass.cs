@@ -1,0 +1,9 @@
+namespace Jaldeno.Core.Models;
+
+/// <summary>
+/// Pawn class
+/// </summary>
+public enum PawnClass
+{
+    Invocateur,
+}

@@ -1,0 +1,10 @@
+namespace Jaldeno.Core.Models;
+
+public enum PuzzleWinConditionType
+{
+    KillEnemyKing,
+    KillAllEnemyChampions,
+    DontLoseAnyPawn,
+    SurviveNTurns,
+    CollectNOrbs
+}

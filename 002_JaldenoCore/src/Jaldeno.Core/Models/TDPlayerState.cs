@@ -1,0 +1,25 @@
+namespace Jaldeno.Core.Models;
+
+/// <summary>
+/// What a Tower Defense player holds beside their board: income, elimination and pressure received.
+/// </summary>
+public class TDPlayerState
+{
+    public string PlayerId { get; set; } = string.Empty;
+    public int IncomePerTurn { get; set; } = 2;
+    public bool IsEliminated { get; set; }
+
+    /// <summary>Order of elimination; after placement, the final rank (0 while alive).</summary>
+    public int EliminationOrder { get; set; }
+
+    public int TotalEnemyValueReceived { get; set; }
+
+    public TDPlayerState Clone() => new()
+    {
+        PlayerId = PlayerId,
+        IncomePerTurn = IncomePerTurn,
+        IsEliminated = IsEliminated,
+        EliminationOrder = EliminationOrder,
+        TotalEnemyValueReceived = TotalEnemyValueReceived
+    };
+}
