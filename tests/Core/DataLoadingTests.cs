@@ -30,5 +30,9 @@ public class DataLoadingTests
         Assert.Equal("default_4p", MapDataLoader.GetMapForMode(GameMode.Singleplayer).MapId);
         Assert.Equal("Map_TD", MapDataLoader.GetMapForMode(GameMode.TDMultiplayer).MapId);
         Assert.Null(MapDataLoader.GetMap("missing"));
+
+        var state = TestGames.Duel(new[] { "narkuss" }, new[] { "sakor" });
+        Assert.Equal(4, state.Pawns.Count);
+        Assert.All(state.Pawns, p => Assert.True(state.Map.IsWalkable(p.Position)));
     }
 }
