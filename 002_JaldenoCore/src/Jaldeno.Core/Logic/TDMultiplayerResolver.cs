@@ -378,12 +378,12 @@ public class TDMultiplayerResolver
 
         for (int i = 0; i < eliminated.Count; i++)
         {
-            eliminated[i].EliminationOrder = totalPlayers - i;
+            eliminated[i].Placement = totalPlayers - i;
         }
 
         foreach (var p in state.Players.Where(p => !p.IsEliminated))
         {
-            p.EliminationOrder = 0;
+            p.Placement = 0;
         }
     }
 }

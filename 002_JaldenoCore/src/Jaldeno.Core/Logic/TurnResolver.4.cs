@@ -451,7 +451,7 @@ namespace Jaldeno.Core.Logic
                     {
                         if (!enemy.IsAlive) continue;
                         if (state.AreAllies(enemy.PlayerId, pawn.PlayerId)) continue;
-                        if (pawn.Position.DistanceTo(enemy.Position) > spell.Range) continue;
+                        if (pawn.Position.ChebyshevDistance(enemy.Position) > spell.Range) continue;
 
                         enemy.MobilityBonus += spell.MobilityModifier;
                         totalMobilityReduction += Math.Abs(spell.MobilityModifier);
@@ -554,7 +554,7 @@ namespace Jaldeno.Core.Logic
             foreach (var pawn in state.Pawns)
             {
                 if (!pawn.IsAlive) continue;
-                var energySpell = pawn.FindAvailableSpell(s => IsPassiveAuraSpell(s));
+                var energySpell = pawn.FindAvailableSpell(s => s.IsPassive && s.DuelBonusOnEnergySteal);
                 if (energySpell == null) continue;
 
                 bool shouldGrant = energyStealers.Contains(pawn.Id) ||

@@ -9,8 +9,11 @@ public class TDPlayerState
     public int IncomePerTurn { get; set; } = 2;
     public bool IsEliminated { get; set; }
 
-    /// <summary>Order of elimination; after placement, the final rank (0 while alive).</summary>
+    /// <summary>Order of elimination (1 = first out; 0 while alive).</summary>
     public int EliminationOrder { get; set; }
+
+    /// <summary>Final rank of an eliminated player (0 while alive).</summary>
+    public int Placement { get; set; }
 
     public int TotalEnemyValueReceived { get; set; }
 
@@ -20,6 +23,7 @@ public class TDPlayerState
         IncomePerTurn = IncomePerTurn,
         IsEliminated = IsEliminated,
         EliminationOrder = EliminationOrder,
+        Placement = Placement,
         TotalEnemyValueReceived = TotalEnemyValueReceived
     };
 }

@@ -125,7 +125,7 @@ public static class BotDraftBrain
     public static string? ChoosePick(DraftState draft, PlayerDraftState me, BotPersonality personality, IReadOnlyCollection<string> playable, Random rng)
     {
         var pool = draft.AvailablePawns
-            .Where(id => !me.Picks.Contains(id))
+            .Where(id => !me.Picks.Contains(id) && !draft.BannedPawns.Contains(id))
             .Where(id => playable.Count == 0 || playable.Contains(id))
             .ToList();
         if (pool.Count == 0) return null;
@@ -177,7 +177,7 @@ public static class BotDraftBrain
         // Another opener may still come up; keep the energy slot free for it.
         var openerMayCome = energySlotFree
             && !me.Picks.Any(EnergyOpeners.Contains)
-            && draft.AvailablePawns.Any(id => EnergyOpeners.Contains(id) && !me.Picks.Contains(id));
+            && draft.AvailablePawns.Any(id => EnergyOpeners.Contains(id) && !me.Picks.Contains(id) && !draft.BannedPawns.Contains(id));
 
         var centre = (totalSlots - 1) / 2f;
         var weights = freeSlots.Select(slot =>

@@ -81,7 +81,7 @@ namespace Jaldeno.Core.Logic
         {
             MatchReportPawn enemyKing = null, myKing = null;
             foreach (var p in snap.Pawns)
-                if (p.IsKing) { if (p.PlayerId == enemy) enemyKing = p; else if (p.PlayerId == me) myKing = p; }
+                if (p.IsKing && p.IsAlive) { if (p.PlayerId == enemy) enemyKing = p; else if (p.PlayerId == me) myKing = p; }
 
             float sum = 0;
             foreach (var p in snap.Pawns)

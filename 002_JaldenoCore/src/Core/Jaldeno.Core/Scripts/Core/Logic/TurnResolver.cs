@@ -32,7 +32,7 @@ namespace Jaldeno.Core.Logic
 
             // Group by alliance
             var allianceGroups = pawnsAtPosition
-                .GroupBy(p => p.PlayerId)
+                .GroupBy(p => GetTeamKey(state, p))
                 .ToList();
 
             if (allianceGroups.Count < 2)
@@ -182,8 +182,8 @@ namespace Jaldeno.Core.Logic
                 Position = positionGroup.Key,
                 WinnerId = winnerId,
                 BothDied = bothDied,
-                Pawn1Score = participants.Count > 0 ? participants[0].Score : 0,
-                Pawn2Score = participants.Count > 1 ? participants[1].Score : 0,
+                Pawn1Score = participants.FirstOrDefault(p => p.PawnId == pawn1?.Id)?.Score ?? 0,
+                Pawn2Score = participants.FirstOrDefault(p => p.PawnId == pawn2?.Id)?.Score ?? 0,
                 Participants = participants,
                 EnergyDropAmount = totalDeathEnergy,
                 EnergyCollectedAmount = totalEnergyCollected
