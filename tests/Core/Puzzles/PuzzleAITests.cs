@@ -102,4 +102,21 @@ public class PuzzleAITests
         if (inRangeAfter) Assert.Equal(5, moves[0].TargetPosition.DistanceTo(new Position(6, 4)));
         Assert.Equal(new Position(6, 4), aimed.Single(a => a.Type == ActionType.CastSpell).TargetPosition);
     }
+
+    [Fact]
+    public void Of_several_scripted_casts_only_the_first_in_range_is_kept()
+    {
+        var state = Game(("player1", "king", 6, 6), ("player1", "sakor", 4, 4), ("player2", "king", 0, 0), ("player2", "wakz", 4, 0));
+        state.Pawn("player2_wakz").SetStartingLevel(EvolutionLevel.Gold);
+        var scripted = new List<GameAction>
+        {
+            new() { Type = ActionType.CastSpell, PawnId = "player2_wakz", SpellId = "laser", TargetPawnId = "player1_sakor" },
+            new() { Type = ActionType.CastSpell, PawnId = "player2_wakz", SpellId = "arrow", TargetPawnId = "player1_sakor" },
+            new() { Type = ActionType.CastSpell, PawnId = "player2_wakz", SpellId = "laser", TargetPawnId = "player1_sakor" },
+        };
+
+        var cast = Assert.Single(PuzzleAI.AimScriptedActions(state, scripted));
+
+        Assert.Equal("arrow", cast.SpellId);
+    }
 }
