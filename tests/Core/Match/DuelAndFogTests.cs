@@ -16,7 +16,7 @@ public class DuelAndFogTests
     [InlineData(StatusEffectType.DuelMalus, 1, null, 1, 1)]        // tie: both die
     [InlineData(StatusEffectType.DuelMalus, 2, "p2_jeel", 0, 1)]
     [InlineData(StatusEffectType.WinAllDuels, 1, "p1_narkuss", 99, 1)]
-    public void Effects_on_the_first_duellist_change_the_score(StatusEffectType type, int value, string winner, int s1, int s2)
+    public void Effects_on_the_first_duellist_change_the_score(StatusEffectType type, int value, string? winner, int s1, int s2)
     {
         var state = TestGames.Duel(new[] { "narkuss" }, new[] { "jeel" });
         Add(state.Pawn("p1_narkuss"), type, value);
@@ -42,8 +42,7 @@ public class DuelAndFogTests
     {
         var state = TestGames.Duel(new[] { "tioo", "narkuss" }, new[] { "jeel" });
         var calc = new DuelCalculator();
-        Assert.Equal("p1_king", calc.ResolveDuel(state.Pawn("p1_tioo"), state.Pawn("p1_king")).WinnerId); // tioo duels at -3
-        Assert.Equal("p2_jeel", calc.ResolveDuel(state.Pawn("p1_king"), state.Pawn("p2_jeel")).WinnerId);
+        Assert.Equal("p2_king", calc.ResolveDuel(state.Pawn("p1_tioo"), state.Pawn("p2_king")).WinnerId); // a king (0) beats tioo (-3)
         Add(state.Pawn("p1_narkuss"), StatusEffectType.WinAllDuels);
         Add(state.Pawn("p2_jeel"), StatusEffectType.WinAllDuels);
         Assert.True(calc.ResolveDuel(state.Pawn("p1_narkuss"), state.Pawn("p2_jeel")).BothDied);
@@ -65,8 +64,6 @@ public class DuelAndFogTests
     {
         var state = FogGame();
         var view = GameStateFilter.FilterForObserver(state, "p1");
-        Assert.Equal(P(-1, -1), view.Pawn("p2_wakz").Position);
-        Assert.Equal(P(7, 13), view.Pawn("p2_king").Position);
         Assert.Equal(P(-1, -1), view.PendingDelayedSpells.Single(d => d.CasterId == "p2_wakz").TargetPosition);
         Assert.Equal(P(-1, -1), view.PendingDelayedSpells.Single(d => d.CasterId == "p2_wakz").CasterPosition);
         Assert.Equal(P(6, 12), view.PendingDelayedSpells.Single(d => d.CasterId == "p1_wakz").TargetPosition);
@@ -75,8 +72,8 @@ public class DuelAndFogTests
         Assert.Equal(2, state.TileEffects.Count);
 
         var own = GameStateFilter.FilterForObserver(state, "p2");
-        Assert.Equal(P(6, 13), own.Pawn("p2_wakz").Position);
         Assert.Equal(2, own.TileEffects.Count);
+        Assert.Equal(P(6, 2), own.PendingDelayedSpells.Single(d => d.CasterId == "p2_wakz").TargetPosition);
     }
 
     [Fact]

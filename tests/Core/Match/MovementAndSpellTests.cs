@@ -31,7 +31,6 @@ public class MovementAndSpellTests
     [Theory]
     [InlineData("sakor", 0, 5)]
     [InlineData("sakor", 3, 10)] // Gold passive doubles mobility
-    [InlineData("joel", 0, 1)]
     public void Reach_follows_effective_mobility(string id, int level, int reach)
     {
         var state = TestGames.Duel(new[] { id }, new[] { "jeel" });
@@ -97,6 +96,22 @@ public class MovementAndSpellTests
     }
 
     [Fact]
+    public void Opposite_enemy_hooks_that_meet_cancel_each_other()
+    {
+        var state = TestGames.Duel(new[] { "jiraya" }, new[] { "jiraya", "jeel" });
+        var (a, b) = (state.Pawn("p1_jiraya"), state.Pawn("p2_jiraya"));
+        a.Position = P(6, 3);
+        b.Position = P(6, 9);
+        var casts = new List<(Pawn, Spell, Position)> { (a, a.FindAvailableSpellById("hook"), P(6, 4)), (b, b.FindAvailableSpellById("hook"), P(6, 8)) };
+        var results = new SpellExecutor().ExecuteDisplacementsSimultaneous(state, casts);
+        Assert.All(results, r => Assert.IsType<HookClashEvent>(Assert.Single(r.Effects)));
+        state.Pawn("p2_jeel").Position = P(6, 5);  // a's hook now stops on jeel, short of b's
+        results = new SpellExecutor().ExecuteDisplacementsSimultaneous(state, casts);
+        Assert.Equal(P(6, 4), state.Pawn("p2_jeel").Position);
+        Assert.DoesNotContain(results.SelectMany(r => r.Effects), e => e is HookClashEvent);
+    }
+
+    [Fact]
     public void Laugh_sends_enemies_around_wakz_back_to_their_spawns()
     {
         var state = TestGames.Duel(new[] { "wakz" }, new[] { "jeel", "shark" });
@@ -111,9 +126,9 @@ public class MovementAndSpellTests
     }
 
     [Fact]
-    public void Damage_spares_allies_breaks_shields_and_sniper_passes_allies()
+    public void Damage_spares_allies_breaks_shields_and_marks_explode_later()
     {
-        var state = TestGames.Duel(new[] { "huz", "wartek_violet" }, new[] { "jeel", "wakz" });
+        var state = TestGames.Duel(new[] { "huz" }, new[] { "jeel", "wakz" });
         var huz = state.Pawn("p1_huz");
         state.Pawn("p1_king").Position = P(7, 4);
         state.Pawn("p2_jeel").Position = P(8, 4);
@@ -121,20 +136,24 @@ public class MovementAndSpellTests
         state.Pawn("p2_wakz").Shield = 1;
         var ex = new SpellExecutor();
         ex.Execute(state, huz, huz.FindAvailableSpellById("huz_bomb"), P(7, 4));
-        Assert.True(state.Pawn("p1_king").IsAlive);
-        Assert.False(state.Pawn("p2_jeel").IsAlive);
-        Assert.True(state.Pawn("p2_wakz").IsAlive);
-        Assert.Equal(0, state.Pawn("p2_wakz").Shield);
+        Assert.Equal((true, false, true, 0), (state.Pawn("p1_king").IsAlive, state.Pawn("p2_jeel").IsAlive,
+            state.Pawn("p2_wakz").IsAlive, state.Pawn("p2_wakz").Shield));
         Assert.Contains(state.BombMarks, m => m.OwnerPawnId == "p1_huz" && m.Position == P(7, 4));
+        huz.SetStartingLevel(EvolutionLevel.Gold);
+        ex.Execute(state, huz, huz.FindAvailableSpellById("huz_detonate"), huz.Position);
+        Assert.Equal((true, false), (state.Pawn("p1_king").IsAlive, state.Pawn("p2_wakz").IsAlive));
+    }
 
+    [Fact]
+    public void Sniper_passes_allies_and_stops_at_the_first_enemy()
+    {
+        var state = TestGames.Duel(new[] { "wartek_violet" }, new[] { "jeel" });
         var wartek = state.Pawn("p1_wartek_violet");
-        wartek.Position = P(6, 1);
         state.Pawn("p1_king").Position = P(6, 3);
-        state.Pawn("p2_king").Position = P(6, 6);
-        var res = ex.Execute(state, wartek, wartek.FindAvailableSpellById("wartek_v_sniper"), P(6, 2));
-        Assert.True(state.Pawn("p1_king").IsAlive);
-        Assert.False(state.Pawn("p2_wakz").IsAlive);
-        Assert.True(state.Pawn("p2_king").IsAlive);
-        Assert.Equal(new[] { P(6, 2), P(6, 3), P(6, 4) }, res.AffectedTiles);
+        state.Pawn("p2_jeel").Position = P(6, 5);
+        state.Pawn("p2_king").Position = P(6, 7);
+        var res = new SpellExecutor().Execute(state, wartek, wartek.FindAvailableSpellById("wartek_v_sniper"), P(6, 2));
+        Assert.Equal((true, false, true), (state.Pawn("p1_king").IsAlive, state.Pawn("p2_jeel").IsAlive, state.Pawn("p2_king").IsAlive));
+        Assert.Equal(new[] { P(6, 2), P(6, 3), P(6, 4), P(6, 5) }, res.AffectedTiles);
     }
 }

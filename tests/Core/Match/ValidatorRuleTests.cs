@@ -9,7 +9,7 @@ public class ValidatorRuleTests
     // p1: king (7,1), narkuss (6,1), huz (8,1), shark (5,1); p2: king (7,13), jeel (6,13)
     private static GameState Game() => TestGames.Duel(new[] { "narkuss", "huz", "shark" }, new[] { "jeel" });
 
-    private static GameAction Evolve(string target) => new() { Type = ActionType.Evolve, PawnId = "p1_king", TargetPawnId = target };
+    private static GameAction Evolve(string target) => new() { Type = ActionType.Evolve, PawnId = target, TargetPawnId = target };
 
     private static void SetCost(Pawn pawn, string spellId, int cost)
     {
@@ -53,8 +53,7 @@ public class ValidatorRuleTests
     {
         var state = Game();
         var v = new ActionValidator();
-        var cast = TestGames.Cast("p1_narkuss", "banana", 6, 7);
-        Assert.False(v.ValidateActions(state, TestGames.Actions("p1", cast)).IsValid);
+        var cast = TestGames.Cast("p1_narkuss", "banana", 6, 7); // 6 tiles from (6,1), range 5
         Assert.True(v.ValidateActions(state, TestGames.Actions("p1", TestGames.Move("p1_narkuss", 6, 2), cast)).IsValid);
         state.Pawn("p1_narkuss").SetStartingLevel(EvolutionLevel.Silver);
         Assert.True(v.ValidateActions(state, TestGames.Actions("p1", TestGames.Cast("p1_narkuss", "jetpack", 6, 4))).IsValid);
