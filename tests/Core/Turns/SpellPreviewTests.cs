@@ -62,6 +62,17 @@ public class SpellPreviewTests
         Assert.Equal(2 - 2, state.Pawn(ids["E2"]).EffectiveMobility);
     }
 
+    [Theory]
+    [InlineData("joel", "joel_plume")]                   // Gold joel walks 3 tiles instead of 1
+    [InlineData("wartek_jaune", "wartek_j_instinct")]    // at 2 kills wartek walks 2 tiles
+    public void Own_mobility_passive_lets_the_champion_walk_farther(string pawnId, string spellId)
+    {
+        var scenario = SpellPreviewScenarios.GetAll(pawnId, spellId).Single();
+        var (state, ids) = Play(pawnId, spellId);
+
+        Assert.Equal(scenario.Turns[0][0].Target, state.Pawn(ids["C"]).Position);
+    }
+
     [Fact]
     public void Only_the_dagger_turns_energy_steals_into_duel_bonus()
     {

@@ -75,13 +75,14 @@ public class Pawn
 
     public bool HasAvailableSpell(Func<Spell, bool> match) => AvailableSpells.Any(match);
 
-    /// <summary>Mobility with aura bonus/malus, doubled by a passive that doubles it (never below 0).</summary>
+    /// <summary>Mobility with aura bonus/malus and own passive bonus, doubled by a passive that doubles it (never below 0).</summary>
     [JsonIgnore]
     public int EffectiveMobility
     {
         get
         {
-            int mobility = Mobility + MobilityBonus;
+            int mobility = Mobility + MobilityBonus
+                + AvailableSpells.Where(s => s.IsPassive && s.EffectOnSelf).Sum(s => s.MobilityModifier);
             if (HasAvailableSpell(s => s.IsPassive && s.DoublesMobility)) mobility *= 2;
             return Math.Max(0, mobility);
         }
