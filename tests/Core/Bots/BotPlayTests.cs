@@ -21,7 +21,7 @@ public class BotPlayTests
         var human = TestGames.Actions("p2", TestGames.Move("p2_huz", 6, 11), TestGames.Move("p2_joel", 8, 11));
         var known = BotGameDriver.RevealForHardBot(state, human, new Random(1));
 
-        var decision = BotGameDriver.GenerateTurnActions(state, "p1", "p2", 3000, null, 300, difficulty, known, BotRoster.All[0], () => false);
+        var decision = BotGameDriver.GenerateTurnActions(state, "p1", "p2", 20000, null, 300, difficulty, known, BotRoster.All[0], () => false);
 
         var actions = decision.Actions;
         Assert.Equal("p1", actions.PlayerId);

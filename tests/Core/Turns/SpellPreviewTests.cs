@@ -34,6 +34,7 @@ public class SpellPreviewTests
 
     [Theory]
     [InlineData("narkuss", "god", "", "C", true)]        // spells do not hurt the god
+    [InlineData("narkuss", "god", "", "E1", false)]      // the god wins the duels around its landing tile
     [InlineData("sakor", "swag", "bond", "E2", false)]    // Gold slash leaps 4 tiles
     [InlineData("shark", "swap", "attaque", "K", false)]  // swap reaches the runner 6 tiles away
     [InlineData("wakz", "arrow", "", "K", false)]         // the arrow lands a turn later
@@ -42,6 +43,15 @@ public class SpellPreviewTests
         var (state, ids) = Play(pawnId, spellId, variant);
 
         Assert.Equal(alive, state.Pawn(ids[unit]).IsAlive);
+    }
+
+    [Theory]
+    [InlineData("sakor", "swag", "muuuuah", "E1", StatusEffectType.Immobile)]   // Gold Muuuuah covers 6 tiles
+    public void Preview_leaves_its_effect_on_the_unit(string pawnId, string spellId, string variant, string unit, StatusEffectType effect)
+    {
+        var (state, ids) = Play(pawnId, spellId, variant);
+
+        Assert.True(state.Pawn(ids[unit]).HasEffect(effect));
     }
 
     [Fact]
