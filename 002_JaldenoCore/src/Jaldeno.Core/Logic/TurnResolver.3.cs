@@ -296,18 +296,7 @@ namespace Jaldeno.Core.Logic
 
                 // Apply level stat bonuses for spell range/AoE changes
                 if (targetPawn.Level == EvolutionLevel.Gold)
-                {
-                    if (targetPawn.Spells.Any(s => s.IsPassive && s.RequiredLevel == EvolutionLevel.Gold))
-                    {
-                        // Store pre-mutation values so they can be restored when passive passes back
-                        targetPawn.OwnSpellsBeforeMutation();
-                        foreach (var spell in targetPawn.Spells)
-                        {
-                            if (!spell.IsPassive)
-                                spell.ApplyGoldUpgrades();
-                        }
-                    }
-                }
+                    targetPawn.ApplyGoldSpellUpgrades();
 
                 result.Events.Add(new EvolveEvent
                 {

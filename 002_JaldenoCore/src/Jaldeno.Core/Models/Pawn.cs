@@ -120,15 +120,22 @@ public class Pawn
         if (level == Level) return;
         DuelScore += (int)level - (int)Level;
         Level = level;
-        if (Level == EvolutionLevel.Gold
-            && Spells.Any(s => s.IsPassive && s.RequiredLevel == EvolutionLevel.Gold))
+        if (Level == EvolutionLevel.Gold)
+            ApplyGoldSpellUpgrades();
+    }
+
+    /// <summary>
+    /// Gold upgrades of the active spells, given on reaching Gold when the pawn has a Gold passive.
+    /// The spells are copied first so the originals can be restored when the passive passes back.
+    /// </summary>
+    public void ApplyGoldSpellUpgrades()
+    {
+        if (!Spells.Any(s => s.IsPassive && s.RequiredLevel == EvolutionLevel.Gold)) return;
+        OwnSpellsBeforeMutation();
+        foreach (var spell in Spells)
         {
-            OwnSpellsBeforeMutation();
-            foreach (var spell in Spells)
-            {
-                if (!spell.IsPassive)
-                    spell.ApplyGoldUpgrades();
-            }
+            if (!spell.IsPassive)
+                spell.ApplyGoldUpgrades();
         }
     }
 
