@@ -66,14 +66,15 @@ public class Pawn
 
     /// <summary>Spells unlocked at the current level (and kill count).</summary>
     [JsonIgnore]
-    public List<Spell> AvailableSpells =>
-        Spells.Where(s => s.RequiredLevel <= Level && Kills >= s.RequiredKills).ToList();
+    public List<Spell> AvailableSpells => Spells.Where(IsUnlocked).ToList();
 
-    public Spell? FindAvailableSpell(Func<Spell, bool> match) => AvailableSpells.FirstOrDefault(match);
+    private bool IsUnlocked(Spell spell) => spell.RequiredLevel <= Level && Kills >= spell.RequiredKills;
 
-    public Spell? FindAvailableSpellById(string spellId) => AvailableSpells.FirstOrDefault(s => s.Id == spellId);
+    public Spell? FindAvailableSpell(Func<Spell, bool> match) => Spells.FirstOrDefault(s => IsUnlocked(s) && match(s));
 
-    public bool HasAvailableSpell(Func<Spell, bool> match) => AvailableSpells.Any(match);
+    public Spell? FindAvailableSpellById(string spellId) => FindAvailableSpell(s => s.Id == spellId);
+
+    public bool HasAvailableSpell(Func<Spell, bool> match) => Spells.Any(s => IsUnlocked(s) && match(s));
 
     /// <summary>Mobility with aura bonus/malus and own passive bonus, doubled by a passive that doubles it (never below 0).</summary>
     [JsonIgnore]
@@ -82,7 +83,7 @@ public class Pawn
         get
         {
             int mobility = Mobility + MobilityBonus
-                + AvailableSpells.Where(s => s.IsPassive && s.EffectOnSelf).Sum(s => s.MobilityModifier);
+                + Spells.Where(s => s.IsPassive && s.EffectOnSelf && IsUnlocked(s)).Sum(s => s.MobilityModifier);
             if (HasAvailableSpell(s => s.IsPassive && s.DoublesMobility)) mobility *= 2;
             return Math.Max(0, mobility);
         }
