@@ -47,6 +47,7 @@ public class SpellPreviewTests
 
     [Theory]
     [InlineData("sakor", "swag", "muuuuah", "E1", StatusEffectType.Immobile)]   // Gold Muuuuah covers 6 tiles
+    [InlineData("lyegaia", "lyegaia_resurrect", "", "A1", StatusEffectType.Zombified)]  // the ally she raises comes back zombified
     public void Preview_leaves_its_effect_on_the_unit(string pawnId, string spellId, string variant, string unit, StatusEffectType effect)
     {
         var (state, ids) = Play(pawnId, spellId, variant);

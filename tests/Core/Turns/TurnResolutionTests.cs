@@ -139,6 +139,19 @@ public class TurnResolutionTests
     }
 
     [Fact]
+    public void Gold_lyegaia_leaves_the_enemies_beside_her_free_of_zombification()
+    {
+        var state = Place(Duel(["lyegaia"], ["wakz", "joel"]),
+            ("p1_king", 7, 1), ("p1_lyegaia", 7, 6), ("p2_king", 7, 13), ("p2_wakz", 8, 7), ("p2_joel", 6, 5));
+        state.Pawn("p1_lyegaia").SetStartingLevel(EvolutionLevel.Gold);
+
+        var result = Resolve(state, Actions("p1"), Actions("p2"));
+
+        Assert.False(result.NewState.Pawn("p2_wakz").HasEffect(StatusEffectType.Zombified));
+        Assert.False(result.NewState.Pawn("p2_joel").HasEffect(StatusEffectType.Zombified));
+    }
+
+    [Fact]
     public void Duel_winner_takes_the_match_when_a_king_falls_and_two_fallen_kings_draw()
     {
         var state = Place(Duel(["wakz"], []), ("p1_wakz", 7, 11));
