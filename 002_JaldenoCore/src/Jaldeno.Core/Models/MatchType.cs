@@ -1,0 +1,11 @@
+namespace Jaldeno.Core.Models;
+
+/// <summary>
+/// Type of a match (ranked, friendly, tournament)
+/// </summary>
+public enum MatchType
+{
+    Ranked,
+    Friendly,
+    Tournament,
+}
