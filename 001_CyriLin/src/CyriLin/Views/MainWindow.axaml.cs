@@ -38,7 +38,11 @@ public partial class MainWindow : Window
 
     private static IBrush Solid(string color) => new ImmutableSolidColorBrush(Color.Parse(color));
 
-    private static Bitmap LoadBitmap(string uri) => new Bitmap(AssetLoader.Open(new Uri(uri)));
+    private static Bitmap LoadBitmap(string uri)
+    {
+        using var stream = AssetLoader.Open(new Uri(uri));
+        return new Bitmap(stream);
+    }
 
     private static Transitions OpacityTransitions() => new Transitions
     {
