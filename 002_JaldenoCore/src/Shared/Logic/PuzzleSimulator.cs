@@ -34,7 +34,6 @@ namespace Jaldeno.Core.Logic
             try
             {
                 pawnData = PawnDataLoader.Load();
-                return VerifyWithPawnData(puzzle, pawnData);
             }
             catch (Exception e)
             {
@@ -45,6 +44,7 @@ namespace Jaldeno.Core.Logic
                     FailureMessage = "Could not load pawn templates: " + e.Message
                 };
             }
+            return VerifyWithPawnData(puzzle, pawnData);
         }
 
         public static PuzzleSimulationResult VerifyWithPawnData(PuzzleData puzzle, PawnExportData pawnData)
@@ -78,7 +78,7 @@ namespace Jaldeno.Core.Logic
             int aiBudget = puzzle.ActionsPerTurnBot >= 1 &&
                            puzzle.ActionsPerTurnBot <= 3
                 ? puzzle.ActionsPerTurnBot
-                : Math.Max(1, puzzle.ActionsPerTurn);
+                : Math.Max(1, puzzle.ActionsPerTurn > 0 ? puzzle.ActionsPerTurn : 3);
             var ai = new PuzzleAI(new PuzzleAIConfig
             {
                 actionsPerTurn = aiBudget,
