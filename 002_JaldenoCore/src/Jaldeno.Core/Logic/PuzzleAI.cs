@@ -1452,7 +1452,8 @@ namespace Jaldeno.Core.Logic
                 if (caster == null || caster.PlayerId != aiPlayerId) continue;
                 var spell = caster.Spells.FirstOrDefault(s => s.Id == pending.SpellId);
                 if (spell == null) continue;
-                var tiles = SpellExecutor.GetAffectedTiles(spell, pending.CasterPosition, pending.TargetPosition);
+                var impactPos = spell.ResolvesAtCasterPosition ? caster.Position : pending.TargetPosition;
+                var tiles = SpellExecutor.GetAffectedTiles(spell, pending.CasterPosition, impactPos);
                 foreach (var tile in tiles)
                 {
                     foreach (var victim in newState.GetPawnsAt(tile))
@@ -1522,7 +1523,7 @@ namespace Jaldeno.Core.Logic
                         {
                             var summonSpell = summonCaster.FindAvailableSpellById(cast.SpellId);
                             if (summonSpell != null && summonSpell.Type == SpellType.Summon && !string.IsNullOrEmpty(summonSpell.SummonPawnId))
-                                summonLandings[summonSpell.SummonPawnId] = cast.TargetPosition;
+                                summonLandings[SpellExecutor.NextSummonId(originalState, summonCaster, summonSpell)] = cast.TargetPosition;
                         }
                     }
                     if (evt is MoveEvent move)
