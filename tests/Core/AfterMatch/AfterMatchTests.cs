@@ -207,6 +207,13 @@ public class AfterMatchTests
         Assert.DoesNotContain(QuestTally.TurnDuelsAndEvolutions(match.Turns[3].Result.Events, "p1"), o => o.Type == "SPEND_ENERGY");
     }
 
+    [Fact]
+    public void Quests_AKillOfThePlayersOwnPawnIsNoKill()
+    {
+        var events = new List<TurnEvent> { new DamageEvent { SourcePawnId = "p1_gobgg", SourceSpellId = "boom", TargetPawnId = "p1_wakz", Killed = true } };
+        Assert.DoesNotContain(QuestTally.TurnPawnActions(events, "p1"), o => o.Type == "KILL_PAWNS");
+    }
+
     [Theory]
     [InlineData("p1_kyria_dog", "kyria_dog", "p1")]
     [InlineData("king", "king", "king")]
