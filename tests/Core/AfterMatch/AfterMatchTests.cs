@@ -290,6 +290,35 @@ public class AfterMatchTests
         Assert.True(tallies["p1"].IsEmpty);   // a draw has no winner
     }
 
+    /// <summary>A turn of a three-player game in which p1's Wakz kills <paramref name="victimId"/> with its arrow.</summary>
+    private static Dictionary<string, AchievementTally> ArrowKillAmongThree(string victimId, params StatusEffectType[] victimEffects)
+    {
+        var pre = Create(GameMode.FFA3, "default_4p", 10, ["wakz"], ["narkuss"], ["joel"]);
+        foreach (var effect in victimEffects) pre.Pawn(victimId).StatusEffects.Add(new StatusEffect { Type = effect, RemainingTurns = 1 });
+        var post = pre.Clone();
+        post.Pawn(victimId).IsAlive = false;
+        var kill = new DamageEvent { SourcePawnId = "p1_wakz", SourceSpellId = "arrow", TargetPawnId = victimId, Killed = true };
+        var tallies = new Dictionary<string, AchievementTally>();
+        AchievementTurnAnalyzer.RecordTurn(pre, new TurnResult { NewState = post, Events = { kill } }, tallies);
+        return tallies;
+    }
+
+    [Fact]
+    public void Achievements_OfThreePlayers_OnlyTheArrowsOwnerGetsTheKingKill()
+    {
+        var tallies = ArrowKillAmongThree("p2_king");
+        Assert.True(tallies["p1"].Max.ContainsKey("ev.WAKZ_ARROW_KING"));
+        Assert.False(AchievementTurnAnalyzer.TallyFor(tallies, "p3").Max.ContainsKey("ev.WAKZ_ARROW_KING"));
+    }
+
+    [Fact]
+    public void Achievements_OfThreePlayers_OnlyTheKillerOfAnInvincibleNarkussIsAGodslayer()
+    {
+        var tallies = ArrowKillAmongThree("p2_narkuss", StatusEffectType.WinAllDuels);
+        Assert.True(tallies["p1"].Max.ContainsKey("ev.NARKUSS_GODSLAYER"));
+        Assert.False(AchievementTurnAnalyzer.TallyFor(tallies, "p3").Max.ContainsKey("ev.NARKUSS_GODSLAYER"));
+    }
+
     [Theory]
     [InlineData(9, 0)]
     [InlineData(10, 1)]

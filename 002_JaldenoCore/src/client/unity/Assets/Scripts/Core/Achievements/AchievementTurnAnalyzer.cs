@@ -259,8 +259,8 @@ namespace Jaldeno.Core.Achievements
                     foreach (var other in _playerIds.Where(id => id != kingOwner))
                     {
                         var t = T(other);
-                        if (m.Detail == "arrow") t.Flag("WAKZ_ARROW_KING");
-                        if (m.Detail == "mark") t.Flag("JOEL_MARK_KING");
+                        if (m.Detail == "arrow" && Owner(m.ActorId) == other) t.Flag("WAKZ_ARROW_KING");
+                        if (m.Detail == "mark" && Owner(m.ActorId) == other) t.Flag("JOEL_MARK_KING");
                         if (m.Detail == "huz_bomb" || m.Detail == "huz_detonate")
                             if (Base(m.ActorId) == "huz" && Owner(m.ActorId) == other)
                                 t.Inc("huz_bomb_kings");
@@ -328,7 +328,8 @@ namespace Jaldeno.Core.Achievements
 
                     var victimOwner = m.TargetPlayerId ?? Owner(m.TargetId);
                     foreach (var other in _playerIds.Where(id => id != victimOwner))
-                        T(other).Flag("NARKUSS_GODSLAYER");
+                        if (m.ActorId == null || Owner(m.ActorId) == other)
+                            T(other).Flag("NARKUSS_GODSLAYER");
                 }
 
                 RecordHuz(events);
