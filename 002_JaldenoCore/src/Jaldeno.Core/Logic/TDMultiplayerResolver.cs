@@ -85,7 +85,7 @@ public class TDMultiplayerResolver
                 {
                     Order = _globalEventOrder++,
                     PlayerId = tdPlayer.PlayerId,
-                    Placement = 0
+                    Placement = newState.Players.Count - eliminatedThisTurn + 1
                 });
             }
         }
