@@ -230,17 +230,17 @@ public class TowerDefenseAI
             planned.Where(kvp => kvp.Key != pawn.Id).Select(kvp => kvp.Value));
 
         // Remove any conflicting move action for this pawn
-        actions.Actions.RemoveAll(
+        int removedMoves = actions.Actions.RemoveAll(
             a => a.PawnId == pawn.Id && a.Type == ActionType.Move);
 
-        // Remove spell action if caster would move to target
+        // Remove spell action if caster would move to target, or if it was aimed from the dropped move's tile
         int spellIdx = actions.Actions.FindIndex(
             a => a.PawnId == pawn.Id && a.Type == ActionType.CastSpell);
         if (spellIdx >= 0)
         {
             var castAction = actions.Actions[spellIdx];
             var spell = pawn.AvailableSpells.FirstOrDefault(s => s.Id == castAction.SpellId);
-            if (spell != null && spell.CasterMovesToTarget)
+            if (spell != null && (spell.CasterMovesToTarget || removedMoves > 0))
                 actions.Actions.RemoveAt(spellIdx);
         }
 
