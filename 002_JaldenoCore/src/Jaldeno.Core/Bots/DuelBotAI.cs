@@ -970,7 +970,8 @@ namespace Jaldeno.Core.Bots
                     var spell = caster?.Spells.FirstOrDefault(sp => sp.Id == pending.SpellId);
                     if (caster == null || spell == null) continue;
                     if (spell.Type != SpellType.Aoe) continue;
-                    var tiles = SpellExecutor.GetAffectedTiles(spell, caster.Position, pending.TargetPosition);
+                    var tiles = SpellExecutor.GetAffectedTiles(spell, caster.Position,
+                        spell.ResolvesAtCasterPosition ? caster.Position : pending.TargetPosition);
                     float promptness = pending.TurnsRemaining <= 1 ? 1f : 0.6f;
                     foreach (var ek in enemyIds)
                     foreach (var ep in s.GetPlayerPawns(ek))
