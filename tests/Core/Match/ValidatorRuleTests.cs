@@ -94,6 +94,17 @@ public class ValidatorRuleTests
     }
 
     [Fact]
+    public void Replacing_a_queued_resurrection_does_not_reserve_its_cost_twice()
+    {
+        var state = Game();
+        state.Pawn("p1_narkuss").IsAlive = false;
+        state.GetPlayer("p1")!.Energy = state.Pawn("p1_narkuss").RespawnCost;
+        GameAction Revive(int x, int y) => new() { Type = ActionType.Resurrect, PawnId = "p1_king", TargetPawnId = "p1_narkuss", TargetPosition = new Position(x, y) };
+        var queue = new List<GameAction> { Revive(7, 2) };
+        Assert.True(new ActionValidator().ValidateActionInContext(state, "p1", Revive(6, 1), queue).IsValid);
+    }
+
+    [Fact]
     public void Queueing_replaces_a_pawns_move_and_drags_ally_spells_aimed_at_it()
     {
         var state = Game();

@@ -794,7 +794,9 @@ namespace Jaldeno.Core.Logic
             int cost = reviver != null && !reviver.IsKing && reviver.CanResurrectNow ? 0 : deadPawn.RespawnCost;
             var player = state.Players.First(p => p.Id == playerId);
 
-            int reservedEnergy = ComputeReservedEnergy(state, pendingActions);
+            // Count energy from other pending actions (not a resurrection of this same pawn, which this one replaces)
+            var otherPending = pendingActions.Where(a => a.Type != ActionType.Resurrect || a.TargetPawnId != action.TargetPawnId).ToList();
+            int reservedEnergy = ComputeReservedEnergy(state, otherPending);
             int availableEnergy = player.Energy - reservedEnergy;
 
             if (availableEnergy < cost)
