@@ -218,6 +218,8 @@ namespace Jaldeno.Core.Logic
                 var chainFeasible = CheckHumanEnterable(state, actions, this);
                 if (!chainFeasible.IsValid) return chainFeasible;
             }
+            else if (ComputeReservedEnergy(state, actions.Actions) > state.Players.First(p => p.Id == actions.PlayerId).Energy)
+                return ValidationResult.Fail("Pas assez d'énergie pour toutes ces actions");
 
             return ValidationResult.Success();
         }
