@@ -84,6 +84,21 @@ public class TurnResolutionTests
     }
 
     [Fact]
+    public void Spell_cast_out_of_range_costs_no_energy()
+    {
+        var state = Place(Duel(["narkuss"], ["wakz"]), ("p1_narkuss", 7, 5), ("p2_wakz", 7, 11));
+        state.DisablePassiveIncome = true;
+        var narkuss = state.Pawn("p1_narkuss");
+        narkuss.OwnSpellsBeforeMutation();
+        narkuss.Spells.Single(s => s.Id == "banana").EnergyCost = 3;
+
+        var result = Resolve(state, Actions("p1", Cast("p1_narkuss", "banana", 7, 11)), Actions("p2")); // 6 tiles, range 5
+
+        Assert.Empty(result.Events.OfType<SpellCastEvent>());
+        Assert.Equal(10, result.NewState.GetPlayer("p1")!.Energy);
+    }
+
+    [Fact]
     public void Income_adds_energy_tiles_and_picked_up_orbs()
     {
         var state = Place(Duel(["wakz"], ["wakz"]), ("p1_wakz", 7, 7), ("p2_wakz", 5, 10));

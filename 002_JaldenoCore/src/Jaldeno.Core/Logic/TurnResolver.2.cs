@@ -117,6 +117,11 @@ namespace Jaldeno.Core.Logic
                 }
                 if (spell.IsPassive) return;
 
+                var target = spell.SelfTarget ? caster.Position : action.TargetPosition;
+
+                var dist = caster.Position.DistanceTo(target);
+                if (dist > spell.Range || dist < spell.MinRange) return;
+
                 if (spell.EnergyCost > 0)
                 {
                     var costPlayer = state.Players.FirstOrDefault(p => p.Id == caster.PlayerId);
@@ -124,11 +129,6 @@ namespace Jaldeno.Core.Logic
                         return;
                     costPlayer.Energy -= spell.EnergyCost;
                 }
-
-                var target = spell.SelfTarget ? caster.Position : action.TargetPosition;
-
-                var dist = caster.Position.DistanceTo(target);
-                if (dist > spell.Range || dist < spell.MinRange) return;
 
                 var delay = spell.Delay;
 
