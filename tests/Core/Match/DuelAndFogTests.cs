@@ -122,4 +122,19 @@ public class DuelAndFogTests
         Assert.Equal(6, forP2.Events.Count);
         Assert.Equal(P(6, 2), forP2.Events.OfType<SpellCastEvent>().Single().TargetPosition);
     }
+
+    [Fact]
+    public void Turn_result_for_a_player_hides_the_path_of_an_enemy_invisible_since_an_earlier_turn()
+    {
+        var state = TestGames.Duel(new[] { "wakz" }, new[] { "wakz" });
+        state.Pawn("p2_wakz").StatusEffects.Add(new StatusEffect { Type = StatusEffectType.Invisibility, RemainingTurns = 2 });
+        state.EnergyPickups.Add(new EnergyPickup { Position = P(6, 12), Amount = 3 });
+
+        var result = new TurnResolver().Resolve(state, new List<PlayerActions> { TestGames.Actions("p1"), TestGames.Actions("p2", TestGames.Move("p2_wakz", 6, 12)) });
+
+        var forP1 = result.FilterForPlayer("p1", state);
+        Assert.DoesNotContain(forP1.Events, e => e is MoveEvent m && m.PawnId == "p2_wakz");
+        Assert.DoesNotContain(forP1.Events, e => e is EnergyCollectedEvent c && c.PawnId == "p2_wakz");
+        Assert.Contains(result.FilterForPlayer("p2", state).Events, e => e is MoveEvent m && m.PawnId == "p2_wakz");
+    }
 }

@@ -17,7 +17,10 @@ public class TurnResult
     /// </summary>
     public TurnResult FilterForPlayer(string playerId, GameState? state = null, bool hideSecrets = true)
     {
-        var hiddenInvisible = new HashSet<string>();
+        // Enemies already invisible at the start of the turn (state) stay hidden until revealed.
+        var hiddenInvisible = new HashSet<string>(state?.Pawns
+            .Where(p => p.HasEffect(StatusEffectType.Invisibility) && !IsAllyOf(GetPawnOwner(p.Id), playerId, state))
+            .Select(p => p.Id) ?? Enumerable.Empty<string>());
         var filteredEvents = new List<TurnEvent>(Events.Count);
 
         foreach (var evt in Events.OrderBy(e => e.Order).ToList())
