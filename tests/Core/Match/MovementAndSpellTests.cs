@@ -145,6 +145,21 @@ public class MovementAndSpellTests
     }
 
     [Fact]
+    public void A_single_effect_stacks_cristallisation_and_keeps_other_casters_predator_marks()
+    {
+        var state = TestGames.Duel(new[] { "jeel" }, new[] { "joel" });
+        var jeel = state.Pawn("p1_jeel");
+        jeel.StatusEffects.Add(new StatusEffect { Type = StatusEffectType.Cristallisation, Value = 1, RemainingTurns = -1 });
+        jeel.StatusEffects.Add(new StatusEffect { Type = StatusEffectType.PredatorMark, RemainingTurns = -1, SourcePawnId = "p2_joel" });
+        int order = 0;
+        var ex = new SpellExecutor();
+        ex.ApplySingleStatusEffect(jeel, StatusEffectType.Cristallisation, 1, -1, "crystal", "p1_jeel", state, new TurnResult(), ref order);
+        ex.ApplySingleStatusEffect(jeel, StatusEffectType.PredatorMark, 0, 1, "crystal", "p1_jeel", state, new TurnResult(), ref order);
+        Assert.Equal(2, jeel.StatusEffects.Single(e => e.Type == StatusEffectType.Cristallisation).Value);
+        Assert.Contains(jeel.StatusEffects, e => e.Type == StatusEffectType.PredatorMark && e.SourcePawnId == "p2_joel");
+    }
+
+    [Fact]
     public void Sniper_passes_allies_and_stops_at_the_first_enemy()
     {
         var state = TestGames.Duel(new[] { "wartek_violet" }, new[] { "jeel" });

@@ -529,7 +529,13 @@ namespace Jaldeno.Core.Logic
             ref int eventOrder)
         {
             bool stackable = type == StatusEffectType.DuelBonus || type == StatusEffectType.DuelMalus;
-            if (!stackable)
+            // Same stacking rules as AddStatusEffect: Cristallisation accumulates, and a PredatorMark
+            // only replaces an active mark from the same source.
+            if (type == StatusEffectType.Cristallisation)
+                value += pawn.StatusEffects.Find(e => e.Type == type)?.Value ?? 0;
+            if (type == StatusEffectType.PredatorMark)
+                pawn.StatusEffects.RemoveAll(e => e.Type == type && e.RemainingTurns > 0 && e.SourcePawnId == sourcePawnId);
+            else if (!stackable)
                 pawn.StatusEffects.RemoveAll(e => e.Type == type);
 
             pawn.StatusEffects.Add(new StatusEffect
