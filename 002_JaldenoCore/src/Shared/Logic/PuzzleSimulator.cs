@@ -73,12 +73,13 @@ namespace Jaldeno.Core.Logic
             var resolver = new TurnResolver();
             var validator = new ActionValidator();
 
+            int playerBudget = puzzle.ActionsPerTurn > 0 ? puzzle.ActionsPerTurn : 3;
             // AI budget — the puzzle's own enemy budget when it is in range, otherwise the
             // player's budget (at least one action).
             int aiBudget = puzzle.ActionsPerTurnBot >= 1 &&
                            puzzle.ActionsPerTurnBot <= 3
                 ? puzzle.ActionsPerTurnBot
-                : Math.Max(1, puzzle.ActionsPerTurn > 0 ? puzzle.ActionsPerTurn : 3);
+                : playerBudget;
             var ai = new PuzzleAI(new PuzzleAIConfig
             {
                 actionsPerTurn = aiBudget,
@@ -90,7 +91,6 @@ namespace Jaldeno.Core.Logic
                 aiMaxEvaluations = DefaultAiMaxEvaluations
             });
 
-            int playerBudget = puzzle.ActionsPerTurn > 0 ? puzzle.ActionsPerTurn : 3;
             // Total AI evaluations over all turns.
             int totalEvaluations = 0;
 

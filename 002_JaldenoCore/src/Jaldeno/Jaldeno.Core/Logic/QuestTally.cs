@@ -128,9 +128,8 @@ namespace Jaldeno.Core.Logic
                 else if (e is DamageEvent dmg)
                 {
                     if (!dmg.Killed || string.IsNullOrEmpty(dmg.SourcePawnId)) continue;
-                    if (OwnerOf(dmg.SourcePawnId) != playerId) continue;
-                    if (OwnerOf(dmg.TargetPawnId) != playerId)
-                        Add(kills, TemplateOf(dmg.SourcePawnId), 1);
+                    if (OwnerOf(dmg.SourcePawnId) != playerId || OwnerOf(dmg.TargetPawnId) == playerId) continue;
+                    Add(kills, TemplateOf(dmg.SourcePawnId), 1);
                     if (!string.IsNullOrEmpty(dmg.SourceSpellId) && OwnerOf(dmg.TargetPawnId) != OwnerOf(dmg.SourcePawnId))
                         Add(killSp, dmg.SourceSpellId, 1);
                 }
