@@ -159,7 +159,7 @@ public static class BotDraftBrain
     public static int ChooseSlot(DraftState draft, PlayerDraftState me, string pawnId, BotPersonality personality, Random rng)
     {
         var totalSlots = Math.Max(1, draft.TotalPickPhases);
-        var freeSlots = Enumerable.Range(0, Math.Max(1, draft.TotalPickPhases))
+        var freeSlots = Enumerable.Range(0, totalSlots)
                                   .Where(me.IsSlotFree)
                                   .ToList();
         if (freeSlots.Count == 0) return -1;
@@ -270,8 +270,8 @@ public static class BotDraftBrain
         if (enemyNearKing >= 2 && personality.Protection > 0.3f)
             return BotPlan.ProtectKing;
 
-        var money = state.GetPlayer(botPlayerId)?.Energy ?? 0;
-        if (current == BotPlan.FarmEnergy && money >= 15)
+        var energy = state.GetPlayer(botPlayerId)?.Energy ?? 0;
+        if (current == BotPlan.FarmEnergy && energy >= 15)
             return BotPlan.EvolveCarry;
 
         var ourAlive = state.Pawns.Count(p => p.PlayerId == botPlayerId && p.IsAlive);

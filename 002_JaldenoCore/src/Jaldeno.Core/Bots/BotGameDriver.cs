@@ -121,7 +121,7 @@ public static class BotGameDriver
         if (pawnIds.Count == 0) return null;
 
         var count = Math.Min(pawnIds.Count, rng.Next(1, 4));
-        var picked = new HashSet<string>(pawnIds.OrderBy(_ => rng.Next()).Take(count)!, StringComparer.Ordinal);
+        var picked = new HashSet<string>(pawnIds.OrderBy(_ => rng.Next()).Take(count), StringComparer.Ordinal);
 
         return new PlayerActions
         {

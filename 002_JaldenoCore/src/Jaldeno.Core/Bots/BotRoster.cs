@@ -161,7 +161,7 @@ namespace Jaldeno.Core.Bots
         private static void ApplyJitter(BotPersonality p, string slug)
         {
             static float C(float v) => Math.Clamp(v, 0.05f, 0.98f);
-            var h = BotHashing.Md5(System.Text.Encoding.UTF8.GetBytes("jitter." + slug));
+            var h = BotHashing.Md5(Encoding.UTF8.GetBytes("jitter." + slug));
             float J(int i) => (h[i % h.Length] / 255f - 0.5f) * 0.3f; // ±0.15
             p.Aggression = C(p.Aggression + J(0));
             p.Protection = C(p.Protection + J(1));

@@ -87,9 +87,9 @@ namespace Jaldeno.Core.Bots
             if (!obvious && steps.Count > 1 && rng.NextDouble() < 0.20 + 0.35 * personality.Randomness)
             {
                 int idx = 1 + rng.Next(steps.Count - 1);
-                var extra = steps[idx];
+                var step = steps[idx];
                 // Occasionally hesitate longer before one of the later reveals.
-                steps[idx] = new BotRevealStep(extra.DelayMs + Rand(rng, 1800, 4500), extra.ChampionsRevealed);
+                steps[idx] = new BotRevealStep(step.DelayMs + Rand(rng, 1800, 4500), step.ChampionsRevealed);
             }
 
             int readyDelayMs = obvious ? Rand(rng, 250, 900) : Rand(rng, 500, 2000);

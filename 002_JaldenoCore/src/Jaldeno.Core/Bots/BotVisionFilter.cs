@@ -42,11 +42,11 @@ namespace Jaldeno.Core.Bots
 
             // Pending spells aren't the bot's to remember either if the caster is an
             // enemy pawn a human couldn't see on the board.
-            humanView.PendingDelayedSpells.RemoveAll(p =>
+            humanView.PendingDelayedSpells.RemoveAll(pending =>
             {
-                var ownerId = OwnerOf(p.CasterId);
+                var ownerId = OwnerOf(pending.CasterId);
                 if (!IsEnemy(ownerId)) return false;
-                return hiddenPawnIds.Contains(p.CasterId) || p.CasterPosition.X < 0 || p.CasterPosition.Y < 0;
+                return hiddenPawnIds.Contains(pending.CasterId) || pending.CasterPosition.X < 0 || pending.CasterPosition.Y < 0;
             });
 
             // For the remaining enemy pending spells the bot keeps the caster but loses the
@@ -69,7 +69,7 @@ namespace Jaldeno.Core.Bots
         private static string OwnerOf(string? pawnId)
         {
             if (string.IsNullOrEmpty(pawnId)) return string.Empty;
-            var underscore = pawnId!.IndexOf('_');
+            var underscore = pawnId.IndexOf('_');
             return underscore < 0 ? pawnId : pawnId.Substring(0, underscore);
         }
     }

@@ -11,7 +11,7 @@ namespace Jaldeno.Core.Bots
     public class DuelBotAI
     {
         private readonly DuelBotAIConfig _config;
-        private readonly BotPersonality _p;
+        private readonly BotPersonality _personality;
         private readonly BotPlan _plan;
         private readonly string _carryPawnId;
         private readonly Random _rng;
@@ -113,7 +113,7 @@ namespace Jaldeno.Core.Bots
             return room;
         }
 
-        private static void ResetOrigIndex()
+        private static void ResetCaches()
         {
             _kingRoomCache?.Clear();
             _kingRoomMap = null;
@@ -143,7 +143,7 @@ namespace Jaldeno.Core.Bots
             Random rng,
             DuelBotAIConfig config = null)
         {
-            _p = personality;
+            _personality = personality;
             _plan = plan;
             _carryPawnId = carryPawnId;
             _rng = rng;
@@ -157,7 +157,7 @@ namespace Jaldeno.Core.Bots
         public PlayerActions GenerateActions(GameState state, string botPlayerId, string opponentPlayerId,
             PlayerActions knownOpponentActions = null)
         {
-            ResetOrigIndex();
+            ResetCaches();
             _actionValidator.BeginStateCache(state);
             try
             {
@@ -166,7 +166,7 @@ namespace Jaldeno.Core.Bots
             finally
             {
                 _actionValidator.EndStateCache();
-                ResetOrigIndex();
+                ResetCaches();
             }
         }
 
@@ -183,15 +183,15 @@ namespace Jaldeno.Core.Bots
                 return new PlayerActions { PlayerId = botPlayerId };
 
             var stopwatch = Stopwatch.StartNew();
-            int predTL = (int)(_config.TimeLimitMs * _config.PredictionBudgetRatio);
-            int predMax = (int)(_config.MaxEvaluations * _config.PredictionBudgetRatio);
+            int predictionTimeLimitMs = (int)(_config.TimeLimitMs * _config.PredictionBudgetRatio);
+            int predictionMaxEvaluations = (int)(_config.MaxEvaluations * _config.PredictionBudgetRatio);
 
             var predictedLines = PredictOpponentMoves(state, opponentPlayerId, botPlayerId,
-                stopwatch, predTL, predMax);
+                stopwatch, predictionTimeLimitMs, predictionMaxEvaluations);
             if (knownOpponentActions != null && knownOpponentActions.Actions.Count > 0)
                 predictedLines = MergeKnownActions(predictedLines, knownOpponentActions, opponentPlayerId);
             return FindBestCounter(state, botPlayerId, predictedLines, stopwatch,
-                _config.TimeLimitMs, _config.MaxEvaluations - predMax);
+                _config.TimeLimitMs, _config.MaxEvaluations - predictionMaxEvaluations);
         }
         private List<PlayerActions> PredictOpponentMoves(GameState state, string opponentPlayerId,
             string botPlayerId, Stopwatch stopwatch, int timeLimitMs, int maxEvaluations)
@@ -337,12 +337,12 @@ namespace Jaldeno.Core.Bots
             for (int i = 0; i < lineCount; i++)
                 weightSum += LineWeights[Math.Min(i, LineWeights.Length - 1)];
 
-            var fixedOpp = new Dictionary<string, PlayerActions>();
+            var otherPlayersActions = new Dictionary<string, PlayerActions>();
             foreach (var player in state.Players)
             {
                 if (player.IsEliminated || player.Id == botPlayerId || player.Id == primaryPredicted.PlayerId)
                     continue;
-                fixedOpp[player.Id] = new PlayerActions { PlayerId = player.Id };
+                otherPlayersActions[player.Id] = new PlayerActions { PlayerId = player.Id };
             }
 
             var perPawnOptions = myPawns.Select(p => GeneratePawnOptions(state, p, botPlayerId, primaryPredicted, _config.MaxMovesPerPawn, _config.MaxSpellTargets)).ToList();
@@ -396,11 +396,11 @@ namespace Jaldeno.Core.Bots
                             if (player.IsEliminated) continue;
                             if (player.Id == botPlayerId) allActions.Add(candidate);
                             else if (player.Id == predicted.PlayerId) allActions.Add(predicted);
-                            else if (fixedOpp.TryGetValue(player.Id, out var a)) allActions.Add(a);
+                            else if (otherPlayersActions.TryGetValue(player.Id, out var a)) allActions.Add(a);
                         }
 
                         var result = _turnResolver.Resolve(state, allActions);
-                        float lineScore = ScoreForPlayer(result, state, botPlayerId, predicted.PlayerId, _p, _plan, _carryPawnId, _config);
+                        float lineScore = ScoreForPlayer(result, state, botPlayerId, predicted.PlayerId, _personality, _plan, _carryPawnId, _config);
                         evaluationCount++;
                         weightedScore += lineScore * LineWeights[Math.Min(i, LineWeights.Length - 1)] / weightSum;
                         var oppKing = result.NewState.GetKing(predicted.PlayerId);
@@ -419,7 +419,7 @@ namespace Jaldeno.Core.Bots
                     if (lethalForAll && _config.LethalKingEscapeCheck)
                     {
                         lethalForAll = LethalSurvivesKingEscapes(state, candidate, botPlayerId,
-                            primaryPredicted.PlayerId, fixedOpp, ref evaluationCount);
+                            primaryPredicted.PlayerId, otherPlayersActions, ref evaluationCount);
                     }
                     if (lethalForAll)
                     {
@@ -494,14 +494,14 @@ namespace Jaldeno.Core.Bots
                     return blunders[_rng.Next(blunders.Count)];
             }
 
-            if (_p.Randomness <= 0f || sortedDesc.Count == 1)
+            if (_personality.Randomness <= 0f || sortedDesc.Count == 1)
                 return best;
 
             // A king kill is lethal now — any flip risks a losing exchange.
             if (best.Score >= KingKillScore)
                 return best;
 
-            float band = 250f + 900f * Math.Clamp(_p.Randomness, 0f, 1f);
+            float band = 250f + 900f * Math.Clamp(_personality.Randomness, 0f, 1f);
             int bestActive = CountActiveActions(best.Actions);
             int bestChampions = EngagedChampionCount(best.Actions);
 
@@ -625,7 +625,7 @@ namespace Jaldeno.Core.Bots
             BotPersonality personality, BotPlan plan, string carryPawnId,
             DuelBotAIConfig config = null)
         {
-            bool b1Aware = config?.DuelAwarePositioning ?? false;
+            bool duelAwarePositioning = config?.DuelAwarePositioning ?? false;
             var s = result.NewState;
             float score = 0f;
 
@@ -774,21 +774,21 @@ namespace Jaldeno.Core.Bots
                 float evValue;
                 if (evolvePlan)
                 {
-                    var bot = TemplateIdOf(p.Id);
+                    var templateId = TemplateIdOf(p.Id);
                     evValue = p.Level == EvolutionLevel.Silver
-                        ? 150f * BotDraftBrain.EvolveValue(bot, EvolutionLevel.Silver)
+                        ? 150f * BotDraftBrain.EvolveValue(templateId, EvolutionLevel.Silver)
                         : p.Level == EvolutionLevel.Gold
-                            ? 150f * BotDraftBrain.EvolveValue(bot, EvolutionLevel.Silver)
-                              + 300f * BotDraftBrain.EvolveValue(bot, EvolutionLevel.Gold)
+                            ? 150f * BotDraftBrain.EvolveValue(templateId, EvolutionLevel.Silver)
+                              + 300f * BotDraftBrain.EvolveValue(templateId, EvolutionLevel.Gold)
                             : 0f;
                     if (config != null && config.EvolvePlanCarryBoost != 1f)
                     {
-                        if (bot == "sakor" && p.Level >= EvolutionLevel.Silver)
+                        if (templateId == "sakor" && p.Level >= EvolutionLevel.Silver)
                             evValue *= config.EvolvePlanCarryBoost;
-                        if (bot == "narkuss" && p.Level == EvolutionLevel.Gold)
+                        if (templateId == "narkuss" && p.Level == EvolutionLevel.Gold)
                             evValue *= config.EvolvePlanCarryBoost;
                     }
-                    if (bot == "tioo")
+                    if (templateId == "tioo")
                         evValue *= plan == BotPlan.DaggerHunt
                             ? 3f : (config?.TiooOffPlanEvolveScale ?? 1f);
                 }
@@ -894,7 +894,7 @@ namespace Jaldeno.Core.Bots
                 config?.BlindStationaryPenalty ?? true) * wCaution;
 
             // positional and geometric shaping
-            score += PlanPositionScore(s, meId, enemyIds, plan, wAggro, wProtect, b1Aware);
+            score += PlanPositionScore(s, meId, enemyIds, plan, wAggro, wProtect, duelAwarePositioning);
 
             // King room: escape tiles and distance to the nearest enemy.
             if (config != null && config.KingRoomScale > 0 && myKing != null && myKing.IsAlive)
@@ -917,18 +917,18 @@ namespace Jaldeno.Core.Bots
             // the enemy king than our own king does.
             if (config != null && config.KingFrontPenalty > 0 && myKing != null && myKing.IsAlive)
             {
-                Pawn ekFront = null;
+                Pawn enemyKing = null;
                 foreach (var ek in enemyIds)
                 {
-                    ekFront = s.GetKing(ek);
-                    if (ekFront != null && ekFront.IsAlive) break;
-                    ekFront = null;
+                    enemyKing = s.GetKing(ek);
+                    if (enemyKing != null && enemyKing.IsAlive) break;
+                    enemyKing = null;
                 }
-                if (ekFront != null)
+                if (enemyKing != null)
                 {
-                    int kingDist = myKing.Position.DistanceTo(ekFront.Position);
+                    int kingDist = myKing.Position.DistanceTo(enemyKing.Position);
                     int ahead = s.GetPlayerPawns(meId).Count(pp =>
-                        pp.IsAlive && !pp.IsKing && pp.Position.DistanceTo(ekFront.Position) > kingDist);
+                        pp.IsAlive && !pp.IsKing && pp.Position.DistanceTo(enemyKing.Position) > kingDist);
                     if (ahead > 0) score -= config.KingFrontPenalty * ahead * wProtect;
                 }
             }
@@ -937,23 +937,23 @@ namespace Jaldeno.Core.Bots
             // of our other living pawns.
             if (config != null && config.KingBackPenalty > 0 && myKing != null && myKing.IsAlive)
             {
-                Pawn ekAhead = null;
+                Pawn enemyKing = null;
                 foreach (var ek in enemyIds)
                 {
-                    ekAhead = s.GetKing(ek);
-                    if (ekAhead != null && ekAhead.IsAlive) break;
-                    ekAhead = null;
+                    enemyKing = s.GetKing(ek);
+                    if (enemyKing != null && enemyKing.IsAlive) break;
+                    enemyKing = null;
                 }
-                if (ekAhead != null)
+                if (enemyKing != null)
                 {
                     var dists = s.GetPlayerPawns(meId)
                         .Where(pp => pp.IsAlive && !pp.IsKing)
-                        .Select(pp => pp.Position.DistanceTo(ekAhead.Position))
+                        .Select(pp => pp.Position.DistanceTo(enemyKing.Position))
                         .OrderBy(d => d).ToList();
                     if (dists.Count > 0)
                     {
                         int pack = dists[dists.Count / 2];
-                        int kingDist = myKing.Position.DistanceTo(ekAhead.Position);
+                        int kingDist = myKing.Position.DistanceTo(enemyKing.Position);
                         if (kingDist < pack)
                             score -= config.KingBackPenalty * (pack - kingDist) * wProtect;
                     }
@@ -965,7 +965,7 @@ namespace Jaldeno.Core.Bots
             {
                 foreach (var pending in s.PendingDelayedSpells)
                 {
-                    if (TurnResultOwnerOf(pending.CasterId) != meId) continue;
+                    if (OwnerOf(pending.CasterId) != meId) continue;
                     var caster = s.Pawns.FirstOrDefault(p => p.Id == pending.CasterId);
                     var spell = caster?.Spells.FirstOrDefault(sp => sp.Id == pending.SpellId);
                     if (caster == null || spell == null) continue;
@@ -1014,14 +1014,14 @@ namespace Jaldeno.Core.Bots
                 score += DaggerHunterScore(s, meId, enemyIds, wAggro);
 
             // duel-aware positioning: own pawns within reach of enemies that beat or tie them
-            if (b1Aware)
+            if (duelAwarePositioning)
             {
                 foreach (var p in s.GetPlayerPawns(meId))
                 {
                     if (!p.IsAlive || p.IsKing) continue;
                     bool noLoss = p.HasEffect(StatusEffectType.Invulnerability)
                         || p.HasEffect(StatusEffectType.WinAllDuels);
-                    float kingWeight = 1f + (int)p.Level * 0.5f;
+                    float levelWeight = 1f + (int)p.Level * 0.5f;
                     foreach (var ep in s.Pawns)
                     {
                         if (!ep.IsAlive || ep.IsKing || !enemyIds.Contains(ep.PlayerId)) continue;
@@ -1031,8 +1031,8 @@ namespace Jaldeno.Core.Bots
                         bool enemyWins = ep.DuelScore > p.DuelScore || ep.HasEffect(StatusEffectType.WinAllDuels);
                         bool enemyTies = ep.DuelScore == p.DuelScore;
                         float closeness = 1f + Math.Min(4, enemyMob - dist) * 0.25f;
-                        if (enemyWins && !noLoss) score -= 90f * kingWeight * closeness * wCaution;
-                        else if (enemyTies && !noLoss) score -= 35f * kingWeight * closeness * wCaution;
+                        if (enemyWins && !noLoss) score -= 90f * levelWeight * closeness * wCaution;
+                        else if (enemyTies && !noLoss) score -= 35f * levelWeight * closeness * wCaution;
                         else score += 20f * closeness * wAggro;
                     }
                 }
@@ -1106,14 +1106,14 @@ namespace Jaldeno.Core.Bots
             float score = 0f;
             foreach (var pending in newState.PendingDelayedSpells)
             {
-                if (TurnResultOwnerOf(pending.CasterId) != meId) continue;
+                if (OwnerOf(pending.CasterId) != meId) continue;
                 var caster = newState.Pawns.FirstOrDefault(p => p.Id == pending.CasterId);
                 if (caster == null || !caster.IsAlive) continue;
                 var spell = caster.Spells.FirstOrDefault(sp => sp.Id == pending.SpellId);
                 if (spell == null || !spell.ResolvesAtCasterPosition
                     || !spell.KillsCasterOnImpact) continue;
 
-                int casterHit = Math.Max(0, (Math.Max(spell.AreaWidth, spell.AreaHeight) - 1) / 2);
+                int blastRadius = Math.Max(0, (Math.Max(spell.AreaWidth, spell.AreaHeight) - 1) / 2);
                 float promptness = pending.TurnsRemaining <= 1 ? 1f
                     : pending.TurnsRemaining == 2 ? 0.7f : 0.45f;
 
@@ -1123,11 +1123,11 @@ namespace Jaldeno.Core.Bots
                 {
                     if (!target.IsAlive) continue;
                     if (target.IsKing) king = target;
-                    if (caster.Position.ChebyshevDistance(target.Position) <= casterHit)
+                    if (caster.Position.ChebyshevDistance(target.Position) <= blastRadius)
                         score += (target.IsKing ? 2500f : 450f) * promptness * wAggro;
                 }
 
-                if (king != null && caster.Position.ChebyshevDistance(king.Position) > casterHit)
+                if (king != null && caster.Position.ChebyshevDistance(king.Position) > blastRadius)
                     score += Math.Max(0, 14 - caster.Position.DistanceTo(king.Position)) * 60f * wAggro;
 
                 // Penalty when an enemy that beats the caster can reach it this turn.
@@ -1143,7 +1143,7 @@ namespace Jaldeno.Core.Bots
             return score;
         }
 
-        private static string TurnResultOwnerOf(string pawnId)
+        private static string OwnerOf(string pawnId)
         {
             if (string.IsNullOrEmpty(pawnId)) return string.Empty;
             int underscore = pawnId.IndexOf('_');
@@ -1248,16 +1248,16 @@ namespace Jaldeno.Core.Bots
             float risk = 0f;
 
             // blind (untargeted) pending spells cast by enemies
-            foreach (var evt in originalState.PendingDelayedSpells)
+            foreach (var pending in originalState.PendingDelayedSpells)
             {
-                if (evt.TargetPosition.X >= 0 && evt.TargetPosition.Y >= 0) continue;
-                if (evt.CasterPosition.X < 0 || evt.CasterPosition.Y < 0) continue;
+                if (pending.TargetPosition.X >= 0 && pending.TargetPosition.Y >= 0) continue;
+                if (pending.CasterPosition.X < 0 || pending.CasterPosition.Y < 0) continue;
 
-                string ownerId = TurnResultOwnerOf(evt.CasterId);
+                string ownerId = OwnerOf(pending.CasterId);
                 if (!enemyIds.Contains(ownerId)) continue;
 
-                var origCaster = OrigPawn(originalState, evt.CasterId);
-                var spell = origCaster?.Spells.FirstOrDefault(s => s.Id == evt.SpellId);
+                var origCaster = OrigPawn(originalState, pending.CasterId);
+                var spell = origCaster?.Spells.FirstOrDefault(s => s.Id == pending.SpellId);
                 if (spell == null) continue;
 
                 int range = Math.Max(0, spell.Range);
@@ -1267,12 +1267,12 @@ namespace Jaldeno.Core.Bots
 
                 float diamondArea = 2f * range * range + 2f * range + 1f;
                 float hitChance = Math.Clamp(Math.Max(1f, spell.AreaWidth * spell.AreaHeight) / diamondArea, 0.03f, 1f);
-                bool instant = evt.TurnsRemaining <= 1;
-                float timePressure = evt.TurnsRemaining switch { <= 1 => 1f, 2 => 0.5f, _ => 0.25f };
+                bool instant = pending.TurnsRemaining <= 1;
+                float timePressure = pending.TurnsRemaining switch { <= 1 => 1f, 2 => 0.5f, _ => 0.25f };
 
                 foreach (var targetPawn in newState.GetPlayerPawns(meId))
                 {
-                    if (targetPawn.Position.DistanceTo(evt.CasterPosition) > radius) continue;
+                    if (targetPawn.Position.DistanceTo(pending.CasterPosition) > radius) continue;
 
                     float localHitChance = hitChance;
                     if (stationaryPenalty && instant)
@@ -1307,7 +1307,7 @@ namespace Jaldeno.Core.Bots
                     if (dx == 0 && dy == 0) continue;
                     var escapeTile = new Position(opponentKing.Position.X + dx, opponentKing.Position.Y + dy);
                     if (!state.IsValidPosition(escapeTile)) continue;
-                    if (state.Map != null && state.Map.GetTile(escapeTile) == Models.TileType.Pit) continue;
+                    if (state.Map != null && state.Map.GetTile(escapeTile) == TileType.Pit) continue;
                     if (state.Pawns.Any(p => p.IsAlive && p.Position == escapeTile)) continue;
 
                     var escapeMove = new PlayerActions
@@ -1372,29 +1372,29 @@ namespace Jaldeno.Core.Bots
         {
             float score = 0f;
 
-            Pawn priority = null;
+            Pawn enemyKing = null;
             foreach (var ek in enemyIds)
             {
                 var king = newState.GetKing(ek);
                 if (king != null && king.IsAlive)
                 {
-                    priority = king;
+                    enemyKing = king;
                     break;
                 }
             }
-            if (priority == null) return 0f;
+            if (enemyKing == null) return 0f;
 
-            int priorityScore = DuelCalc.GetEffectiveDuelScore(priority);
+            int enemyKingScore = DuelCalc.GetEffectiveDuelScore(enemyKing);
 
             foreach (var p in newState.GetPlayerPawns(meId))
             {
                 if (!p.IsAlive || p.Level != EvolutionLevel.Gold) continue;
                 if (!p.AvailableSpells.Any(sp => sp.IsPassive && sp.DuelBonusOnEnergySteal)) continue;
 
-                if (DuelCalc.GetEffectiveDuelScore(p) > priorityScore)
+                if (DuelCalc.GetEffectiveDuelScore(p) > enemyKingScore)
                 {
-                    int distToPriority = p.Position.DistanceTo(priority.Position);
-                    score += Math.Max(0, 16 - distToPriority) * 110f * wAggro;
+                    int distToKing = p.Position.DistanceTo(enemyKing.Position);
+                    score += Math.Max(0, 16 - distToKing) * 110f * wAggro;
                 }
                 else
                 {
@@ -1427,7 +1427,7 @@ namespace Jaldeno.Core.Bots
             BotPlan plan, float wAggro, float wProtect, bool duelAware = false)
         {
             float score = 0f;
-            var myPawns = new System.Collections.Generic.List<Pawn>();
+            var myPawns = new List<Pawn>();
             foreach (var p in newState.Pawns)
                 if (p.PlayerId == meId && p.IsAlive && !p.IsKing) myPawns.Add(p);
 
@@ -1442,13 +1442,13 @@ namespace Jaldeno.Core.Bots
             }
 
             var myKing = newState.GetKing(meId);
-            var enemyPawnsList = new System.Collections.Generic.List<System.Collections.Generic.List<Pawn>>(enemyIds.Count);
+            var enemyPawnsList = new List<System.Collections.Generic.List<Pawn>>(enemyIds.Count);
             foreach (var ek in enemyIds)
             {
-                var lst = new System.Collections.Generic.List<Pawn>();
+                var foes = new List<Pawn>();
                 foreach (var p in newState.Pawns)
-                    if (p.PlayerId == ek && p.IsAlive) lst.Add(p);
-                enemyPawnsList.Add(lst);
+                    if (p.PlayerId == ek && p.IsAlive) foes.Add(p);
+                enemyPawnsList.Add(foes);
             }
 
             // Reward own pawns within two tiles of enemy pawns.
@@ -1539,9 +1539,9 @@ namespace Jaldeno.Core.Bots
             {
                 var pawn = state.Pawns.FirstOrDefault(p => p.Id == action.PawnId);
                 if (pawn == null || pawn.PlayerId != botPlayerId) continue;
-                string bot = TemplateIdOf(pawn.Id);
+                string templateId = TemplateIdOf(pawn.Id);
 
-                switch (bot)
+                switch (templateId)
                 {
                     case "gobgg":
                         if (action.Type == ActionType.CastSpell && action.SpellId == "dig")
@@ -1602,7 +1602,7 @@ namespace Jaldeno.Core.Bots
         private static bool IsEnergyTile(GameState state, Position pos)
         {
             if (pos.X < 0 || pos.Y < 0) return false;
-            if (state.Map != null && state.Map.GetTile(pos) == Models.TileType.Energy) return true;
+            if (state.Map != null && state.Map.GetTile(pos) == TileType.Energy) return true;
             return state.EnergyPickups.Any(e => e.Position == pos);
         }
 
@@ -1687,7 +1687,7 @@ namespace Jaldeno.Core.Bots
             var energySpawnMoves = new List<Position>();
             foreach (var t in moveTiles)
             {
-                if (state.EnergyPickups.Exists(ep => ep.Position == t) || (state.Map != null && state.Map.GetTile(t) == Models.TileType.Energy))
+                if (state.EnergyPickups.Exists(ep => ep.Position == t) || (state.Map != null && state.Map.GetTile(t) == TileType.Energy))
                     energySpawnMoves.Add(t);
             }
 
