@@ -8,7 +8,7 @@ using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Threading;
 
-[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(Jaldeno.Tests.Launcher.LauncherTestKit))]
+[assembly: AvaloniaTestApplication(typeof(Jaldeno.Tests.Launcher.LauncherTestKit))]
 
 namespace Jaldeno.Tests.Launcher;
 

@@ -21,8 +21,8 @@ public partial class MainWindow : Window
     {
         var bar = new Border
         {
-            Height = 6d,
-            CornerRadius = new CornerRadius(3d, 3d, 3d, 3d)
+            Height = 6,
+            CornerRadius = new CornerRadius(3)
         };
         bar.Bind(Layoutable.WidthProperty, new Binding(nameof(SlideDot.Width)));
         bar.Bind(Border.BackgroundProperty, new Binding(nameof(SlideDot.Brush)));
