@@ -39,14 +39,14 @@ public static class DrawTiebreak
 
     public static TiebreakInfo Decide(GameState state, List<TurnEvent>? events, string a, string b, string? fallbackWinnerId)
     {
-        var tb =
+        var tiebreak =
             Make(PawnsAlive, LivingPawns(state, a).Count(), LivingPawns(state, b).Count(), a, b, false) ??
             Make(Energy, state.GetPlayer(a)?.Energy ?? 0, state.GetPlayer(b)?.Energy ?? 0, a, b, false) ??
             Make(PawnLevels, LivingPawns(state, a).Sum(p => (int)p.Level), LivingPawns(state, b).Sum(p => (int)p.Level), a, b, false) ??
             Make(ClosestToKing, DistanceToEnemyKing(state, events, a, b), DistanceToEnemyKing(state, events, b, a), a, b, lowerIsBetter: true) ??
             ByResolutionOrder(state, events, a, b);
 
-        if (tb != null) return tb;
+        if (tiebreak != null) return tiebreak;
 
         var winnerId = fallbackWinnerId == b ? b : a;
         return new TiebreakInfo { Rule = Seed, WinnerId = winnerId, LoserId = winnerId == a ? b : a };

@@ -48,8 +48,8 @@ namespace Jaldeno.Core.Logic
                             if (death.IsPredatorMarkKill)
                             {
                                 var victim = Touch(state, death.PawnId);
-                                var jace = state.Pawns.FirstOrDefault(p => TemplateOf(p) == "joel" && p.PlayerId != victim.PlayerId);
-                                Kill(turn, jace?.Id, death.PawnId, "mark", death.DeathPosition, killedThisTurn, state);
+                                var joel = state.Pawns.FirstOrDefault(p => TemplateOf(p) == "joel" && p.PlayerId != victim.PlayerId);
+                                Kill(turn, joel?.Id, death.PawnId, "mark", death.DeathPosition, killedThisTurn, state);
                             }
                             else
                             {
@@ -245,7 +245,7 @@ namespace Jaldeno.Core.Logic
                         rp.Spells.Add(new MatchReportSpell
                         {
                             Id = spell.Id, Type = spell.Type,
-                            Unlocked = (int)spell.RequiredLevel <= (int)p.Level,
+                            Unlocked = spell.RequiredLevel <= p.Level,
                             Range = spell.Range, AreaWidth = spell.AreaWidth, AreaHeight = spell.AreaHeight,
                             Shape = spell.Shape, NoDamage = spell.NoDamage, IsPassive = spell.IsPassive,
                             CasterMovesToTarget = spell.CasterMovesToTarget,

@@ -7,8 +7,6 @@ namespace Jaldeno.Core.Logic
 {
     public static class QuestTally
     {
-        #region Час походу
-
         public static string TemplateOf(string pawnId)
         {
             if (string.IsNullOrEmpty(pawnId)) return string.Empty;
@@ -193,7 +191,5 @@ namespace Jaldeno.Core.Logic
 
             return ops;
         }
-
-        #endregion
     }
 }

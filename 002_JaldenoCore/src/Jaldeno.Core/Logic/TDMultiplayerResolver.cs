@@ -41,7 +41,7 @@ public class TDMultiplayerResolver
         var pendingSends = ProcessSendActions(newState, allPlayerActions, result);
         var dispatches = FairDispatch(newState, pendingSends);
         var boardResults = new Dictionary<string, TurnResult>();
-        var eliminatedThisTurn = newState.Players.Count(p => p.IsEliminated);
+        var eliminatedCount = newState.Players.Count(p => p.IsEliminated);
 
         foreach (var tdPlayer in newState.Players)
         {
@@ -78,14 +78,14 @@ public class TDMultiplayerResolver
             var player1King = board.GetKing("player1");
             if (player1King == null || !player1King.IsAlive || player1King.Health <= 0)
             {
-                eliminatedThisTurn++;
+                eliminatedCount++;
                 tdPlayer.IsEliminated = true;
-                tdPlayer.EliminationOrder = eliminatedThisTurn;
+                tdPlayer.EliminationOrder = eliminatedCount;
                 result.GlobalEvents.Add(new EliminationEvent
                 {
                     Order = _globalEventOrder++,
                     PlayerId = tdPlayer.PlayerId,
-                    Placement = newState.Players.Count - eliminatedThisTurn + 1
+                    Placement = newState.Players.Count - eliminatedCount + 1
                 });
             }
         }

@@ -47,12 +47,12 @@ public class TowerDefenseAI
 
         // Pawns that cannot move (movement blocked, or immobile without a dash spell)
         // keep their tiles reserved from the start.
-        var privateExplorerPositions = new HashSet<Position>();
+        var reservedPositions = new HashSet<Position>();
         foreach (var pawn in aiPawns)
         {
             bool isImmobile = pawn.EffectiveMobility == 0 && !IsDashPawn(pawn);
             if (pawn.IsMovementBlocked || isImmobile)
-                privateExplorerPositions.Add(pawn.Position);
+                reservedPositions.Add(pawn.Position);
         }
 
         var spellTargetedPositions = new HashSet<Position>();
@@ -63,7 +63,7 @@ public class TowerDefenseAI
             if (pawn.IsMovementBlocked)
             {
                 // Blocked pawn: stays put; can still act (e.g. SelfTarget spells get caster pos)
-                privateExplorerPositions.Add(pawn.Position);
+                reservedPositions.Add(pawn.Position);
                 TryAddSpellAction(actions, state, pawn, pawn.Position, playerId, spellTargetedPositions, swappedAllyIds);
                 continue;
             }
@@ -72,14 +72,14 @@ public class TowerDefenseAI
             {
                 HandleDashPawn(actions, state, pawn,
                     enemyKing.Position, playerId,
-                    privateExplorerPositions, spellTargetedPositions, swappedAllyIds);
+                    reservedPositions, spellTargetedPositions, swappedAllyIds);
                 continue;
             }
 
             if (IsKamikazePawn(pawn))
             {
                 // Kamikaze: approach the nearest energy tile, then start the countdown.
-                var kamikazeMoveTarget = FindBestMoveTowardEnergy(state, pawn, enemyKing.Position, privateExplorerPositions);
+                var kamikazeMoveTarget = FindBestMoveTowardEnergy(state, pawn, enemyKing.Position, reservedPositions);
                 if (kamikazeMoveTarget.HasValue && kamikazeMoveTarget.Value != pawn.Position)
                 {
                     actions.Actions.Add(new GameAction
@@ -88,11 +88,11 @@ public class TowerDefenseAI
                         PawnId = pawn.Id,
                         TargetPosition = kamikazeMoveTarget.Value
                     });
-                    privateExplorerPositions.Add(kamikazeMoveTarget.Value);
+                    reservedPositions.Add(kamikazeMoveTarget.Value);
                 }
                 else
                 {
-                    privateExplorerPositions.Add(pawn.Position);
+                    reservedPositions.Add(pawn.Position);
                 }
 
                 bool alreadyCounting = pawn.HasEffect(StatusEffectType.KamikazeCountdown) ||
@@ -108,7 +108,7 @@ public class TowerDefenseAI
             if (IsArcherPawn(pawn))
             {
                 var safeTile = FindSafeTileForArcher(state, pawn, playerId,
-                    privateExplorerPositions, playerActions);
+                    reservedPositions, playerActions);
                 Position archerCastPos;
                 if (safeTile.HasValue && safeTile.Value != pawn.Position)
                 {
@@ -118,12 +118,12 @@ public class TowerDefenseAI
                         PawnId = pawn.Id,
                         TargetPosition = safeTile.Value
                     });
-                    privateExplorerPositions.Add(safeTile.Value);
+                    reservedPositions.Add(safeTile.Value);
                     archerCastPos = safeTile.Value;
                 }
                 else
                 {
-                    privateExplorerPositions.Add(pawn.Position);
+                    reservedPositions.Add(pawn.Position);
                     archerCastPos = pawn.Position;
                 }
                 TryAddSpellAction(actions, state, pawn, archerCastPos, playerId, spellTargetedPositions, swappedAllyIds);
@@ -136,7 +136,7 @@ public class TowerDefenseAI
             var reachable = PathFinder.GetReachableTiles(
                 state, pawn.Position, pawn.EffectiveMobility);
 
-            foreach (var occ in privateExplorerPositions)
+            foreach (var occ in reservedPositions)
                 reachable.Remove(occ);
 
             var bestTarget = FindBestMoveToward(pawn, reachable, bfsDistances);
@@ -148,11 +148,11 @@ public class TowerDefenseAI
                     PawnId = pawn.Id,
                     TargetPosition = bestTarget.Value
                 });
-                privateExplorerPositions.Add(bestTarget.Value);
+                reservedPositions.Add(bestTarget.Value);
             }
             else
             {
-                privateExplorerPositions.Add(pawn.Position);
+                reservedPositions.Add(pawn.Position);
             }
 
             var castPosition = bestTarget ?? pawn.Position;
@@ -350,9 +350,7 @@ public class TowerDefenseAI
         Position? bestLanding = null;
         int bestDist = int.MaxValue;
 
-        int currentDist;
-        bfsFromKing.TryGetValue(pawn.Position, out currentDist);
-        if (!bfsFromKing.ContainsKey(pawn.Position))
+        if (!bfsFromKing.TryGetValue(pawn.Position, out int currentDist))
             currentDist = int.MaxValue;  // not reachable yet
 
         for (int dx = -dashSpell.Range; dx <= dashSpell.Range; dx++)
@@ -424,8 +422,8 @@ public class TowerDefenseAI
     {
         if (pawn.HasEffect(StatusEffectType.Silence)) return;
 
-        var damageSpells = pawn.AvailableSpells.Where(s => !s.IsPassive).ToList();
-        if (damageSpells.Count == 0) return;
+        var activeSpells = pawn.AvailableSpells.Where(s => !s.IsPassive).ToList();
+        if (activeSpells.Count == 0) return;
 
         var enemyPawns = state.Pawns
             .Where(p => p.PlayerId != playerId && p.IsAlive)
@@ -433,7 +431,7 @@ public class TowerDefenseAI
 
         var enemyKing = state.Pawns.FirstOrDefault(p => p.PlayerId != playerId && p.IsKing && p.IsAlive);
 
-        foreach (var spell in damageSpells)
+        foreach (var spell in activeSpells)
         {
             // Delayed self-target spell whose countdown is already running: skip it.
             if (spell.SelfTarget && spell.Delay > 0 &&
@@ -750,23 +748,23 @@ public class TowerDefenseAI
 
         var noThreats   = new List<Position>();
         var healingOk   = new List<Position>();
-        var fearPanicOk = new List<Position>();
+        var damageOnlyOk = new List<Position>();
         var anyAttackOk = new List<Position>();
         var withDanger  = new List<Position>();
 
         foreach (var pos in reachable)
         {
-            bool t1 = immediateThreats.Contains(pos);
-            bool t2 = immediateAttack.Contains(pos);
-            bool t3 = healingAttack.Contains(pos);
+            bool enemyLandsHere = immediateThreats.Contains(pos);
+            bool inDamageSpell = immediateAttack.Contains(pos);
+            bool inNoDamageSpell = healingAttack.Contains(pos);
 
-            if (!t1 && !t2 && !t3)
+            if (!enemyLandsHere && !inDamageSpell && !inNoDamageSpell)
                 noThreats.Add(pos);
-            else if (!t1 && !t2)
+            else if (!enemyLandsHere && !inDamageSpell)
                 healingOk.Add(pos);
-            else if (!t1)
-                fearPanicOk.Add(pos);
-            else if (!t2)
+            else if (!enemyLandsHere)
+                damageOnlyOk.Add(pos);
+            else if (!inDamageSpell)
                 anyAttackOk.Add(pos);
             else
                 withDanger.Add(pos);
@@ -774,7 +772,7 @@ public class TowerDefenseAI
 
         var candidates = noThreats.Count > 0   ? noThreats
                        : healingOk.Count > 0   ? healingOk
-                       : fearPanicOk.Count > 0 ? fearPanicOk
+                       : damageOnlyOk.Count > 0 ? damageOnlyOk
                        : anyAttackOk.Count > 0 ? anyAttackOk
                        : withDanger;
 
