@@ -74,7 +74,7 @@ namespace Jaldeno.Core.Logic
             {
                 if (!pawn.IsAlive && pawn.CanResurrect)
                 {
-                    (deadSummoners ?? (deadSummoners = new List<Pawn>())).Add(pawn);
+                    (deadSummoners ??= new List<Pawn>()).Add(pawn);
                 }
             }
             if (deadSummoners == null) return;
@@ -392,7 +392,7 @@ namespace Jaldeno.Core.Logic
             {
                 foreach (var ccType in ccTypes)
                 {
-                    bool hasCC = ally.StatusEffects.Where(e => e.Type == ccType).ToList().Count > 0;
+                    bool hasCC = ally.HasEffect(ccType);
                     if (!hasCC) continue;
 
                     // Remove the CC effect
@@ -423,7 +423,7 @@ namespace Jaldeno.Core.Logic
                 Log.Invoke($"[PassiveAuras] Processing {state.Pawns.Count} pawns...");
                 foreach (var p in state.Pawns)
                 {
-                    var passives = p.AvailableSpells.Where(p2 => IsPassiveAuraSpell(p2)).ToList();
+                    var passives = p.AvailableSpells.Where(IsPassiveAuraSpell).ToList();
                     if (passives.Count > 0)
                         Log?.Invoke($"[PassiveAuras]   {p.Id} (alive={p.IsAlive}, level={p.Level}, pos={p.Position}) — passives: {string.Join(", ", passives.Select(s => s.Id))}");
                 }

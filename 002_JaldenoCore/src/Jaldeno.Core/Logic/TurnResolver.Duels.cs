@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using Jaldeno.Core.Models;
 
 namespace Jaldeno.Core.Logic
@@ -217,8 +215,8 @@ namespace Jaldeno.Core.Logic
                 new Position(1, 1), new Position(1, -1), new Position(-1, 1), new Position(-1, -1)
             };
 
-            var nonInvisPairs = new List<(Pawn a, Pawn b)>();
-            var invisPairs = new List<(Pawn a, Pawn b)>();
+            var regularPairs = new List<(Pawn a, Pawn b)>();
+            var bothWinAllDuelsPairs = new List<(Pawn a, Pawn b)>();
 
             foreach (var adPawn in adjPawns)
             {
@@ -242,20 +240,20 @@ namespace Jaldeno.Core.Logic
 
                         if (adPawn.HasEffect(StatusEffectType.WinAllDuels) &&
                             enemy.HasEffect(StatusEffectType.WinAllDuels))
-                            invisPairs.Add((adPawn, enemy));
+                            bothWinAllDuelsPairs.Add((adPawn, enemy));
                         else
-                            nonInvisPairs.Add((adPawn, enemy));
+                            regularPairs.Add((adPawn, enemy));
                     }
                 }
             }
 
-            foreach (var (adPawn, enemy) in nonInvisPairs)
+            foreach (var (adPawn, enemy) in regularPairs)
             {
                 if (!adPawn.IsAlive || !enemy.IsAlive) continue;
                 ResolveOneAdjacentDuel(state, result, adPawn, enemy);
             }
 
-            foreach (var (adPawn, enemy) in invisPairs)
+            foreach (var (adPawn, enemy) in bothWinAllDuelsPairs)
             {
                 if (!adPawn.IsAlive || !enemy.IsAlive) continue;
                 ResolveOneAdjacentDuel(state, result, adPawn, enemy);

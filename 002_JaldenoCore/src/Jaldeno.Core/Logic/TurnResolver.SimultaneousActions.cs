@@ -170,7 +170,7 @@ namespace Jaldeno.Core.Logic
                 // Jump onto the post-swap tile and trip the simultaneous
                 // self-occupied check.
                 var origin = origins[k];
-                Position? dashFrom = spell.CasterMovesToTarget ? origin : default(Position?);
+                Position? dashFrom = spell.CasterMovesToTarget ? origin : null;
 
                 SpellExecutionResult moveResult;
                 if (displacementIndices.TryGetValue(k, out int dIdx))
@@ -347,8 +347,7 @@ namespace Jaldeno.Core.Logic
 
                 if (isZombomba)
                 {
-                    int maxPoints = (int)target.Level;
-                    int missing = 3 - maxPoints;
+                    int missing = (int)EvolutionLevel.Gold - (int)target.Level;
                     if (missing > 0)
                     {
                         target.DuelScore += missing;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.Json;
 using Jaldeno.Core.Models;
 
 namespace Jaldeno.Core.Logic
@@ -50,14 +49,13 @@ namespace Jaldeno.Core.Logic
                     {
                         caster.IsAlive = false;
                         _deathsAlreadyProcessed.Add(caster.Id);
-                        var energyDrop = 0;
 
                         result.Events.Add(new DeathEvent
                         {
                             Order = _eventOrder++,
                             PawnId = caster.Id,
                             DeathPosition = caster.Position,
-                            EnergyDropAmount = energyDrop
+                            EnergyDropAmount = 0
                         });
                     }
                 }
@@ -252,14 +250,13 @@ namespace Jaldeno.Core.Logic
                             {
                                 caster.IsAlive = false;
                                 _deathsAlreadyProcessed.Add(caster.Id);
-                                var energyDrop = 0;
 
                                 result.Events.Add(new DeathEvent
                                 {
                                     Order = _eventOrder++,
                                     PawnId = caster.Id,
                                     DeathPosition = caster.Position,
-                                    EnergyDropAmount = energyDrop
+                                    EnergyDropAmount = 0
                                 });
 
                                 CancelDelayedSpellsForDeadPawn(state, caster, result);
@@ -366,9 +363,9 @@ namespace Jaldeno.Core.Logic
             // Sort group by pawn level descending (higher level plays first)
             group.Sort((a, b) =>
             {
-                var pawnA = GetEntryPawnLevel(state, a);
-                var pawnB = GetEntryPawnLevel(state, b);
-                return pawnB.CompareTo(pawnA); // descending
+                var levelA = GetEntryPawnLevel(state, a);
+                var levelB = GetEntryPawnLevel(state, b);
+                return levelB.CompareTo(levelA); // descending
             });
 
             // Process sub-groups by level (same level tier gets phased simulation)
@@ -473,7 +470,6 @@ namespace Jaldeno.Core.Logic
         /// </summary>
         private void TrySimulateAndExecute(GameState state, SpellEntry entryA, SpellEntry entryB, TurnResult result)
         {
-            SnapshotPawns(state);
             int eventOrderBeforeSim = _eventOrder;
             var resolverSnapshot = SaveResolverSets();
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Jaldeno.Core.Data;
 using Jaldeno.Core.Models;
 
 namespace Jaldeno.Core.Logic
@@ -154,7 +153,7 @@ namespace Jaldeno.Core.Logic
         {
             if (caster.Level < EvolutionLevel.Gold)
             {
-                caster.Level = (EvolutionLevel)((int)caster.Level + 1);
+                caster.Level = caster.Level + 1;
                 result.Events.Add(new EvolveEvent
                 {
                     Order = _eventOrder++,

@@ -14,7 +14,7 @@ namespace Jaldeno.Core.Logic
         private HashSet<string> _displacedPawns;
         private HashSet<string> _deathsAlreadyProcessed;
         private HashSet<GameAction> _consumedChargeActions;
-        private Jaldeno.Core.Models.MapDefinition _sharedMap;
+        private MapDefinition _sharedMap;
 
         /// <summary>
         /// When true, skip <see cref="MapDefinition"/> deep copy in <see cref="Resolve"/> input clone
@@ -156,18 +156,18 @@ namespace Jaldeno.Core.Logic
                 var beforeTypes = new Dictionary<string, HashSet<StatusEffectType>>();
                 foreach (var ev in evolveEvents)
                 {
-                    var px = newState.Pawns.FirstOrDefault(px => px.Id == ev.PawnId);
-                    if (px != null)
-                        beforeTypes[px.Id] = new HashSet<StatusEffectType>(px.StatusEffects?.Select(e => e.Type) ?? Enumerable.Empty<StatusEffectType>());
+                    var evolvedPawn = newState.Pawns.FirstOrDefault(p => p.Id == ev.PawnId);
+                    if (evolvedPawn != null)
+                        beforeTypes[evolvedPawn.Id] = new HashSet<StatusEffectType>(evolvedPawn.StatusEffects?.Select(e => e.Type) ?? Enumerable.Empty<StatusEffectType>());
                 }
                 // Run the full passive effect loop (adds shields, Taunt, etc.)
                 EnsurePassiveSpellEffects(newState);
                 // Diff: compare after vs before per pawn
                 foreach (var ev in evolveEvents)
                 {
-                    var px = newState.Pawns.FirstOrDefault(px => px.Id == ev.PawnId);
-                    if (px?.StatusEffects == null || !beforeTypes.TryGetValue(px.Id, out var before)) continue;
-                    var gained = px.StatusEffects
+                    var evolvedPawn = newState.Pawns.FirstOrDefault(p => p.Id == ev.PawnId);
+                    if (evolvedPawn?.StatusEffects == null || !beforeTypes.TryGetValue(evolvedPawn.Id, out var before)) continue;
+                    var gained = evolvedPawn.StatusEffects
                         .Where(e => !before.Contains(e.Type))
                         .Select(e => e.Type)
                         .ToList();
@@ -434,12 +434,12 @@ namespace Jaldeno.Core.Logic
             }
         }
 
-        public static void SetKills(Jaldeno.Core.Models.Pawn pawn, int kills)
+        public static void SetKills(Pawn pawn, int kills)
         {
             var entry = pawn.StatusEffects.FirstOrDefault(e => e.Type == StatusEffectType.Kills);
             if (entry == null)
             {
-                pawn.StatusEffects.Add(new Jaldeno.Core.Models.StatusEffect
+                pawn.StatusEffects.Add(new StatusEffect
                 {
                     Type = StatusEffectType.Kills,
                     Value = kills,
@@ -453,7 +453,7 @@ namespace Jaldeno.Core.Logic
             }
         }
 
-        public static void EnsurePassiveSpellEffects(Jaldeno.Core.Models.GameState state)
+        public static void EnsurePassiveSpellEffects(GameState state)
         {
             foreach (var pawn in state.Pawns)
             {
@@ -475,7 +475,7 @@ namespace Jaldeno.Core.Logic
                         var effectType = spell.GrantsPassiveEffect.Value;
                         if (!pawn.HasEffect(effectType))
                         {
-                            pawn.StatusEffects.Add(new Jaldeno.Core.Models.StatusEffect
+                            pawn.StatusEffects.Add(new StatusEffect
                             {
                                 Type = effectType,
                                 Value = spell.GrantsPassiveEffectValue,
@@ -491,7 +491,7 @@ namespace Jaldeno.Core.Logic
                         var effectType2 = spell.GrantsPassiveEffect2.Value;
                         if (!pawn.HasEffect(effectType2))
                         {
-                            pawn.StatusEffects.Add(new Jaldeno.Core.Models.StatusEffect
+                            pawn.StatusEffects.Add(new StatusEffect
                             {
                                 Type = effectType2,
                                 Value = spell.GrantsPassiveEffect2Value,
@@ -503,7 +503,7 @@ namespace Jaldeno.Core.Logic
                     }
                     if (spell.IsPassive && spell.AdjacentDuel && !pawn.HasEffect(StatusEffectType.Taunt))
                     {
-                        pawn.StatusEffects.Add(new Jaldeno.Core.Models.StatusEffect
+                        pawn.StatusEffects.Add(new StatusEffect
                         {
                             Type = StatusEffectType.Taunt,
                             Value = 0,

@@ -18,22 +18,21 @@ public partial class TurnResolver
         TurnResult result)
     {
         // Casters of end-of-turn self-destruct spells are declared dead here
-        foreach (var kvp in allPlayerActions.SelectMany(pa => pa.Spells).ToList())
+        foreach (var action in allPlayerActions.SelectMany(pa => pa.Spells).ToList())
         {
-            var caster = state.Pawns.FirstOrDefault(p => p.Id == kvp.PawnId && p.IsAlive);
+            var caster = state.Pawns.FirstOrDefault(p => p.Id == action.PawnId && p.IsAlive);
             if (caster == null) continue;
-            var spell = caster.FindAvailableSpellById(kvp.SpellId);
+            var spell = caster.FindAvailableSpellById(action.SpellId);
             if (spell is not { IsPassive: false, KillsCasterEndOfTurn: true }) continue;
             Log?.Invoke($"[EndOfTurn] Killing {caster.Id} from {spell.Id} (end-of-turn self-destruct)");
             caster.IsAlive = false;
             _deathsAlreadyProcessed.Add(caster.Id);
-            var deathEnergyDrop = 0;
             result.Events.Add(new DeathEvent
             {
                 Order = _eventOrder++,
                 PawnId = caster.Id,
                 DeathPosition = caster.Position,
-                EnergyDropAmount = deathEnergyDrop,
+                EnergyDropAmount = 0,
                 EndOfTurnSpellId = spell.Id
             });
 
@@ -43,7 +42,7 @@ public partial class TurnResolver
         ProcessDeaths(state, result);
     }
 
-    /// <param name="excludeCC">If true, don't process CC effects (already managed in ProcessProjectileHits)</param>
+    /// <param name="excludeCC">If true, don't process CC effects (already managed in TickCCStatusEffects)</param>
     private void TickStatusEffects(GameState state, TurnResult result, bool excludeCC = false)
     {
         foreach (var pawn in state.Pawns)
@@ -54,7 +53,7 @@ public partial class TurnResolver
             {
                 var effect = pawn.StatusEffects[i];
 
-                // Skip CC effects if they were handled in ProcessProjectileHits
+                // Skip CC effects if they were handled in TickCCStatusEffects
                 if (excludeCC && CCEffectTypes.Contains(effect.Type))
                     continue;
 

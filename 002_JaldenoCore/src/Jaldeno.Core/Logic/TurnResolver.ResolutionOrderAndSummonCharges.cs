@@ -242,10 +242,10 @@ namespace Jaldeno.Core.Logic
                     // Pay the energy cost; skip the cast if it can't be paid
                     if (spell.EnergyCost > 0)
                     {
-                        var preCost = state.Players.FirstOrDefault(p => p.Id == caster.PlayerId);
-                        if (preCost == null || preCost.Energy < spell.EnergyCost)
+                        var costPlayer = state.Players.FirstOrDefault(p => p.Id == caster.PlayerId);
+                        if (costPlayer == null || costPlayer.Energy < spell.EnergyCost)
                             continue;
-                        preCost.Energy -= spell.EnergyCost;
+                        costPlayer.Energy -= spell.EnergyCost;
                     }
 
                     result.Events.Add(new SpellCastEvent
@@ -386,8 +386,8 @@ namespace Jaldeno.Core.Logic
                 var casterPawn = state.Pawns.FirstOrDefault(p => p.Id == action.PawnId);
                 if (casterPawn == null || !casterPawn.IsAlive) continue;
                 if (!state.AreAllies(casterPawn.PlayerId, caster.PlayerId)) continue;
-                var cs = casterPawn.FindAvailableSpellById(action.SpellId);
-                if (cs != null && cs.CasterMovesToTarget)
+                var castSpell = casterPawn.FindAvailableSpellById(action.SpellId);
+                if (castSpell != null && castSpell.CasterMovesToTarget)
                     moveDestinations[casterPawn.Id] = action.TargetPosition;
             }
 
