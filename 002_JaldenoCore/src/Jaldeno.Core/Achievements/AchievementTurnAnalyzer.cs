@@ -19,7 +19,7 @@ namespace Jaldeno.Core.Achievements
         public static void RecordTurn(GameState pre, TurnResult result, IDictionary<string, AchievementTally> tallies)
         {
             if (pre == null || result?.NewState == null || tallies == null) return;
-            new Ctx(pre, result, tallies).Run();
+            new TurnAnalysis(pre, result, tallies).Run();
         }
 
         /// <summary>Once per game, at its end: last king standing, flawless wins and drawn self-detonations.</summary>
@@ -76,7 +76,7 @@ namespace Jaldeno.Core.Achievements
         public static string CreditedChampion(string baseTemplate) =>
             baseTemplate == "kyria_dog" || baseTemplate == "kyria_cat" ? "kyria" : baseTemplate;
 
-        private sealed class Ctx
+        private sealed class TurnAnalysis
         {
             private readonly GameState _pre, _post;
             private readonly TurnResult _result;
@@ -84,7 +84,7 @@ namespace Jaldeno.Core.Achievements
             private readonly List<string> _playerIds;
             private List<MatchMoment> _moments;
 
-            public Ctx(GameState pre, TurnResult result, IDictionary<string, AchievementTally> tallies)
+            public TurnAnalysis(GameState pre, TurnResult result, IDictionary<string, AchievementTally> tallies)
             {
                 _pre = pre;
                 _result = result;
@@ -93,7 +93,7 @@ namespace Jaldeno.Core.Achievements
                 _playerIds = pre.Players.Select(p => p.Id).ToList();
             }
 
-            private AchievementTally T(string playerId) => AchievementTurnAnalyzer.TallyFor(_tallies, playerId);
+            private AchievementTally TallyOf(string playerId) => AchievementTurnAnalyzer.TallyFor(_tallies, playerId);
 
             // ------------------------------------------------------------- lookups
 
@@ -139,13 +139,13 @@ namespace Jaldeno.Core.Achievements
             }
 
             /// <summary>Adds to the per-champion cell of a stat, on the tally of the pawn's owner.</summary>
-            private void C(string pawnId, string stat, long by = 1)
+            private void AddChampionStat(string pawnId, string stat, long by = 1)
             {
                 if (by == 0) return;
                 var owner = Owner(pawnId);
                 var champion = Champ(pawnId);
                 if (owner == null || champion == null) return;
-                T(owner).Inc(ChampionChallenges.Key(champion, stat), by);
+                TallyOf(owner).Inc(ChampionChallenges.Key(champion, stat), by);
             }
 
             /// <summary>The player's <i>living</i> king, falling back to their (dead) king.</summary>
@@ -186,14 +186,14 @@ namespace Jaldeno.Core.Achievements
                 {
                     var victim = m.TargetPlayerId ?? Owner(m.TargetId);
                     if (victim != null)
-                        T(victim).Inc("g.allied_deaths", IsShadow(m.TargetId) ? 0 : 1);
+                        TallyOf(victim).Inc("g.allied_deaths", IsShadow(m.TargetId) ? 0 : 1);
 
                     if (m.Kind != MatchMomentKind.Kill || string.IsNullOrEmpty(m.ActorId)) continue;
 
                     var killer = m.ActorPlayerId ?? Owner(m.ActorId);
                     if (killer == null || killer == victim) continue;
 
-                    var t = T(killer);
+                    var t = TallyOf(killer);
                     var baseActor = AchievementTurnAnalyzer.CreditedChampion(Base(m.ActorId));
 
                     if (AchievementCatalog.Game.Champions.Contains(baseActor))
@@ -210,44 +210,44 @@ namespace Jaldeno.Core.Achievements
                 }
 
                 // ---- multi-kills, grouped by the killer ----
-                var byBoom = kills
+                var killsByActor = kills
                     .Where(m => m.Kind == MatchMomentKind.Kill && !string.IsNullOrEmpty(m.ActorId))
                     .GroupBy(m => m.ActorId)
                     .ToDictionary(g => g.Key, g => g.ToList());
 
-                foreach (var boom in byBoom)
+                foreach (var actorKills in killsByActor)
                 {
-                    var owner = Owner(boom.Key);
+                    var owner = Owner(actorKills.Key);
                     if (owner == null) continue;
-                    var t = T(owner);
-                    var baseActor = Base(boom.Key);
+                    var t = TallyOf(owner);
+                    var baseActor = Base(actorKills.Key);
 
-                    var ofActor = boom.Value.Where(m => Enemies(m.ActorId, m.TargetId)).ToList();
+                    var enemyKills = actorKills.Value.Where(m => Enemies(m.ActorId, m.TargetId)).ToList();
 
-                    if (baseActor == "narkuss" && ofActor.Count >= 2)
+                    if (baseActor == "narkuss" && enemyKills.Count >= 2)
                         t.Flag("NARKUSS_DOUBLE");
-                    if (baseActor == "wakz" && ofActor.Count(m => m.Detail == "laser") >= 2)
+                    if (baseActor == "wakz" && enemyKills.Count(m => m.Detail == "laser") >= 2)
                         t.Flag("WAKZ_LASER_2");
-                    if (baseActor == "sakor" && ofActor.Count(m => m.Detail == "slash") >= 2)
+                    if (baseActor == "sakor" && enemyKills.Count(m => m.Detail == "slash") >= 2)
                         t.Flag("SAKOR_SLASH_2");
-                    if (baseActor == "sakor" && ofActor.Count(m => m.Detail == "duel" || m.Detail == "duel_forced") >= 2)
+                    if (baseActor == "sakor" && enemyKills.Count(m => m.Detail == "duel" || m.Detail == "duel_forced") >= 2)
                         t.Flag("SAKOR_DUELS_2");
-                    if (baseActor == "joel" && ofActor.Count(m => m.Detail == "mark") >= 3)
+                    if (baseActor == "joel" && enemyKills.Count(m => m.Detail == "mark") >= 3)
                         t.Flag("JOEL_MARK_3");
 
                     if (baseActor == "huz")
                     {
-                        int armings = ofActor.Count(m => m.Detail == "huz_bomb");
-                        int detonations = ofActor.Count(m => m.Detail == "huz_detonate");
+                        int armings = enemyKills.Count(m => m.Detail == "huz_bomb");
+                        int detonations = enemyKills.Count(m => m.Detail == "huz_detonate");
                         if (armings >= 3) t.Flag("HUZ_BOMB_3");
-                        if (armings >= 2) C(boom.Key, "bomb_multi");
+                        if (armings >= 2) AddChampionStat(actorKills.Key, "bomb_multi");
                         if (detonations >= 3) t.Flag("HUZ_CHAIN_3");
-                        C(boom.Key, "detonate_kills", detonations);
+                        AddChampionStat(actorKills.Key, "detonate_kills", detonations);
                     }
 
                     if (baseActor == "kyria_dog")
                     {
-                        long got = ofActor.Count(m => m.Detail == "summon_aura");
+                        long got = enemyKills.Count(m => m.Detail == "summon_aura");
                         if (got > 0) { t.Inc("g.kyria_dog_kills", got); if (t.Get("g.kyria_dog_kills") >= 3) t.Flag("KYRIA_DOG_3"); }
                     }
                 }
@@ -258,7 +258,7 @@ namespace Jaldeno.Core.Achievements
                     var kingOwner = m.TargetPlayerId ?? Owner(m.TargetId);
                     foreach (var other in _playerIds.Where(id => id != kingOwner))
                     {
-                        var t = T(other);
+                        var t = TallyOf(other);
                         if (m.Detail == "arrow" && Owner(m.ActorId) == other) t.Flag("WAKZ_ARROW_KING");
                         if (m.Detail == "mark" && Owner(m.ActorId) == other) t.Flag("JOEL_MARK_KING");
                         if (m.Detail == "huz_bomb" || m.Detail == "huz_detonate")
@@ -266,8 +266,8 @@ namespace Jaldeno.Core.Achievements
                                 t.Inc("huz_bomb_kings");
                         if (m.Detail == "boom" && (m.ActorId == null || Owner(m.ActorId) == other))
                             t.Flag("GOB_BOOM_KING");
-                        var released = Base(m.ActorId);
-                        if ((released == "kyria_dog" || released == "kyria_cat") && Owner(m.ActorId) == other)
+                        var actorBase = Base(m.ActorId);
+                        if ((actorBase == "kyria_dog" || actorBase == "kyria_cat") && Owner(m.ActorId) == other)
                             t.Flag("KYRIA_CHARGE_KING");
                     }
                 }
@@ -288,7 +288,7 @@ namespace Jaldeno.Core.Achievements
                     {
                         var owner = Owner(gob);
                         if (owner == null) continue;
-                        var t = T(owner);
+                        var t = TallyOf(owner);
 
                         var shockwaveKills = kills.Where(m => m.Detail == "boom"
                             && (m.ActorId == null || m.ActorId == gob)).ToList();
@@ -329,7 +329,7 @@ namespace Jaldeno.Core.Achievements
                     var victimOwner = m.TargetPlayerId ?? Owner(m.TargetId);
                     foreach (var other in _playerIds.Where(id => id != victimOwner))
                         if (m.ActorId == null || Owner(m.ActorId) == other)
-                            T(other).Flag("NARKUSS_GODSLAYER");
+                            TallyOf(other).Flag("NARKUSS_GODSLAYER");
                 }
 
                 RecordHuz(events);
@@ -342,10 +342,10 @@ namespace Jaldeno.Core.Achievements
                 // Per-champion challenges (see <see cref="ChampionChallenges"/>).
                 RecordChampionChallenges(events, kills);
 
-                foreach (var kv in events.OfType<HookClashEvent>())
+                foreach (var clash in events.OfType<HookClashEvent>())
                 {
-                    var me = Owner(kv.CasterId);
-                    if (me != null) T(me).Flag("SECRET_HOOK_CLASH");
+                    var owner = Owner(clash.CasterId);
+                    if (owner != null) TallyOf(owner).Flag("SECRET_HOOK_CLASH");
                 }
 
                 // ---------------- per-champion passive milestones ----------------
@@ -355,13 +355,13 @@ namespace Jaldeno.Core.Achievements
                     if (baseTemplate == "tioo")
                     {
                         int daggers = pawn.StatusEffects.Where(s => s.Type == StatusEffectType.DuelBonus).Sum(s => s.Value);
-                        if (daggers >= 5) T(pawn.PlayerId).Flag("TIOO_DAGGER_5");
+                        if (daggers >= 5) TallyOf(pawn.PlayerId).Flag("TIOO_DAGGER_5");
                     }
                     if (baseTemplate == "jeel")
                     {
                         int crystal = pawn.StatusEffects.Where(s => s.Type == StatusEffectType.Cristallisation)
                             .Select(s => s.Value).DefaultIfEmpty(0).Max();
-                        if (crystal >= 10) T(pawn.PlayerId).Flag("JEEL_CRYSTAL_10");
+                        if (crystal >= 10) TallyOf(pawn.PlayerId).Flag("JEEL_CRYSTAL_10");
                     }
                 }
             }
@@ -374,8 +374,8 @@ namespace Jaldeno.Core.Achievements
                     var owner = Owner(e.PawnId);
                     if (owner == null || Base(e.PawnId) != "huz") continue;
                     int distance = Math.Abs(e.From.X - e.To.X) + Math.Abs(e.From.Y - e.To.Y);
-                    var t = T(owner);
-                    if (distance > 8) C(e.PawnId, "burrow_jumps");
+                    var t = TallyOf(owner);
+                    if (distance > 8) AddChampionStat(e.PawnId, "burrow_jumps");
                     if (distance >= 10) t.Flag("HUZ_BURROW_10");
                     t.Inc("g.huz_jumps");
                     if (t.Get("g.huz_jumps") >= 3) t.Flag("HUZ_BURROW_3");
@@ -384,7 +384,7 @@ namespace Jaldeno.Core.Achievements
                 if (_post.BombMarks != null && _post.BombMarks.Count >= 5)
                     foreach (var group in _post.BombMarks.GroupBy(m => Owner(m.OwnerPawnId)))
                         if (group.Key != null && group.Count() >= 5)
-                            T(group.Key).Flag("HUZ_MARKS_5");
+                            TallyOf(group.Key).Flag("HUZ_MARKS_5");
             }
 
             // ---- duels ----
@@ -427,7 +427,7 @@ namespace Jaldeno.Core.Achievements
                     if (!part.IsWinner || string.IsNullOrEmpty(part.PawnId)) continue;
                     var owner = Owner(part.PawnId);
                     if (owner == null) continue;
-                    var t = T(owner);
+                    var t = TallyOf(owner);
                     t.Inc("duels_won");
                     duelWins.TryGetValue(part.PawnId, out int run);
                     duelWins[part.PawnId] = run + 1;
@@ -445,7 +445,7 @@ namespace Jaldeno.Core.Achievements
                 {
                     if (Base(kv.Key) != "narkuss" || kv.Value < 3) continue;
                     var owner = Owner(kv.Key);
-                    if (owner != null) T(owner).Flag("NARKUSS_CARNAGE");
+                    if (owner != null) TallyOf(owner).Flag("NARKUSS_CARNAGE");
                 }
 
                 foreach (var m in _moments.Where(m => m.Kind == MatchMomentKind.Kill &&
@@ -453,7 +453,7 @@ namespace Jaldeno.Core.Achievements
                     if (hooked.Contains(m.TargetId) && hookedBy.TryGetValue(m.TargetId, out var caster))
                     {
                         var owner = Owner(caster);
-                        if (owner != null) T(owner).Inc("jiraya_hook_duel");
+                        if (owner != null) TallyOf(owner).Inc("jiraya_hook_duel");
                     }
             }
 
@@ -492,7 +492,7 @@ namespace Jaldeno.Core.Achievements
                     if (g.Select(e => e.TargetPawnId).Distinct().Count() >= 3)
                     {
                         var owner = Owner(g.Key);
-                        if (owner != null) T(owner).Flag("NARKUSS_BANANA_3");
+                        if (owner != null) TallyOf(owner).Flag("NARKUSS_BANANA_3");
                     }
                 }
 
@@ -503,7 +503,7 @@ namespace Jaldeno.Core.Achievements
                     if (g.Select(e => e.TargetPawnId).Distinct().Count() >= 2)
                     {
                         var owner = Owner(g.Key);
-                        if (owner != null) T(owner).Flag("SAKOR_SLIME_2");
+                        if (owner != null) TallyOf(owner).Flag("SAKOR_SLIME_2");
                     }
                 }
 
@@ -515,9 +515,9 @@ namespace Jaldeno.Core.Achievements
                     var owner = Owner(g.Key);
                     if (owner == null) continue;
                     if (g.Select(e => e.TargetPawnId).Distinct().Count() >= 3)
-                        T(owner).Flag("JEEL_FREEZE_3");
+                        TallyOf(owner).Flag("JEEL_FREEZE_3");
                     if (g.Any(e => IsKing(e.TargetPawnId)))
-                        T(owner).Flag("JEEL_FREEZE_KING");
+                        TallyOf(owner).Flag("JEEL_FREEZE_KING");
                 }
 
                 foreach (var e in events.OfType<SummonAuraEvent>())
@@ -526,7 +526,7 @@ namespace Jaldeno.Core.Achievements
                     if (e.AffectedPawnIds.Distinct().Count() >= 3)
                     {
                         var owner = Owner(e.SummonPawnId);
-                        if (owner != null) T(owner).Flag("KYRIA_CAT_3");
+                        if (owner != null) TallyOf(owner).Flag("KYRIA_CAT_3");
                     }
                 }
 
@@ -537,8 +537,8 @@ namespace Jaldeno.Core.Achievements
                     .Where(g => g.Key != null))
                 {
                     int cleansed = g.Select(e => e.TargetPawnId).Distinct().Count();
-                    T(g.Key).Inc("lye_cleansed", cleansed);
-                    if (cleansed >= 3) T(g.Key).Flag("LYE_CLEANSE_3");
+                    TallyOf(g.Key).Inc("lye_cleansed", cleansed);
+                    if (cleansed >= 3) TallyOf(g.Key).Flag("LYE_CLEANSE_3");
                 }
             }
 
@@ -552,7 +552,7 @@ namespace Jaldeno.Core.Achievements
                     if (g.Select(e => e.TargetPawnId).Distinct().Count() >= 3)
                     {
                         var owner = Owner(g.Key);
-                        if (owner != null) T(owner).Flag("WAKZ_SOUND_3");
+                        if (owner != null) TallyOf(owner).Flag("WAKZ_SOUND_3");
                     }
                 }
 
@@ -563,24 +563,24 @@ namespace Jaldeno.Core.Achievements
                     var owner = Owner(g.Key);
                     if (owner == null) continue;
 
-                    if (g.Any(e => IsKing(e.TargetPawnId))) T(owner).Flag("JIRAYA_HOOK_KING");
-                    if (g.Select(e => e.TargetPawnId).Distinct().Count() >= 3) T(owner).Flag("JIRAYA_HOOK_3");
+                    if (g.Any(e => IsKing(e.TargetPawnId))) TallyOf(owner).Flag("JIRAYA_HOOK_KING");
+                    if (g.Select(e => e.TargetPawnId).Distinct().Count() >= 3) TallyOf(owner).Flag("JIRAYA_HOOK_3");
                 }
 
                 foreach (var e in events.OfType<ResurrectEvent>())
                 {
                     var caster = Owner(e.KingId) ?? Owner(e.RevivedPawnId);
                     if (caster == null) continue;
-                    T(caster).Inc("revives");
-                    if (Base(e.KingId) == "lyegaia") T(caster).Flag("LYE_RESURRECT");
+                    TallyOf(caster).Inc("revives");
+                    if (Base(e.KingId) == "lyegaia") TallyOf(caster).Flag("LYE_RESURRECT");
                 }
 
                 foreach (var e in events.OfType<EvolveEvent>())
                 {
                     var owner = Owner(e.PawnId);
                     if (owner == null) continue;
-                    T(owner).Inc("evolves");
-                    if (e.NewLevel == EvolutionLevel.Gold) T(owner).Inc("gold_evolves");
+                    TallyOf(owner).Inc("evolves");
+                    if (e.NewLevel == EvolutionLevel.Gold) TallyOf(owner).Inc("gold_evolves");
                 }
 
                 foreach (var e in events.OfType<SwapEvent>().Where(e => Base(e.CasterId) == "shark"))
@@ -590,7 +590,7 @@ namespace Jaldeno.Core.Achievements
                     if (before?.IsAlive == true && after != null && !after.IsAlive)
                     {
                         var owner = Owner(e.CasterId);
-                        if (owner != null) T(owner).Inc("shark_sacrifice");
+                        if (owner != null) TallyOf(owner).Inc("shark_sacrifice");
                     }
                 }
             }
@@ -601,7 +601,7 @@ namespace Jaldeno.Core.Achievements
                 var byPawn = new Dictionary<string, long>();
                 void Add(string pawnId, long amount) { if (!string.IsNullOrEmpty(pawnId) && amount > 0) { byPawn.TryGetValue(pawnId, out var v); byPawn[pawnId] = v + amount; } }
 
-                foreach (var e in events.OfType<EnergyCollectedEvent>()) { if (!string.IsNullOrEmpty(e.PlayerId)) T(e.PlayerId).Inc("orbs", Math.Max(0, e.Amount)); Add(e.PawnId, e.Amount); }
+                foreach (var e in events.OfType<EnergyCollectedEvent>()) { if (!string.IsNullOrEmpty(e.PlayerId)) TallyOf(e.PlayerId).Inc("orbs", Math.Max(0, e.Amount)); Add(e.PawnId, e.Amount); }
                 foreach (var e in events.OfType<EnergyIncomeEvent>()) Add(e.PawnId, e.Amount);
                 foreach (var d in events.OfType<DuelEvent>())
                     if (d.EnergyCollectedAmount > 0 && !string.IsNullOrEmpty(d.WinnerId)) Add(d.WinnerId, d.EnergyCollectedAmount);
@@ -610,11 +610,11 @@ namespace Jaldeno.Core.Achievements
                 {
                     var owner = Owner(kv.Key);
                     if (owner == null) continue;
-                    var residual = Base(kv.Key);
-                    var t = T(owner);
+                    var baseTemplate = Base(kv.Key);
+                    var t = TallyOf(owner);
 
-                    if (residual == "shark" && kv.Value >= 20) t.Flag("SHARK_HARVEST_20");
-                    if (residual == "gobgg")
+                    if (baseTemplate == "shark" && kv.Value >= 20) t.Flag("SHARK_HARVEST_20");
+                    if (baseTemplate == "gobgg")
                     {
                         t.Inc("g.gob_energy", kv.Value);
                         if (t.Get("g.gob_energy") >= 30) t.Flag("GOB_HARVEST_30");
@@ -628,8 +628,8 @@ namespace Jaldeno.Core.Achievements
                     var owner = Owner(g.First().SourcePawnId);
                     if (owner == null) continue;
                     long stolen = g.Sum(e => (long)Math.Max(0, e.Amount));
-                    T(owner).Inc("tioo_stolen", stolen);
-                    if (stolen >= 3) T(owner).Flag("TIOO_STEAL_3");
+                    TallyOf(owner).Inc("tioo_stolen", stolen);
+                    if (stolen >= 3) TallyOf(owner).Flag("TIOO_STEAL_3");
                 }
             }
 
@@ -660,7 +660,7 @@ namespace Jaldeno.Core.Achievements
                         {
                             var flower = _pre.Pawns.FirstOrDefault(p =>
                                 p.IsAlive && p.PlayerId == target.PlayerId && p.Id != target.Id &&
-                                Base(p.Id) == "lyegaia" && (int)p.Level >= 2 &&
+                                Base(p.Id) == "lyegaia" && p.Level >= EvolutionLevel.Silver &&
                                 p.Position.DistanceTo(target.Position) <= 1);
                             if (flower == null) continue;
                             source = flower.Id;
@@ -674,20 +674,20 @@ namespace Jaldeno.Core.Achievements
                         var keeper = Base(source);
                         if (keeper == "shark" || Is(spell, "shield"))
                         {
-                            T(owner).Inc("shark_saves");
-                            T(owner).Inc(ChampionChallenges.Key("shark", "shield_saves"));
+                            TallyOf(owner).Inc("shark_saves");
+                            TallyOf(owner).Inc(ChampionChallenges.Key("shark", "shield_saves"));
                         }
                         else if (keeper == "lyegaia" || Is(spell, "lyegaia_shield"))
                         {
-                            T(owner).Inc("lye_shields");
-                            T(owner).Inc(ChampionChallenges.Key("lyegaia", "flower_saves"));
+                            TallyOf(owner).Inc("lye_shields");
+                            TallyOf(owner).Inc(ChampionChallenges.Key("lyegaia", "flower_saves"));
                         }
                         else if (keeper == "gobgg" || Is(spell, "rock"))
                         {
-                            T(owner).Inc(ChampionChallenges.Key("gobgg", "rock_saves"));
+                            TallyOf(owner).Inc(ChampionChallenges.Key("gobgg", "rock_saves"));
                             gobUsed.TryGetValue(source ?? string.Empty, out var used);
                             gobUsed[source ?? string.Empty] = used + 1;
-                            if (used + 1 >= 2) T(owner).Flag("GOB_ROCK_SAVE_2");
+                            if (used + 1 >= 2) TallyOf(owner).Flag("GOB_ROCK_SAVE_2");
                         }
                     }
                 }
@@ -707,17 +707,17 @@ namespace Jaldeno.Core.Achievements
                     if (m.Kind != MatchMomentKind.Kill || string.IsNullOrEmpty(m.ActorId)) continue;
                     if (!Enemies(m.ActorId, m.TargetId)) continue;
                     var actor = Base(m.ActorId);
-                    if (actor == "narkuss" && m.Detail == "banana") C(m.ActorId, "banana_kills");
-                    else if (actor == "sakor" && m.Detail == "slash") C(m.ActorId, "slash_kills");
-                    else if (actor == "wakz" && m.Detail == "arrow") C(m.ActorId, "arrow_kills");
-                    else if (actor == "joel" && m.Detail == "mark") C(m.ActorId, "mark_kills");
-                    else if (actor == "kyria_dog" && m.Detail == "summon_aura") C(m.ActorId, "dog_kills");
+                    if (actor == "narkuss" && m.Detail == "banana") AddChampionStat(m.ActorId, "banana_kills");
+                    else if (actor == "sakor" && m.Detail == "slash") AddChampionStat(m.ActorId, "slash_kills");
+                    else if (actor == "wakz" && m.Detail == "arrow") AddChampionStat(m.ActorId, "arrow_kills");
+                    else if (actor == "joel" && m.Detail == "mark") AddChampionStat(m.ActorId, "mark_kills");
+                    else if (actor == "kyria_dog" && m.Detail == "summon_aura") AddChampionStat(m.ActorId, "dog_kills");
                     // A kill by a zombified pawn, as in "lye_zombie_kills" above.
                     var pre = _pre.Pawns.FirstOrDefault(p => p.Id == m.ActorId);
                     if (pre?.HasEffect(StatusEffectType.Zombified) == true)
                     {
                         var owner = Owner(m.ActorId);
-                        if (owner != null) T(owner).Inc(ChampionChallenges.Key("lyegaia", "zombie_kills"));
+                        if (owner != null) TallyOf(owner).Inc(ChampionChallenges.Key("lyegaia", "zombie_kills"));
                     }
                 }
 
@@ -727,12 +727,12 @@ namespace Jaldeno.Core.Achievements
                     .GroupBy(e => e.CasterId + "|" + e.SpellId)
                     .Select(g => g.First()))
                 {
-                    C(cast.CasterId, "casts");
+                    AddChampionStat(cast.CasterId, "casts");
                 }
-                foreach (var e in events.OfType<EvolveEvent>()) C(e.PawnId, "evolves");
+                foreach (var e in events.OfType<EvolveEvent>()) AddChampionStat(e.PawnId, "evolves");
 
                 // ---------------------------------------------------------- bond casters
-                var bondTargets = new HashSet<string>(events.OfType<SpellCastEvent>()
+                var bondCasters = new HashSet<string>(events.OfType<SpellCastEvent>()
                     .Where(e => Is(e.SpellId, "joel_bond"))
                     .Select(e => e.CasterId));
 
@@ -741,13 +741,13 @@ namespace Jaldeno.Core.Achievements
                 foreach (var part in Participants(d))
                 {
                     if (!part.IsWinner || string.IsNullOrEmpty(part.PawnId)) continue;
-                    C(part.PawnId, "duels");
+                    AddChampionStat(part.PawnId, "duels");
                     var b = Base(part.PawnId);
-                    if (b == "tioo") C(part.PawnId, "duels_won");
-                    if (b == "joel" && bondTargets.Contains(part.PawnId)) C(part.PawnId, "bond_duels");
+                    if (b == "tioo") AddChampionStat(part.PawnId, "duels_won");
+                    if (b == "joel" && bondCasters.Contains(part.PawnId)) AddChampionStat(part.PawnId, "bond_duels");
                     if (b == "narkuss" && (_post.Pawns.FirstOrDefault(p => p.Id == part.PawnId)?.HasEffect(StatusEffectType.WinAllDuels) == true ||
                                            _pre.Pawns.FirstOrDefault(p => p.Id == part.PawnId)?.HasEffect(StatusEffectType.WinAllDuels) == true))
-                        C(part.PawnId, "god_duels");
+                        AddChampionStat(part.PawnId, "god_duels");
                 }
 
                 // ---- Jiraya's hook duels ----
@@ -758,7 +758,7 @@ namespace Jaldeno.Core.Achievements
                     .ToDictionary(g => g.Key, g => g.First().CasterId);
                 foreach (var k in _moments.Where(m =>
                     m.Kind == MatchMomentKind.Kill && (m.Detail == "duel" || m.Detail == "duel_forced")))
-                    if (hookedBy.TryGetValue(k.TargetId, out var cast)) C(cast, "hook_duel");
+                    if (hookedBy.TryGetValue(k.TargetId, out var casterId)) AddChampionStat(casterId, "hook_duel");
 
                 // ---- Shark swaps: the swapped ally would have lost the duel the Shark fought ----
                 var calculator = new DuelCalculator();
@@ -780,7 +780,7 @@ namespace Jaldeno.Core.Achievements
 
                     var estimate = calculator.ResolveDuel(ally, enemy);
                     if (estimate.BothDied || estimate.WinnerId != ally.Id)
-                        C(sw.CasterId, "swap_saves");
+                        AddChampionStat(sw.CasterId, "swap_saves");
                 }
 
                 // ---- states caused ------------------------------------------------------------
@@ -790,27 +790,27 @@ namespace Jaldeno.Core.Achievements
 
                 foreach (var g in applied.Where(e =>
                     Is(e.SourceSpellId, "jetpack") && Immobilizing(e.EffectType) && Enemies(e.SourcePawnId, e.TargetPawnId)).GroupBy(e => e.SourcePawnId))
-                    if (g.Select(e => e.TargetPawnId).Distinct().Count() >= 2) C(g.Key, "jetpack_multi");
+                    if (g.Select(e => e.TargetPawnId).Distinct().Count() >= 2) AddChampionStat(g.Key, "jetpack_multi");
                 foreach (var g in applied.Where(e =>
                     Is(e.SourceSpellId, "kingdom") && e.EffectType == StatusEffectType.Freeze && Enemies(e.SourcePawnId, e.TargetPawnId) && NotYetFrozen(e.TargetPawnId)).GroupBy(e => e.SourcePawnId))
-                    if (g.Select(e => e.TargetPawnId).Distinct().Count() >= 2) C(g.Key, "kingdom_multi");
+                    if (g.Select(e => e.TargetPawnId).Distinct().Count() >= 2) AddChampionStat(g.Key, "kingdom_multi");
                 foreach (var e in applied.Where(e =>
                     e.EffectType == StatusEffectType.Freeze && Base(e.SourcePawnId) == "jeel" && Enemies(e.SourcePawnId, e.TargetPawnId) && IsKing(e.TargetPawnId) && NotYetFrozen(e.TargetPawnId))
                     .GroupBy(e => e.SourcePawnId + "|" + e.TargetPawnId)
                     .Select(g => g.First()))
-                    C(e.SourcePawnId, "king_frozen");
+                    AddChampionStat(e.SourcePawnId, "king_frozen");
                 foreach (var g in applied.Where(e =>
                     Is(e.SourceSpellId, "slime") && Enemies(e.SourcePawnId, e.TargetPawnId)).GroupBy(e => e.SourcePawnId))
-                    C(g.Key, "slimed", g.Select(e => e.TargetPawnId).Distinct().Count());
+                    AddChampionStat(g.Key, "slimed", g.Select(e => e.TargetPawnId).Distinct().Count());
                 foreach (var e in applied.Where(e =>
                     e.EffectType == StatusEffectType.DuelBonus && Base(e.TargetPawnId) == "sakor"))
-                    C(e.TargetPawnId, "swag_bonus", Math.Max(1, e.Value));
+                    AddChampionStat(e.TargetPawnId, "swag_bonus", Math.Max(1, e.Value));
                 foreach (var e in events.OfType<SummonAuraEvent>())
                     if (e.AuraType == "Paralyze" && e.AffectedPawnIds != null && Base(e.SummonPawnId) == "kyria_cat")
-                        C(e.SummonPawnId, "cat_paralyzed", e.AffectedPawnIds.Distinct().Count(id => Enemies(e.SummonPawnId, id)));
+                        AddChampionStat(e.SummonPawnId, "cat_paralyzed", e.AffectedPawnIds.Distinct().Count(id => Enemies(e.SummonPawnId, id)));
                 foreach (var e in events.OfType<StatusEffectExpiredEvent>()
                     .Where(e => Base(e.SourcePawnId) == "lyegaia" && !string.IsNullOrEmpty(e.SourceSpellId) && e.SourceSpellId.Contains("cleanse")))
-                    C(e.SourcePawnId, "states_cleansed");
+                    AddChampionStat(e.SourcePawnId, "states_cleansed");
 
                 // ---- displacements, swaps and the summon's steps --------------------------------
                 var displaced = events.OfType<DisplacementEvent>().ToList();
@@ -818,27 +818,27 @@ namespace Jaldeno.Core.Achievements
                 {
                     var owner = Owner(e.CasterId);
                     var king = owner == null ? null : KingOf(_post, owner);
-                    if (king != null && king.Position.Equals(e.From)) C(e.CasterId, "sound_king");
+                    if (king != null && king.Position.Equals(e.From)) AddChampionStat(e.CasterId, "sound_king");
                 }
                 foreach (var g in displaced.Where(e => (Is(e.SpellId, "hook") || Is(e.SpellId, "hook_gold")) && Enemies(e.CasterId, e.TargetPawnId)).GroupBy(e => e.CasterId))
-                    C(g.Key, "hooked", g.Select(e => e.TargetPawnId).Distinct().Count());
+                    AddChampionStat(g.Key, "hooked", g.Select(e => e.TargetPawnId).Distinct().Count());
                 foreach (var g in displaced.Where(e => Is(e.SpellId, "hook_gold")).GroupBy(e => e.CasterId))
-                    if (g.Select(e => e.TargetPawnId).Distinct().Count() >= 2) C(g.Key, "hook_gold_multi");
+                    if (g.Select(e => e.TargetPawnId).Distinct().Count() >= 2) AddChampionStat(g.Key, "hook_gold_multi");
                 foreach (var e in events.OfType<SummonMoveEvent>().Where(e => Is(e.SpellId, "kyria_attaque")))
                 {
                     var owner = Owner(e.CasterId) ?? Owner(e.SummonPawnId);
                     if (owner != null && _playerIds.Where(id => id != owner).Select(id => KingOf(_pre, id)).Any(k => k != null && k.Position.DistanceTo(e.To) <= 1))
-                        T(owner).Inc(ChampionChallenges.Key("kyria", "charge_king"));
+                        TallyOf(owner).Inc(ChampionChallenges.Key("kyria", "charge_king"));
                 }
                 foreach (var g in events.OfType<DamageEvent>().Where(e => Is(e.SourceSpellId, "laser") && Enemies(e.SourcePawnId, e.TargetPawnId)).GroupBy(e => e.SourcePawnId))
-                    if (g.Select(e => e.TargetPawnId).Distinct().Count() >= 2) C(g.Key, "laser_multi");
+                    if (g.Select(e => e.TargetPawnId).Distinct().Count() >= 2) AddChampionStat(g.Key, "laser_multi");
 
                 // Every immediate cast and every impact of the turn, to test the bond dashes against.
-                var swapped = new List<(string Caster, Position From, List<Position> Targets, string Spell)>();
+                var castsAndImpacts = new List<(string Caster, Position From, List<Position> Targets, string Spell)>();
                 foreach (var cast in events.OfType<SpellCastEvent>().Where(e => !e.IsDelayed))
-                    swapped.Add((cast.CasterId, cast.TargetPosition, cast.AffectedTiles, cast.SpellId));
+                    castsAndImpacts.Add((cast.CasterId, cast.TargetPosition, cast.AffectedTiles, cast.SpellId));
                 foreach (var impact in events.OfType<SpellImpactEvent>())
-                    swapped.Add((impact.CasterId, impact.TargetPosition, impact.AffectedTiles, impact.SpellId));
+                    castsAndImpacts.Add((impact.CasterId, impact.TargetPosition, impact.AffectedTiles, impact.SpellId));
 
                 foreach (var bond in events.OfType<SpellCastEvent>()
                     .Where(e => Is(e.SpellId, "joel_bond") && e.DashFromPosition.HasValue))
@@ -846,10 +846,10 @@ namespace Jaldeno.Core.Achievements
                     var caster = _pre.Pawns.FirstOrDefault(p => p.Id == bond.CasterId);
                     if (caster == null || caster.Shield > 0 || caster.HasEffect(StatusEffectType.Invulnerability)) continue;
                     var from = bond.DashFromPosition.Value;
-                    if (swapped.Any(t => Enemies(t.Caster, bond.CasterId) && Find(t.Caster)?.Spells?.FirstOrDefault(s => s.Id == t.Spell) is { } spell
+                    if (castsAndImpacts.Any(t => Enemies(t.Caster, bond.CasterId) && Find(t.Caster)?.Spells?.FirstOrDefault(s => s.Id == t.Spell) is { } spell
                                          && spell.Type == SpellType.Swap && !spell.NoDamage
                                          && (spell.DamageTargetOnly ? t.From.Equals(from) : t.Targets?.Any(p => p.Equals(from)) == true)))
-                        C(bond.CasterId, "bond_dodges");
+                        AddChampionStat(bond.CasterId, "bond_dodges");
                 }
 
                 // ---------------------------------------------------------- economy
@@ -862,22 +862,22 @@ namespace Jaldeno.Core.Achievements
                     if (d.EnergyCollectedAmount > 0 && !string.IsNullOrEmpty(d.WinnerId)) Credit(d.WinnerId, d.EnergyCollectedAmount);
                 foreach (var kv in byPawn)
                 {
-                    C(kv.Key, "energy", kv.Value);
+                    AddChampionStat(kv.Key, "energy", kv.Value);
                     if (Base(kv.Key) == "shark" && (_post.Pawns.FirstOrDefault(p => p.Id == kv.Key)?.HasEffect(StatusEffectType.DoubleHarvest) == true
                         || _pre.Pawns.FirstOrDefault(p => p.Id == kv.Key)?.HasEffect(StatusEffectType.DoubleHarvest) == true))
-                        C(kv.Key, "harvest_extra", kv.Value / 2);
+                        AddChampionStat(kv.Key, "harvest_extra", kv.Value / 2);
                 }
                 foreach (var e in events.OfType<EnergyStealEvent>().Where(e => Base(e.SourcePawnId) == "tioo"))
-                    C(e.SourcePawnId, "stolen", Math.Max(0, e.Amount));
+                    AddChampionStat(e.SourcePawnId, "stolen", Math.Max(0, e.Amount));
 
                 // ---------------------------------------------------------- shadows, crystal
                 var preIds = new HashSet<string>(_pre.Pawns.Select(p => p.Id));
                 foreach (var pawn in _post.Pawns.Where(p => p.IsShadow && !preIds.Contains(p.Id)))
-                    C(pawn.Id, "shadows");
+                    AddChampionStat(pawn.Id, "shadows");
                 foreach (var pawn in _post.Pawns.Where(p => p.IsAlive && Base(p.Id) == "jeel"))
                     if ((pawn.StatusEffects.Where(s => s.Type == StatusEffectType.Cristallisation).Select(s => s.Value).DefaultIfEmpty(0).Max()) >= 8)
                     {
-                        var t = T(pawn.PlayerId);
+                        var t = TallyOf(pawn.PlayerId);
                         var key = "g.jeel_crystal8";
                         if (t.Get(key) <= 0) { t.Inc(key); t.Inc(ChampionChallenges.Key("jeel", "crystal8")); }
                     }

@@ -71,7 +71,7 @@ public class PlayerDraftState
     public bool HasValidSlots()
     {
         if (PickSlots == null || Picks == null || PickSlots.Count < Picks.Count) return false;
-        var seen = new System.Collections.Generic.HashSet<int>();
+        var seen = new HashSet<int>();
         for (int i = 0; i < Picks.Count; i++)
         {
             int s = PickSlots[i];
@@ -142,7 +142,7 @@ public class PlayerDraftState
         bool existingValid = PickSlots != null && PickSlots.Count >= pickIndex;
         if (existingValid)
         {
-            var seen = new System.Collections.Generic.HashSet<int>();
+            var seen = new HashSet<int>();
             for (int i = 0; i < pickIndex; i++)
             {
                 if (PickSlots[i] < 0 || PickSlots[i] >= slotCount || !seen.Add(PickSlots[i]))

@@ -95,8 +95,7 @@ public class MapDefinition
         if (x < 0 || x >= Width || y < 0 || y >= Height)
             return false;
         
-        var tile = GetTile(x, y);
-        return tile != default(TileType);
+        return GetTile(x, y) != TileType.Hole;
     }
     
     /// <summary>Get spawn points for a specific team</summary>

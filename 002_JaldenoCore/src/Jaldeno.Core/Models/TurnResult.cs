@@ -110,10 +110,8 @@ public class TurnResult
             filteredEvents.Add(evt);
         }
 
-        GameState filteredState;
-
         // Override: if an enemy pawn is invisible, always hide its final position.
-        filteredState = NewState.Clone();
+        var filteredState = NewState.Clone();
         foreach (var pawn in filteredState.Pawns)
         {
             if (!IsAllyOf(GetPawnOwner(pawn.Id), playerId, state) && pawn.HasEffect(StatusEffectType.Invisibility))
@@ -136,7 +134,7 @@ public class TurnResult
     }
 
     /// <summary> Returns true if ownerPlayer is the same as playerId or an ally. </summary>
-    private static bool IsAllyOf(string ownerPlayer, string playerId, GameState? state)
+    internal static bool IsAllyOf(string ownerPlayer, string playerId, GameState? state)
     {
         if (ownerPlayer == playerId) return true;
         if (state == null) return false;
@@ -144,18 +142,12 @@ public class TurnResult
     }
 
     /// <summary> Extract player id from pawn id like "player1_0". </summary>
-    private static string GetPawnOwner(string pawnId)
+    internal static string GetPawnOwner(string pawnId)
     {
         if (string.IsNullOrEmpty(pawnId)) return string.Empty;
         var idx = pawnId.IndexOf('_');
         return idx < 0 ? pawnId : pawnId[..idx];
     }
-
-    /// <summary>Internal alias for <see cref="GetPawnOwner"/> — shared helper for the filters.</summary>
-    internal static string ExtractPawnOwner(string pawnId) => GetPawnOwner(pawnId);
-
-    /// <summary>Internal alias for <see cref="IsAllyOf"/> — shared helper for the filters.</summary>
-    internal static bool IsAllyOfPublic(string ownerPlayer, string playerId, GameState? state) => IsAllyOf(ownerPlayer, playerId, state);
 }
 
 // ───────────────────────────────────────────────────────────────
@@ -176,7 +168,7 @@ public static class GameStateFilter
         var filtered = state.Clone();
         foreach (var pawn in filtered.Pawns)
         {
-            if (!TurnResult.IsAllyOfPublic(TurnResult.ExtractPawnOwner(pawn.Id), observerPlayerId, state)
+            if (!TurnResult.IsAllyOf(TurnResult.GetPawnOwner(pawn.Id), observerPlayerId, state)
                 && pawn.HasEffect(StatusEffectType.Invisibility))
             {
                 pawn.Position = new Position(-1, -1);
@@ -184,7 +176,7 @@ public static class GameStateFilter
         }
         foreach (var pending in filtered.PendingDelayedSpells)
         {
-            if (!TurnResult.IsAllyOfPublic(TurnResult.ExtractPawnOwner(pending.CasterId), observerPlayerId, state))
+            if (!TurnResult.IsAllyOf(TurnResult.GetPawnOwner(pending.CasterId), observerPlayerId, state))
             {
                 // Hide pending spell positions from the observer when the caster is invisible.
                 // The caster's OWN observer sees their pending spell; opponents do not.
@@ -213,13 +205,13 @@ public static class GameStateFilter
         foreach (var pending in filtered.PendingDelayedSpells)
         {
             if (pending.IsTargetHidden
-                && !TurnResult.IsAllyOfPublic(TurnResult.ExtractPawnOwner(pending.CasterId), observerPlayerId, alliances))
+                && !TurnResult.IsAllyOf(TurnResult.GetPawnOwner(pending.CasterId), observerPlayerId, alliances))
             {
                 pending.TargetPosition = new Position(-1, -1);
             }
         }
         filtered.TileEffects.RemoveAll(te => te != null
             && te.IsHidden
-            && !TurnResult.IsAllyOfPublic(TurnResult.ExtractPawnOwner(te.SourcePawnId), observerPlayerId, alliances));
+            && !TurnResult.IsAllyOf(TurnResult.GetPawnOwner(te.SourcePawnId), observerPlayerId, alliances));
     }
 }

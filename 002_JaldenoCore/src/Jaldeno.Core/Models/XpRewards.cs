@@ -17,8 +17,8 @@ namespace Jaldeno.Core.Models
         public static int ComputeMatchXp(int turnsPlayed, bool isWinner)
         {
             if (turnsPlayed < 0) turnsPlayed = 0;
-            int earlyTurns = System.Math.Min(turnsPlayed, 5);
-            int midTurns = System.Math.Max(0, System.Math.Min(turnsPlayed, 15) - 5);
+            int earlyTurns = Math.Min(turnsPlayed, 5);
+            int midTurns = Math.Max(0, Math.Min(turnsPlayed, 15) - 5);
             int xp = earlyTurns * 2 + midTurns;
             if (isWinner) xp += MatchWinBonus;
             return xp;
