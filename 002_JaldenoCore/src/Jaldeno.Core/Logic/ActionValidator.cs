@@ -10,7 +10,7 @@ namespace Jaldeno.Core.Logic
     /// </summary>
     public class ActionValidator
     {
-        private const int MaxMovesPerTurn = 3;
+        private const int MaxActiveChampionsPerTurn = 3;
 
         private GameState _cacheState;
         private Dictionary<Pawn, HashSet<Position>> _moveTilesCache;
@@ -109,8 +109,8 @@ namespace Jaldeno.Core.Logic
                 return ValidationResult.Fail("Action vide");
             if (state.Players.FirstOrDefault(p => p.Id == actions.PlayerId) == null)
                 return ValidationResult.Fail("Joueur introuvable");
-            if (CountActiveChampions(actions.Actions) > MaxMovesPerTurn)
-                return ValidationResult.Fail($"Vous ne pouvez déplacer ou utiliser que {MaxMovesPerTurn} champions ce tour");
+            if (CountActiveChampions(actions.Actions) > MaxActiveChampionsPerTurn)
+                return ValidationResult.Fail($"Vous ne pouvez déplacer ou utiliser que {MaxActiveChampionsPerTurn} champions ce tour");
 
             var list = actions.Actions;
             // One move / one cast per pawn.
@@ -204,8 +204,8 @@ namespace Jaldeno.Core.Logic
                 if (!result.IsValid) return result;
                 if (action.Type == ActionType.CastSpell)
                 {
-                    var ctx = ValidateSpellInContext(state, actions.PlayerId, action, actions.Actions);
-                    if (!ctx.IsValid) return ctx;
+                    var contextResult = ValidateSpellInContext(state, actions.PlayerId, action, actions.Actions);
+                    if (!contextResult.IsValid) return contextResult;
                 }
             }
 
@@ -281,8 +281,8 @@ namespace Jaldeno.Core.Logic
                 var simulated = new List<GameAction>(pendingActions);
                 ApplyDedup(simulated, action);
                 simulated.Add(action);
-                if (CountActiveChampions(simulated) > MaxMovesPerTurn)
-                    return ValidationResult.Fail($"Vous ne pouvez déplacer ou utiliser que {MaxMovesPerTurn} champions ce tour");
+                if (CountActiveChampions(simulated) > MaxActiveChampionsPerTurn)
+                    return ValidationResult.Fail($"Vous ne pouvez déplacer ou utiliser que {MaxActiveChampionsPerTurn} champions ce tour");
             }
 
             switch (action.Type)
@@ -516,14 +516,14 @@ namespace Jaldeno.Core.Logic
         public static ReservedEnergyBreakdown ComputeReservedEnergyBreakdown(GameState state, List<GameAction> pendingActions,
             List<TDSendableEnemy> enemyCatalog = null)
         {
-            var bd = new ReservedEnergyBreakdown();
+            var breakdown = new ReservedEnergyBreakdown();
             foreach (var a in pendingActions)
             {
                 if (a.Type == ActionType.Evolve)
                 {
                     var pawn = FindPawnById(state, a.TargetPawnId);
                     if (pawn != null)
-                        bd.Evolve += pawn.Level == EvolutionLevel.Bronze ? pawn.EvolutionCostSilver : pawn.EvolutionCostGold;
+                        breakdown.Evolve += pawn.Level == EvolutionLevel.Bronze ? pawn.EvolutionCostSilver : pawn.EvolutionCostGold;
                 }
                 else if (a.Type == ActionType.Resurrect)
                 {
@@ -532,7 +532,7 @@ namespace Jaldeno.Core.Logic
                     if (!free)
                     {
                         var target = FindPawnById(state, a.TargetPawnId);
-                        if (target != null) bd.Resurrect += target.RespawnCost;
+                        if (target != null) breakdown.Resurrect += target.RespawnCost;
                     }
                 }
                 else if (a.Type == ActionType.CastSpell)
@@ -547,7 +547,7 @@ namespace Jaldeno.Core.Logic
                         }
                     }
                     if (spell != null && spell.EnergyCost > 0)
-                        bd.Spell += spell.EnergyCost;
+                        breakdown.Spell += spell.EnergyCost;
                 }
                 else if (a.Type == ActionType.SendEnemy)
                 {
@@ -560,10 +560,10 @@ namespace Jaldeno.Core.Logic
                             if (e.EnemyId == a.SpellId) { sendable = e; break; }
                         }
                     }
-                    if (sendable != null) bd.SendEnemy += sendable.SendCost;
+                    if (sendable != null) breakdown.SendEnemy += sendable.SendCost;
                 }
             }
-            return bd;
+            return breakdown;
         }
 
         private static Pawn FindPawnById(GameState state, string id)
@@ -586,8 +586,8 @@ namespace Jaldeno.Core.Logic
         {
             // Check if this pawn already has a pending move
             var existingMoves = pendingActions.Where(a => a.Type == ActionType.Move).Select(a => a.PawnId).Distinct().ToList();
-            if (!existingMoves.Contains(action.PawnId) && existingMoves.Count >= MaxMovesPerTurn)
-                return ValidationResult.Fail($"Vous ne pouvez déplacer ou utiliser que {MaxMovesPerTurn} champions ce tour");
+            if (!existingMoves.Contains(action.PawnId) && existingMoves.Count >= MaxActiveChampionsPerTurn)
+                return ValidationResult.Fail($"Vous ne pouvez déplacer ou utiliser que {MaxActiveChampionsPerTurn} champions ce tour");
 
             var targetPos = action.TargetPosition;
             var occupant = state.GetPawnAt(targetPos);
@@ -720,13 +720,13 @@ namespace Jaldeno.Core.Logic
 
             if (spell.AllyTargetOnly)
             {
-                var targetPawnLive = state.Pawns.Any(p =>
+                var allyOnTarget = state.Pawns.Any(p =>
                 {
                     if (!p.IsAlive || p.PlayerId != playerId || p.Id == action.PawnId) return false;
                     var allyPos = pendingActions.FirstOrDefault(a => a.PawnId == p.Id && a.Type == ActionType.Move)?.TargetPosition ?? p.Position;
                     return allyPos == action.TargetPosition;
                 });
-                if (!targetPawnLive)
+                if (!allyOnTarget)
                     return ValidationResult.Fail($"{spell.Name} doit viser un allié");
             }
 
@@ -806,7 +806,7 @@ namespace Jaldeno.Core.Logic
 
             // One resurrection per pawn per round
             if (pendingActions.Any(a => a.Type == ActionType.Resurrect && a.PawnId == action.PawnId && a.TargetPawnId != action.TargetPawnId))
-                return ValidationResult.Fail($"Une seule résurrection par tour pour ce champion");
+                return ValidationResult.Fail("Une seule résurrection par tour pour ce champion");
 
             // The revived pawn's tile must be walkable, next to the reviver's planned position,
             // and not taken by an ally.
@@ -867,22 +867,22 @@ namespace Jaldeno.Core.Logic
             var reservedPlayer = new PlayerActions { PlayerId = playerId, Actions = actions ?? new List<GameAction>() };
             var actionsPerPlayer = new List<PlayerActions> { reservedPlayer };
 
-            foreach (var king in state.Pawns.ToList())
+            foreach (var champion in state.Pawns.ToList())
             {
-                if (!king.IsAlive || king.IsSummon || king.PlayerId != playerId) continue;
-                var passive = king.FindAvailableSpell(sp => sp.IsPassive && sp.IsSummonCharge);
-                if (passive == null)
+                if (!champion.IsAlive || champion.IsSummon || champion.PlayerId != playerId) continue;
+                var chargeSpell = champion.FindAvailableSpell(sp => sp.IsPassive && sp.IsSummonCharge);
+                if (chargeSpell == null)
                 {
                     foreach (var a in reservedPlayer.Actions)
                     {
-                        if (a.Type != ActionType.CastSpell || a.PawnId != king.Id) continue;
-                        var s = king.FindAvailableSpellById(a.SpellId);
-                        if (s != null && s.IsSummonCharge) { passive = s; break; }
+                        if (a.Type != ActionType.CastSpell || a.PawnId != champion.Id) continue;
+                        var s = champion.FindAvailableSpellById(a.SpellId);
+                        if (s != null && s.IsSummonCharge) { chargeSpell = s; break; }
                     }
                 }
-                if (passive == null) continue;
+                if (chargeSpell == null) continue;
                 foreach (var move in TurnResolver.ComputeSummonChargeMoves(
-                             state, actionsPerPlayer, king, passive, out _))
+                             state, actionsPerPlayer, champion, chargeSpell, out _))
                 {
                     charged[move.Summon.Id] = move.To;
                 }
@@ -1198,19 +1198,19 @@ namespace Jaldeno.Core.Logic
             return ValidationResult.Success();
         }
 
-        private ValidationResult ValidateResurrect(GameState state, Pawn king, GameAction action, string playerId)
+        private ValidationResult ValidateResurrect(GameState state, Pawn reviver, GameAction action, string playerId)
         {
-            if (!king.CanResurrectNow)
+            if (!reviver.CanResurrectNow)
             {
-                if (king.CanResurrect)
-                    return ValidationResult.Fail($"{king.Name} doit être au niveau 3 pour ressusciter");
+                if (reviver.CanResurrect)
+                    return ValidationResult.Fail($"{reviver.Name} doit être au niveau 3 pour ressusciter");
                 if (state.Pawns.Any(p => p.PlayerId == playerId && p.IsKing && p.IsAlive))
                     return ValidationResult.Fail("Seuls les rois peuvent ressusciter");
             }
-            if (king.HasEffect(StatusEffectType.Stun))
-                return ValidationResult.Fail($"{king.Name} est étourdi et ne peut pas ressusciter");
-            if (king.HasEffect(StatusEffectType.Silence))
-                return ValidationResult.Fail($"{king.Name} est réduit au silence et ne peut pas ressusciter");
+            if (reviver.HasEffect(StatusEffectType.Stun))
+                return ValidationResult.Fail($"{reviver.Name} est étourdi et ne peut pas ressusciter");
+            if (reviver.HasEffect(StatusEffectType.Silence))
+                return ValidationResult.Fail($"{reviver.Name} est réduit au silence et ne peut pas ressusciter");
             if (string.IsNullOrEmpty(action.TargetPawnId))
                 return ValidationResult.Fail("Aucun pion cible spécifié pour la résurrection");
 
@@ -1225,14 +1225,14 @@ namespace Jaldeno.Core.Logic
                 return ValidationResult.Fail("Impossible de ressusciter un pion ennemi");
 
             var player = state.Players.First(p => p.Id == playerId);
-            int cost = !king.IsKing && king.CanResurrectNow ? 0 : deadPawn.RespawnCost;
+            int cost = !reviver.IsKing && reviver.CanResurrectNow ? 0 : deadPawn.RespawnCost;
             if (player.Energy < cost)
                 return ValidationResult.Fail($"Pas assez d'énergie pour ressusciter {deadPawn.Name} (besoin de {cost}, disponible : {player.Energy})");
 
             return ValidationResult.Success();
         }
 
-        private ValidationResult ValidateEvolve(GameState state, Pawn king, GameAction action, string playerId)
+        private ValidationResult ValidateEvolve(GameState state, Pawn pawn, GameAction action, string playerId)
         {
             if (string.IsNullOrEmpty(action.TargetPawnId))
                 return ValidationResult.Fail("Aucun pion cible spécifié pour l'évolution");

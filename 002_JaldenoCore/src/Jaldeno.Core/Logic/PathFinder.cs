@@ -182,10 +182,10 @@ namespace Jaldeno.Core.Logic
                 // Enumerate all offsets within Manhattan distance [minRange, maxRange].
                 for (int dx = -maxRange; dx <= maxRange; dx++)
                 {
-                    int remainY = maxRange - System.Math.Abs(dx);
+                    int remainY = maxRange - Math.Abs(dx);
                     for (int dy = -remainY; dy <= remainY; dy++)
                     {
-                        int dist = System.Math.Abs(dx) + System.Math.Abs(dy);
+                        int dist = Math.Abs(dx) + Math.Abs(dy);
                         if (dist < minRange) continue;
 
                         var next = new Position(pos.X + dx, pos.Y + dy);

@@ -1,10 +1,10 @@
-using System.Collections.Generic;
+using Jaldeno.Core.Models;
 
 namespace Jaldeno.Core.Logic
 {
     public class SpellExecutionResult
     {
-        public List<Jaldeno.Core.Models.TurnEvent> Effects { get; set; } = new List<Jaldeno.Core.Models.TurnEvent>();
-        public List<Jaldeno.Core.Models.Position> AffectedTiles { get; set; } = new List<Jaldeno.Core.Models.Position>();
+        public List<TurnEvent> Effects { get; set; } = new List<TurnEvent>();
+        public List<Position> AffectedTiles { get; set; } = new List<Position>();
     }
 }

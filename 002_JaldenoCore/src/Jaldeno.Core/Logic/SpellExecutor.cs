@@ -158,11 +158,11 @@ namespace Jaldeno.Core.Logic
         /// </summary>
         private void ExecuteBombReactivation(GameState state, Pawn caster, Spell spell, SpellExecutionResult result)
         {
-            var byCaster = caster.FindAvailableSpell(s => s.LeavesBombMark)
+            var bombMarkSpell = caster.FindAvailableSpell(s => s.LeavesBombMark)
                 ?? caster.Spells.FirstOrDefault(s => s.LeavesBombMark);
-            if (byCaster == null) return;
+            if (bombMarkSpell == null) return;
 
-            var detonationSpell = byCaster.Clone();
+            var detonationSpell = bombMarkSpell.Clone();
             detonationSpell.Id = spell.Id;
             detonationSpell.Name = spell.Name;
 
@@ -525,7 +525,7 @@ namespace Jaldeno.Core.Logic
             string sourceSpellId,
             string sourcePawnId,
             GameState state,
-            Models.TurnResult turnResult,
+            TurnResult turnResult,
             ref int eventOrder)
         {
             bool stackable = type == StatusEffectType.DuelBonus || type == StatusEffectType.DuelMalus;
@@ -622,15 +622,15 @@ namespace Jaldeno.Core.Logic
 
             // Le joueur a déjà atteint son maximum d'invocations de ce type (2 avec la relance ×2) :
             // un pion existant est déplacé sur la case ciblée.
-            var oldest = FindSummonToRelocate(state, caster, spell, targetPosition);
-            if (oldest != null)
+            var summonToRelocate = FindSummonToRelocate(state, caster, spell, targetPosition);
+            if (summonToRelocate != null)
             {
-                var fromPos = oldest.Position;
+                var fromPos = summonToRelocate.Position;
                 var relocatePath = PathFinder.FindBfsPath(state, fromPos, targetPosition) ?? PathFinder.BuildStraightPath(fromPos, targetPosition);
-                oldest.Position = targetPosition;
+                summonToRelocate.Position = targetPosition;
                 result.Effects.Add(new SummonMoveEvent
                 {
-                    SummonPawnId = oldest.Id,
+                    SummonPawnId = summonToRelocate.Id,
                     CasterId = caster.Id,
                     SpellId = spell.Id,
                     From = fromPos,
@@ -948,8 +948,8 @@ namespace Jaldeno.Core.Logic
             int closestDist = int.MaxValue;
             foreach (var spawn in teamSpawns)
             {
-                var tile = state.GetPawnsAt(spawn.Position);
-                bool occupied = tile.Any(o => state.AreAllies(o.PlayerId, displacedPawn.PlayerId));
+                var occupants = state.GetPawnsAt(spawn.Position);
+                bool occupied = occupants.Any(o => state.AreAllies(o.PlayerId, displacedPawn.PlayerId));
                 if (occupied) continue;
                 int dist = displacedPawn.Position.DistanceTo(spawn.Position);
                 if (dist < closestDist) { closestDist = dist; closest = spawn.Position; }
@@ -1205,7 +1205,7 @@ namespace Jaldeno.Core.Logic
             int dx = to.X - from.X;
             int dy = to.Y - from.Y;
             if (dx == 0 && dy == 0) return new Position(0, 1);
-            if (System.Math.Abs(dy) >= System.Math.Abs(dx))
+            if (Math.Abs(dy) >= Math.Abs(dx))
                 return new Position(0, dy > 0 ? 1 : -1);
             return new Position(dx > 0 ? 1 : -1, 0);
         }
@@ -1325,7 +1325,7 @@ namespace Jaldeno.Core.Logic
             int dy = targetPos.Y - casterPos.Y;
 
             int fdx, fdy;
-            if (System.Math.Abs(dy) >= System.Math.Abs(dx))
+            if (Math.Abs(dy) >= Math.Abs(dx))
             {
                 fdx = 0;
                 fdy = dy >= 0 ? 1 : -1;
@@ -1388,7 +1388,7 @@ namespace Jaldeno.Core.Logic
             int dy = targetPos.Y - casterPos.Y;
 
             int fdx, fdy;
-            if (System.Math.Abs(dy) >= System.Math.Abs(dx))
+            if (Math.Abs(dy) >= Math.Abs(dx))
             {
                 fdx = 0;
                 fdy = dy >= 0 ? 1 : -1;
@@ -1421,7 +1421,7 @@ namespace Jaldeno.Core.Logic
 
             for (int dx = -size; dx <= size; dx++)
             {
-                int maxDy = size - System.Math.Abs(dx);
+                int maxDy = size - Math.Abs(dx);
                 for (int dy = -maxDy; dy <= maxDy; dy++)
                     tiles.Add(new Position(center.X + dx, center.Y + dy));
             }
