@@ -97,12 +97,12 @@ namespace Jaldeno.Core.Logic
         {
             _config = config;
             // Additive threat-overlay bonus, weighted by the puzzle's win conditions.
-            bool plannedDeath = config.winConditions.Exists(r => r.Condition == PuzzleWinConditionType.SurviveNTurns
+            bool hasOtherGoal = config.winConditions.Exists(r => r.Condition == PuzzleWinConditionType.SurviveNTurns
                 || r.Condition == PuzzleWinConditionType.DontLoseAnyPawn
                 || r.Condition == PuzzleWinConditionType.KillAllEnemyChampions
                 || r.Condition == PuzzleWinConditionType.CollectNOrbs);
             bool killKing = config.winConditions.Exists(r => r.Condition == PuzzleWinConditionType.KillEnemyKing);
-            _threatBonusWeight = plannedDeath ? ThreatBonusWeight
+            _threatBonusWeight = hasOtherGoal ? ThreatBonusWeight
                                 : killKing ? ThreatBonusWeightKillKing : 0f;
         }
 
@@ -290,15 +290,13 @@ namespace Jaldeno.Core.Logic
             var perPawnOptions = new List<List<List<GameAction>>>();
             foreach (var pawn in aiPawns)
             {
-                int maxOpts = MaxMovesPerPawn;
-                int maxT = MaxSpellTargets;
-                var pawnOptions = GeneratePawnOptions(state, pawn, aiPlayerId, playerActions, maxOpts, maxT);
+                var pawnOptions = GeneratePawnOptions(state, pawn, aiPlayerId, playerActions, MaxMovesPerPawn, MaxSpellTargets);
                 perPawnOptions.Add(pawnOptions);
             }
 
             // Build all combinations: for each combo of pawns taking actions, enumerate cartesian product
-            int playerActionCount = Math.Min(aiPawns.Count, _config.actionsPerTurn);
-            var pawnCombinations = GetCombinations(aiPawns.Count, playerActionCount);
+            int actingPawnCount = Math.Min(aiPawns.Count, _config.actionsPerTurn);
+            var pawnCombinations = GetCombinations(aiPawns.Count, actingPawnCount);
 
             bool wonViaKill = false; // stop once a line kills the player king with the AI king alive
             foreach (var combo in pawnCombinations)
@@ -350,9 +348,9 @@ namespace Jaldeno.Core.Logic
                                 Score = score
                             });
                             // A line that kills the player king while the AI king survives ends the search.
-                            var evKing1 = result.NewState.GetKing("player1");
-                            var evAi = result.NewState.GetKing(aiPlayerId);
-                            if (evKing1 != null && !evKing1.IsAlive && evAi != null && evAi.IsAlive)
+                            var playerKing = result.NewState.GetKing("player1");
+                            var aiKing = result.NewState.GetKing(aiPlayerId);
+                            if (playerKing != null && !playerKing.IsAlive && aiKing != null && aiKing.IsAlive)
                             { wonViaKill = true; break; }
                         }
                         catch
@@ -447,7 +445,7 @@ namespace Jaldeno.Core.Logic
             {
                 var pawnOpts = GeneratePawnOptions(state, pawn, playerId,
                     new PlayerActions { PlayerId = "player2" }, // dummy opp: no move-target planning
-                    maxMoves: 4, maxTargets: 3);
+                    maxMoves: MaxMovesPerPawnDepth2, maxTargets: MaxSpellTargetsDepth2);
                 foreach (var opt in pawnOpts)
                 {
                     if (opt.Count == 0) continue;
@@ -523,12 +521,11 @@ namespace Jaldeno.Core.Logic
                 foreach (var t in PathFinder.GetMoveTiles(state, pawn, null))
                 {
                     if (zone.Contains(t) || taken.Contains(t)) continue;
-                    var tilePos = t;
-                    int dist = tilePos.DistanceTo(pawn.Position);
+                    int dist = t.DistanceTo(pawn.Position);
                     if (best.HasValue && (dist > bestDist || (dist == bestDist &&
-                        (tilePos.X > best.Value.X || (tilePos.X == best.Value.X && tilePos.Y >= best.Value.Y)))))
+                        (t.X > best.Value.X || (t.X == best.Value.X && t.Y >= best.Value.Y)))))
                         continue;
-                    best = tilePos;
+                    best = t;
                     bestDist = dist;
                 }
                 if (best.HasValue)
@@ -596,24 +593,24 @@ namespace Jaldeno.Core.Logic
         //  - caster-moving spells within mobility + range
         //  - Summon: enemy casts a summon whose duel wins vs King, at effective mobility + Range
         //  - Slam: enemy casts Slam area covering King's tile
-        private static bool KingInEnemyReachNextTurn(Jaldeno.Core.Models.GameState state, Jaldeno.Core.Models.Pawn king)
+        private static bool KingInEnemyReachNextTurn(GameState state, Pawn king)
         {
-            bool invuln = king.HasEffect(Jaldeno.Core.Models.StatusEffectType.Invulnerability);
+            bool invuln = king.HasEffect(StatusEffectType.Invulnerability);
             foreach (var e in state.Pawns)
             {
                 if (!e.IsAlive || !state.AreEnemies(e.PlayerId, king.PlayerId)) continue;
                 int dist = e.Position.DistanceTo(king.Position);
                 int mob = e.IsMovementBlocked ? 0 : e.EffectiveMobility;
                 int duelScore = _duelCalc.GetEffectiveDuelScore(e);
-                bool eWin = e.HasEffect(Jaldeno.Core.Models.StatusEffectType.WinAllDuels);
+                bool eWin = e.HasEffect(StatusEffectType.WinAllDuels);
 
                 // 1. Walk-in duel: enemy can physically land on King
                 if (mob > 0 && dist <= mob && Beats(duelScore, eWin, king))
                     return true;
 
                 // 2. Silenced/Stunned pawns can't cast - skip 3 and 4.
-                if (e.HasEffect(Jaldeno.Core.Models.StatusEffectType.Silence) ||
-                    e.HasEffect(Jaldeno.Core.Models.StatusEffectType.Stun))
+                if (e.HasEffect(StatusEffectType.Silence) ||
+                    e.HasEffect(StatusEffectType.Stun))
                     continue;
                 foreach (var s in e.Spells)
                 {
@@ -623,15 +620,15 @@ namespace Jaldeno.Core.Logic
 
                     // 3. Summon spell whose summon wins the duel vs King.
                     //    Reach = caster mob + spell Range.
-                    if (s.Type == Jaldeno.Core.Models.SpellType.Summon &&
+                    if (s.Type == SpellType.Summon &&
                         !string.IsNullOrEmpty(s.SummonPawnId) &&
                         dist <= mob + s.Range && SummonWinsDuel(s, king))
                         return true;
 
                     // 4. Direct AoE slam: enemy can cast on King's tile and King isn't Invulnerable.
                     //    Skipped for NoDamage spells.
-                    if (s.Type == Jaldeno.Core.Models.SpellType.Slam && !s.NoDamage && !invuln &&
-                        dist <= mob + s.Range + System.Math.Max(s.AreaWidth, s.AreaHeight) / 2) // approx radius
+                    if (s.Type == SpellType.Slam && !s.NoDamage && !invuln &&
+                        dist <= mob + s.Range + Math.Max(s.AreaWidth, s.AreaHeight) / 2) // approx radius
                         return true;
                 }
             }
@@ -700,8 +697,8 @@ namespace Jaldeno.Core.Logic
                 perPawnOptions.Add(pawnOptions);
             }
 
-            int playerActionCount = Math.Min(aiPawns.Count, _config.actionsPerTurn);
-            var pawnCombinations = GetCombinations(aiPawns.Count, playerActionCount);
+            int actingPawnCount = Math.Min(aiPawns.Count, _config.actionsPerTurn);
+            var pawnCombinations = GetCombinations(aiPawns.Count, actingPawnCount);
 
             float best = float.MinValue;
             int optionsTried = 0;
@@ -868,18 +865,18 @@ namespace Jaldeno.Core.Logic
             baseMoveTiles.AddRange(moveTilesList);
 
             bool isSilenced = pawn.HasEffect(StatusEffectType.Silence) || pawn.HasEffect(StatusEffectType.Stun);
-            int aiEnergy = state.Players.FirstOrDefault(p => p.Id == ownerId)?.Energy ?? 0;
+            int ownerEnergy = state.Players.FirstOrDefault(p => p.Id == ownerId)?.Energy ?? 0;
             // Non-king, non-summon pawns below Gold evolve when energy allows.
-            bool kingCanEvolve = false;
-            int aiEvoCost = 0;
+            bool canEvolve = false;
+            int evolveCost = 0;
             if (!pawn.IsKing && !pawn.IsSummon && pawn.Level < EvolutionLevel.Gold)
             {
                 bool hasEvolvesOnCast = pawn.Spells.Any(s => s.EvolvesOnCast);
                 if (!hasEvolvesOnCast)
                 {
-                    aiEvoCost = pawn.Level == EvolutionLevel.Bronze ? pawn.EvolutionCostSilver : pawn.EvolutionCostGold;
-                    if (aiEvoCost >= 0 && aiEnergy >= aiEvoCost)
-                        kingCanEvolve = true;
+                    evolveCost = pawn.Level == EvolutionLevel.Bronze ? pawn.EvolutionCostSilver : pawn.EvolutionCostGold;
+                    if (evolveCost >= 0 && ownerEnergy >= evolveCost)
+                        canEvolve = true;
                 }
             }
 
@@ -889,7 +886,7 @@ namespace Jaldeno.Core.Logic
                 foreach (var dead in state.Pawns.Where(p => p.PlayerId == ownerId && !p.IsAlive && !p.IsKing))
                 {
                     int cost = dead.RespawnCost;
-                    if (aiEnergy >= cost) deadRespawnable.Add(dead);
+                    if (ownerEnergy >= cost) deadRespawnable.Add(dead);
                 }
 
             // No spell options when silenced
@@ -960,7 +957,7 @@ namespace Jaldeno.Core.Logic
                 }
 
                 // Evolution option
-                if (kingCanEvolve)
+                if (canEvolve)
                 {
                     var evo = new List<GameAction>();
                     if (moveAction != null) evo.Add(moveAction);
@@ -1110,24 +1107,24 @@ namespace Jaldeno.Core.Logic
                 {
                     // Rank placements: nearest the targeted king (or nearest target tile),
                     // then most valid neighbour tiles, then nearest any target tile.
-                    var kingP = state.Pawns.FirstOrDefault(p => p.IsKing && p.IsAlive
+                    var targetKing = state.Pawns.FirstOrDefault(p => p.IsKing && p.IsAlive
                         && targetPositions.Contains(p.Position));
-                    Position kingPos = kingP?.Position
+                    Position kingPos = targetKing?.Position
                         ?? (targetPositions.Count > 0 ? targetPositions.OrderBy(t => t.DistanceTo(casterPos)).First() : casterPos);
                     if (targets.Count > maxTargets)
                     {
-                        var score = new Func<Position, int>(p => summonOffsets.Select(o => state.IsValidPosition(p + o) ? 1 : 0).Sum()); // freedom to step off
+                        Func<Position, int> freeNeighbours = p => summonOffsets.Select(o => state.IsValidPosition(p + o) ? 1 : 0).Sum(); // freedom to step off
                         targets.Sort((a, b) =>
                         {
-                            int scmp = a.DistanceTo(kingPos).CompareTo(b.DistanceTo(kingPos));
-                            if (scmp != 0) return scmp;     // rank 1: nearest the King
-                            int fam = score(a), fbm = score(b);
-                            if (fam != fbm) return fbm.CompareTo(fam);
-                            int bams = targetPositions.Count > 0
+                            int kingCmp = a.DistanceTo(kingPos).CompareTo(b.DistanceTo(kingPos));
+                            if (kingCmp != 0) return kingCmp;     // rank 1: nearest the King
+                            int freeA = freeNeighbours(a), freeB = freeNeighbours(b);
+                            if (freeA != freeB) return freeB.CompareTo(freeA);
+                            int nearestA = targetPositions.Count > 0
                                 ? targetPositions.Min(t => a.DistanceTo(t)) : 0;
-                            int bbms = targetPositions.Count > 0
+                            int nearestB = targetPositions.Count > 0
                                 ? targetPositions.Min(t => b.DistanceTo(t)) : 0;
-                            return bams.CompareTo(bbms);
+                            return nearestA.CompareTo(nearestB);
                         });
                         targets = targets.Take(maxTargets).ToList();
                     }
@@ -1269,13 +1266,13 @@ namespace Jaldeno.Core.Logic
                                 if (opp.IsAlive) playerAlive++;
                                 else
                                 {
-                                    var was = killBaseline.Pawns.FirstOrDefault(o => o.Id == opp.Id);
-                                    if (was != null && was.IsAlive)
+                                    var baselinePawn = killBaseline.Pawns.FirstOrDefault(o => o.Id == opp.Id);
+                                    if (baselinePawn != null && baselinePawn.IsAlive)
                                     {
                                         // Higher-level pieces are worth more.
-                                        float s3 = 750f + (int)was.Level * 150f;
-                                        if (kingAlive) s3 -= 250f;
-                                        killScore += s3;
+                                        float killValue = 750f + (int)baselinePawn.Level * 150f;
+                                        if (kingAlive) killValue -= 250f;
+                                        killScore += killValue;
                                     }
                                 }
                             }
@@ -1322,8 +1319,8 @@ namespace Jaldeno.Core.Logic
                                     score += 800f;
                             }
                             // Also penalize the player staying alive (more chances to collect orbs)
-                            int player1Alive3 = newState.Pawns.Count(p => p.PlayerId == "player1" && p.IsAlive);
-                            score -= player1Alive3 * ActionActivityBonus;
+                            int player1Alive = newState.Pawns.Count(p => p.PlayerId == "player1" && p.IsAlive);
+                            score -= player1Alive * ActionActivityBonus;
                             break;
                         }
                 }
@@ -1334,13 +1331,13 @@ namespace Jaldeno.Core.Logic
             int aiAlive = newState.Pawns.Count(p => p.PlayerId == aiPlayerId && p.IsAlive);
             score += aiAlive * 50f;
 
-            var player1KingPolled = newState.GetKing("player1");
-            if (player1KingPolled != null && !player1KingPolled.IsAlive)
+            var playerKing = newState.GetKing("player1");
+            if (playerKing != null && !playerKing.IsAlive)
                 score += 8000f;
-            if (player1KingPolled != null && !player1KingPolled.IsAlive
+            if (playerKing != null && !playerKing.IsAlive
                 && aiKing != null && aiKing.IsAlive)
                 score += 7000f;
-            if (player1KingPolled != null && !player1KingPolled.IsAlive
+            if (playerKing != null && !playerKing.IsAlive
                 && (aiKing == null || !aiKing.IsAlive))
                 score += 15000f;
 
@@ -1353,19 +1350,19 @@ namespace Jaldeno.Core.Logic
                     int kingDeathOrder = 0;
                     foreach (var evt in result.Events)
                     {
-                        if (evt is DeathEvent deEv && deEv.PawnId == aiKing.Id) { kingDeathOrder = deEv.Order; break; }
-                        if (evt is DuelEvent dueEv)
+                        if (evt is DeathEvent death && death.PawnId == aiKing.Id) { kingDeathOrder = death.Order; break; }
+                        if (evt is DuelEvent duel)
                         {
                             bool aiDeadInDuel;
-                            if (dueEv.Participants != null)
-                                aiDeadInDuel = dueEv.Participants.Exists(dp => dp.PawnId == aiKing.Id && dp.Died);
+                            if (duel.Participants != null)
+                                aiDeadInDuel = duel.Participants.Exists(dp => dp.PawnId == aiKing.Id && dp.Died);
                             else
-                                aiDeadInDuel = (dueEv.Pawn1Id == aiKing.Id || dueEv.Pawn2Id == aiKing.Id)
-                                    && dueEv.WinnerId != aiKing.Id;
-                            if (aiDeadInDuel) { kingDeathOrder = dueEv.Order; break; }
+                                aiDeadInDuel = (duel.Pawn1Id == aiKing.Id || duel.Pawn2Id == aiKing.Id)
+                                    && duel.WinnerId != aiKing.Id;
+                            if (aiDeadInDuel) { kingDeathOrder = duel.Order; break; }
                         }
                     }
-                    score += kingDeathOrder * 1f;
+                    score += kingDeathOrder;
                 }
             }
             else
@@ -1464,12 +1461,12 @@ namespace Jaldeno.Core.Logic
                         score += certain || !DelayedSpellDodge ? value : value * DodgeableDelayedHitFactor;
                     }
                 }
-                if (player1KingPolled != null && player1KingPolled.IsAlive)
+                if (playerKing != null && playerKing.IsAlive)
                 {
                     int minDist = int.MaxValue;
                     foreach (var tile in tiles)
                     {
-                        int d = tile.DistanceTo(player1KingPolled.Position);
+                        int d = tile.DistanceTo(playerKing.Position);
                         if (d < minDist) minDist = d;
                     }
                     if (minDist > 0 && minDist <= 3)
@@ -1511,7 +1508,7 @@ namespace Jaldeno.Core.Logic
             }
 
             // AI summons placed or moved near the player king.
-            if (player1KingPolled != null && player1KingPolled.IsAlive)
+            if (playerKing != null && playerKing.IsAlive)
             {
                 var summonLandings = new Dictionary<string, Position>();
                 foreach (var evt in result.Events)
@@ -1535,7 +1532,7 @@ namespace Jaldeno.Core.Logic
                 }
                 foreach (var kvp in summonLandings)
                 {
-                    int dist = kvp.Value.DistanceTo(player1KingPolled.Position);
+                    int dist = kvp.Value.DistanceTo(playerKing.Position);
                     if (dist > 4) continue;
                     score += (5 - dist) * 50f;
                     var summonPawn = newState.Pawns.FirstOrDefault(p => p.Id == kvp.Key)
@@ -1552,12 +1549,12 @@ namespace Jaldeno.Core.Logic
             }
 
             // AI pawns that can reach the player king next turn.
-            if (player1KingPolled != null && player1KingPolled.IsAlive)
+            if (playerKing != null && playerKing.IsAlive)
             {
                 foreach (var ap in aiPawns)
                 {
                     if (!ap.IsAlive || ap.IsKing) continue;
-                    int dist = ap.Position.DistanceTo(player1KingPolled.Position);
+                    int dist = ap.Position.DistanceTo(playerKing.Position);
                     int mob = ap.EffectiveMobility;
                     if (mob > 0 && dist <= mob)
                         score += 80f + (mob - dist) * KingEscapeTileValue;
@@ -1668,7 +1665,7 @@ namespace Jaldeno.Core.Logic
                         if (d < minDist) minDist = d;
                     }
                 }
-                if (minDist != int.MaxValue) score -= minDist * 1f;
+                if (minDist != int.MaxValue) score -= minDist;
             }
 
             return score;
